@@ -1,0 +1,6 @@
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Media;
+using GUI.Theme;
+
+namespace GUI.Controls;
