@@ -97,15 +97,15 @@ public partial class FrameReader
 
 	[LibraryImport("ffio", EntryPoint = "FrameReader_open")]
 	[UnmanagedCallConv(CallConvs = new Type[] { typeof(CallConvCdecl) })]
-	private static partial IntPtr FrameReader_open([MarshalUsing(typeof(UTF8StringMarshaller))]string path, [MarshalUsing(typeof(UTF8StringMarshaller))]string optDict, [MarshalUsing(typeof(UTF8StringMarshaller))]string fmtString, OnMsgCallback onMsg);
+	private static partial IntPtr FrameReader_open([MarshalUsing(typeof(Utf8StringMarshaller))]string path, [MarshalUsing(typeof(Utf8StringMarshaller))]string optDict, [MarshalUsing(typeof(Utf8StringMarshaller))]string fmtString, OnMsgCallback onMsg);
 
 	[LibraryImport("ffio", EntryPoint = "FrameReader_start_loop")]
 	[UnmanagedCallConv(CallConvs = new Type[] { typeof(CallConvCdecl) })]
-	private static partial void FrameReader_start_loop(IntPtr reader, int rHeight, int rWidth, [MarshalUsing(typeof(UTF8StringMarshaller))]string pixfmtOut, OnBeforeIterCallback onBeforeIter, AcquireOuputBufferCallback? acquireOuputBuffer, OnDataCallback onVideoData, OnDataCallback onAudioData);
+	private static partial void FrameReader_start_loop(IntPtr reader, int rHeight, int rWidth, [MarshalUsing(typeof(Utf8StringMarshaller))]string pixfmtOut, OnBeforeIterCallback onBeforeIter, AcquireOuputBufferCallback? acquireOuputBuffer, OnDataCallback onVideoData, OnDataCallback onAudioData);
 
 	[LibraryImport("ffio", EntryPoint = "get_video_duration_via_pts")]
 	[UnmanagedCallConv(CallConvs = new Type[] { typeof(CallConvCdecl) })]
-	public static partial double get_video_duration_via_pts([MarshalUsing(typeof(UTF8StringMarshaller))] string path);
+	public static partial double get_video_duration_via_pts([MarshalUsing(typeof(Utf8StringMarshaller))] string path);
 
 	public string Source { get; private set; } = string.Empty;
 	public string? Format { get; private set; }
@@ -519,12 +519,12 @@ public partial class FrameReader
 		return FrameReader_get_loop_t_upr(Reader);
 	}
 
-	public void StartLoop(int rHeight, int rWidth, string pixfmt, OnBeforeIterCallback? onBeforeIter, AcquireOuputBufferCallback? acquireOuputBuffer, OnDataCallback? onVideoData, OnDataCallback? onAudioData)
+	public void StartLoop(int rHeight, int rWidth, string pixfmt, OnBeforeIterCallback? onBeforeIter, AcquireOuputBufferCallback? acquireOutputBuffer, OnDataCallback? onVideoData, OnDataCallback? onAudioData)
 	{
 		if(Reader == IntPtr.Zero)
 			throw new Exception("Nornevia.FrameReader: pointer is NULL");
 		OnBeforeIter = onBeforeIter ?? (() => {});
-		AcquireOuputBuffer = acquireOuputBuffer;
+		AcquireOuputBuffer = acquireOutputBuffer;
 		OnVideoData = onVideoData ?? ((data, size, timestamp) => {});
 		OnAudioData = onAudioData ?? ((data, size, timestamp) => {});
 		// The fields, not the parameters, are passed so that the delegates stay reachable for as

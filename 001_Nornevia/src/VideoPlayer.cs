@@ -57,16 +57,22 @@ public class VideoPlayer
             Log = log;
         }
         var (resolved, resolveInfo) = resolveLink == null
-            ? ("", "resolveLink was null")
+            ? (source, "resolveLink was null")
             : await resolveLink(source);
         Log($"Nornevia.VideoPlayer.resolveLink = {resolveInfo}");
         OpenSource = resolved;
-        Reader = new FrameReader(resolvePathIfLink: resolveLink ?? ResolvePathIfLink);
-        return Reader.Open(
+        Reader = new FrameReader();
+        if (!Reader.Open(
             AddAsyncReadAhead(OpenSource),
             options ?? [],
             format,
-            hardwareDecoder: hw?.bitrate, desiredFps: hw?.fps);
+            Log))
+            return false;
+        RequestedFps = hw?.fps ?? 0;
+        (Height, Width) = Reader.GetResolution();
+        Live = Reader.IsSourceStreamPrefix() || Reader.IsSourceCaptureDevice() || Reader.IsSdpSource();
+        if (Reader.HasAudio()) Waveplay = new WavePlay();
+        return true;
     }
     /// <summary>
     /// Requires an open source. Frame rate falls back from source to requested to 25 fps, and audio
@@ -567,9 +573,9 @@ public class VideoPlayer
 
         reader.StartLoop(
             Height, Width, "bgra",
-            onBeforeIter: OnBeforeLoopIter, onBeforeIterArgs: null,
-            onData: OnDataVideo,
-            onDataAudio: OnDataAudio
+            onBeforeIter: OnBeforeLoopIter, acquireOutputBuffer: null,
+            onVideoData: OnDataVideo,
+            onAudioData: OnDataAudio
         );
 
         // Holding Lock while draining ensures QueueMessages sees LoopActive false only after the

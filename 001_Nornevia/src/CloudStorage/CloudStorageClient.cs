@@ -64,6 +64,24 @@ public sealed partial class CloudStorageClient
         _ => false,
     };
 
+    /// Runs `action` up to `Attempts` times while its failure is transient; a request whose answer
+    /// never came is repeated only with `repeatNoAnswer`.
+    async Task<JsonElement> Retry(Func<Task<JsonElement>> action, bool repeatNoAnswer, CancellationToken ct, Func<Exception, bool>? isTransient = null)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await action();
+            }
+            catch (Exception e) when (!ct.IsCancellationRequested && attempt < Attempts
+                && (isTransient ?? IsTransient)(e) && (repeatNoAnswer || e is CloudException))
+            {
+                await Task.Delay((e as CloudException)?.RetryAfter ?? Backoff(attempt), ct);
+            }
+        }
+    }
+
     /// Asks for the token. Asked twice if the licence file was renewed.
     public async Task Connect(CancellationToken ct)
     {
