@@ -1,6 +1,6 @@
 namespace Utils.CameraInterface.Core;
 
-using Utils.CameraInterface.Core.Models;
+using global::Utils.CameraInterface.Core.Models;
 
 /// <summary>
 /// Defines an abstract interface for camera client operations (NetSDK and other providers).

@@ -2,7 +2,7 @@ namespace Utils.CameraInterface.Core;
 
 using System.Collections.Generic;
 
-using Utils.CameraInterface.Core.Models;
+using global::Utils.CameraInterface.Core.Models;
 
 /// <summary>
 /// Defines a contract for camera/device discovery providers (currently ONVIF).
