@@ -27,7 +27,7 @@ public static class EpCache
         {
             // For example, "CudaExecutionProvider" maps to model_cache/Cuda.
             var dir = Path.Combine(
-                EnvironmentResolver.JalvenexPersistentPath,
+                EnvironmentResolver.AutocamPersistentPath,
                 "model_cache",
                 epName.Replace("ExecutionProvider", "", StringComparison.Ordinal));
             Directory.CreateDirectory(dir);
@@ -39,7 +39,7 @@ public static class EpCache
         {
             // Any failure here, including from Trim, turns the cache off for this call instead of
             // propagating.
-            Logger.Log($"[cache] execution provider cache disabled: {ex.Message}", alwaysLog: true);
+            Logger.Log($"[cache] execution provider cache disabled: {ex.Message}", logToErrorStream: true);
             return null;
         }
     }
@@ -80,6 +80,6 @@ public static class EpCache
 
         Logger.Log(
             $"[cache] {Path.GetFileName(path)}: removed {removed} oldest file(s) to stay under {MaxBytesPerProvider / 1024 / 1024} MB",
-            alwaysLog: true);
+            logToErrorStream: true);
     }
 }

@@ -4,7 +4,6 @@ using Core.Utils.Media;
 using Nornevia;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
-using Microsoft.Windows.AI.MachineLearning;
 using SkiaSharp;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -40,7 +39,7 @@ public class YoloV6ObjectDetector : OnnxModel
     protected (double x, double y)[][]? _polygons; // polygon should not be shared nor deconstructed
     protected readonly float _confidenceThreshold = 0.55f;
 
-    public ChromeTraceLane TraceLane { get; set; } = new(0, "anon detect");
+    public ChromeTraceLane TraceLane { get; set; }
 
     public unsafe YoloV6ObjectDetector(
         string modelPath,
@@ -57,7 +56,6 @@ public class YoloV6ObjectDetector : OnnxModel
         : base(
             modelPath,
             executionProviders: executionProviders,
-            autoInputsOutputsDimsChanges: true,
             verbose: verbose,
             timeExecution: timeExecution)
     {

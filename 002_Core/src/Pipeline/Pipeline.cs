@@ -870,7 +870,7 @@ public sealed class Pipeline : IDisposable
                     : _smoothedMillisecondsPerFrame;
 
                 return new ProcessingProgressUpdate(
-                    ProcessingRunStatus.Completed,
+                    ProcessingRunStatus.Running,
                     processed,
                     dropped,
                     _totalFrames,

@@ -1,6 +1,3 @@
-using Core.Contracts;
-using Dag;
-
 namespace Core.Pipeline;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Core.Json;
 using Core.Utils.Logging;
 
 namespace Core.Runtime;
@@ -323,13 +322,13 @@ public static class EnvironmentResolver
 
             foreach (var configPath in config)
             {
-                var autocamCli = Path.Combine(_rootPath.Value, "src", "CLI", "bin", configPath, runtimeIdentifierPath, autocamCliExecutableName);
+                var autocamCli = Path.Combine(_rootPath.Value, "005_Cli", "bin", configPath, runtimeIdentifierPath, autocamCliExecutableName);
                 if (File.Exists(autocamCli))
                     return autocamCli;
             }
 
             // Default to the first configuration if neither exists
-            return Path.Combine(_rootPath.Value, "src", "CLI", "bin", config[0], runtimeIdentifierPath, autocamCliExecutableName);
+            return Path.Combine(_rootPath.Value, "005_Cli", "bin", config[0], runtimeIdentifierPath, autocamCliExecutableName);
         }
 
         // In production the CLI ships next to this assembly on every platform, macOS included.

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Core.Extensions;
-using Core.Json;
-using Core.Links;
-using Core.Logging;
 using Core.Utils;
 using Core.Utils.Logging;
 
@@ -19,16 +15,16 @@ public sealed class PipelineSettingsDocument
     /// Keys match case-insensitively and each key keeps all its values in insertion order, so
     /// repeated keys accumulate rather than overwrite.
     /// </summary>
-    private readonly Dictionary<string, List<string>> _values = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<string?>> _values = new(StringComparer.OrdinalIgnoreCase);
 
     public IEnumerable<string> Keys => _values.Keys;
 
     public bool Contains(string key) => _values.ContainsKey(PipelineSettings.NormalizeKey(key));
 
-    public IReadOnlyList<string>? GetValues(string key)
+    public IReadOnlyList<string?>? GetValues(string key)
         => _values.TryGetValue(PipelineSettings.NormalizeKey(key), out var values) ? values : null;
 
-    public void Add(string key, string value)
+    public void Add(string key, string? value = null)
     {
         key = PipelineSettings.NormalizeKey(key);
         if (!_values.TryGetValue(key, out var values))
@@ -56,7 +52,7 @@ public sealed class PipelineSettingsDocument
         return result;
     }
 
-    public IEnumerable<(string Key, string Value)> GetEntries()
+    public IEnumerable<(string Key, string? Value)> GetEntries()
     {
         // Keys come out sorted and each key's values in the order added, giving stable output for
         // the same settings.

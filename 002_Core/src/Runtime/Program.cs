@@ -32,7 +32,7 @@ public sealed record PipelineOptions
         this.FrameBufferSeconds = 3d;
         this.FrameBufferWorkAheadCapacity = 8;
         this.FrameStrideAlignment = 1;
-        this.EnableJalveNexeraAlignment = true;
+        this.EnableAutoCameraAlignment = true;
         this.RenderThreads = DefaultRenderThreads;
         this.EnableWatermark = true;
         this.IconNormalizedWidth = 0.1d;
@@ -96,7 +96,7 @@ public sealed record PipelineOptions
     public double? CameraTextureVerticalFovDegrees { get; set; }
     public double? CameraPitchDegrees { get; set; }
     public double? CameraRollDegrees { get; set; }
-    public bool EnableJalveNexeraAlignment { get; set; }
+    public bool EnableAutoCameraAlignment { get; set; }
     public int RenderThreads { get; set; }
     public bool EnableWatermark { get; set; }
     public string WatermarkPath { get; set; }
@@ -130,7 +130,7 @@ public sealed record PipelineOptions
         return options;
     }
 
-    public void ApplyModeDefaults(ProcessingMode mode, bool preserveExplicitValues)
+    public void ApplyModeDefaults(ProcessingMode mode, bool preserveExplicitValues = true)
     {
         // Read before Mode is overwritten below; swapping the order would compare against the new
         // mode's default and never detect an unset width.
@@ -215,7 +215,7 @@ public sealed record PipelineOptions
                 $"cameraTextureVerticalFovDegrees={FormatNullableDouble(this.CameraTextureVerticalFovDegrees)}",
                 $"cameraPitchDegrees={FormatNullableDouble(this.CameraPitchDegrees)}",
                 $"cameraRollDegrees={FormatNullableDouble(this.CameraRollDegrees)}",
-                $"enableJalveNexeraAlignment={this.EnableJalveNexeraAlignment}",
+                $"enableAutoCameraAlignment={this.EnableAutoCameraAlignment}",
                 $"renderThreads={this.RenderThreads}",
                 $"iconPath={FormatString(this.IconPath)}",
                 $"iconNormalizedWidth={FormatDouble(this.IconNormalizedWidth)}",

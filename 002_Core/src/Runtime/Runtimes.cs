@@ -51,7 +51,7 @@ public sealed record ProcessingStartRequest
     public ProcessingMode Mode
     {
         get => Options.Mode;
-        set => Options.ApplyModeDefaults(value, replaceExistingModeValues: true);
+        set => Options.ApplyModeDefaults(value, preserveExplicitValues: false);
     }
 
     public static ProcessingStartRequest CreateDefault()

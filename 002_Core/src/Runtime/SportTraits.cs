@@ -1,11 +1,9 @@
 using System.Text.Json.Serialization;
-using Core.Json;
-using static Core.Math.Constants;
 
 namespace Core.Runtime;
 
 /// <summary>
-/// Only Unspecified and Other allow variable zoom; every named sport uses fixed zoom.
+/// Only Other allows variable zoom; every named sport uses fixed zoom.
 /// </summary>
 public static class SportTraits
 {
@@ -14,7 +12,7 @@ public static class SportTraits
     /// </summary>
     public static bool HasVariableZoom(Sport sport) => sport switch
     {
-        Sport.Unspecified or Sport.Other => true,
+        Sport.Other => true,
         _ => false
     };
 }

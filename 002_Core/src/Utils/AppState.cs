@@ -35,7 +35,7 @@ public static class AppState
         }
         catch (Exception e)
         {
-            Logger.Log($"App state: could not read {path}: {e.Message}", alsoWriteToConsole: true);
+            Logger.Log($"App state: could not read {path}: {e.Message}", logToErrorStream: true);
             return new State();
         }
     }
@@ -63,7 +63,7 @@ public static class AppState
         }
         catch (Exception e)
         {
-            Logger.Log($"App state: could not write {FilePath}: {e.Message}", alsoWriteToConsole: true);
+            Logger.Log($"App state: could not write {FilePath}: {e.Message}", logToErrorStream: true);
         }
     }
 

@@ -56,6 +56,6 @@ public static class TempSweeper
         catch { }
 
         if (files > 0)
-            Logger.Log($"[temp] swept {files} files ({bytes / (1024 * 1024)} MB) older than {MaxAge.Days}d from '{root}'.", alsoWriteToConsole: true);
+            Logger.Log($"[temp] swept {files} files ({bytes / (1024 * 1024)} MB) older than {MaxAge.Days}d from '{root}'.", logToErrorStream: true);
     }
 }

@@ -1,5 +1,4 @@
 using System.Threading.Channels;
-using Core.Configuration;
 using Core.Utils.Logging;
 
 namespace Core.Pipeline.Stages;

@@ -40,7 +40,7 @@ internal static class BasicPipelineBuilder
                 cancellationToken);
             // Decoding is driven by the active sources and their durations reported by the probe,
             // not by the raw input.
-            var decodeInput = MediaTools.PrepareInput(sourceInfo.ActiveSources, activeSourceDurations: sourceInfo.ActiveSourceDurations);
+            var decodeInput = MediaTools.PrepareInput(sourceInfo.ActiveSources, sourceDurations: sourceInfo.ActiveSourceDurations);
             var frameMetadataSet = new FrameMetadataSet();
             
             // Audio is carried only when the source has it, it is enabled, and there is an encoder
@@ -88,7 +88,7 @@ internal static class BasicPipelineBuilder
                 logger("[builder] fixed view: ball detection skipped (ball-model, execution-provider and buffer-seconds are ignored).");
                 // A placeholder detect stage keeps the "detect" name so the decode, detect and
                 // track connections below are the same in both modes.
-                detectStage = new EmptyDetectStage("detect", threadCount: 1, log: WithPrefix("detect"));
+                detectStage = new EmptyDetectStage("detect", inputFrameChannels: 1, log: WithPrefix("detect"));
                 pipeline.AddStage(detectStage);
             }
             else
@@ -138,18 +138,17 @@ internal static class BasicPipelineBuilder
                     options.DetectVerbose,
                     options.DetectTimeExecution,
                     WithPrefix("detect"));
-                pipeline.AddStage(detectStage);
                 if (options.EnableMockBallDropout)
                 {
-                    // The mock wrapper replaces detectStage only after the real detector has been
-                    // added to the pipeline, so the pipeline keeps the YOLO stage while later code
-                    // sees the wrapper; it is not added itself.
+                    // The mock wrapper owns the YOLO stage and takes its place under the same
+                    // name, so only the wrapper is added.
                     detectStage = new MockDetectStage(
                         "detect",
                         detectStage,
                         new RandomBallDropout(options.MockBallDropoutMaxGapSeconds, options.MockBallDropoutSeed),
                         log: WithPrefix("detect"));
                 }
+                pipeline.AddStage(detectStage);
             }
 
             // The decode stage is created after detection so its frame pool exists before the
@@ -157,14 +156,14 @@ internal static class BasicPipelineBuilder
             var decodeStage = new DecodeStage("decode",
                     sourceInfo,
                     decodeInput,
-                    internalFormat: options.InternalPixelFormat,
-                    totalFrameCountEstimate: PipelineBuilderCommon.ResolveFrameBufferFrames(options, sourceInfo.Fps),
-                    detectWorkAhead: options.FrameBufferWorkAheadCapacity,
-                    stridePow2: options.FrameStrideAlignment,
+                    requestedPixelFormat: options.InternalPixelFormat,
+                    frameBufferFrames: PipelineBuilderCommon.ResolveFrameBufferFrames(options, sourceInfo.Fps),
+                    videoWorkAheadCapacity: options.FrameBufferWorkAheadCapacity,
+                    frameStrideAlignment: options.FrameStrideAlignment,
                     log: WithPrefix("decode"),
-                    startTimeSeconds: options.VideoStartTime,
-                    endTimeSeconds: options.VideoEndTime,
-                    deliverUnconditionally: !outputAudio,
+                    loopTimeLower: options.VideoStartTime,
+                    loopTimeUpper: options.VideoEndTime,
+                    disableAudio: !outputAudio,
                     allowFrameDrop: allowFrameDrop
                 );
             pipeline.AddStage(decodeStage);
@@ -177,73 +176,73 @@ internal static class BasicPipelineBuilder
             logger($"[builder] camera FOV resolved to hfov={cameraHorizontalFovDegrees:0.#}, vfov={cameraVerticalFovDegrees:0.#} degrees.");
 
             var cameraClamp = PipelineBuilderCommon.BuildCameraClamp(options, ProcessingMode.Basic, outputResolution, inputResolution, fieldPolygon, pitchDegrees, rollDegrees);
-            // Fixed view ignores sport and smoothing and always uses the near-distance zoom; ice
-            // hockey gets left-right tracking with tighter smoothing bounds than the generic
+            // Fixed view ignores sport and smoothing and always uses the near-distance zoom; soccer
+            // and other sports get left-right tracking with tighter smoothing bounds than the generic
             // tracker.
             GenericTrackStage trackStage = fixedViewTarget.HasValue
                 ? new FixedTrackStage(
                     name: "track",
-                    poolCapacity: videoFramePool.WindowSize,
-                    fps: (int)Math.Round(sourceInfo.Fps),
+                    windowSize: videoFramePool.WindowSize,
+                    roundedFps: (int)Math.Round(sourceInfo.Fps),
                     fixedTarget: fixedViewTarget.Value,
-                    zoom: zoomAtNearDistance,
-                    frameDataSet: frameMetadataSet,
-                    logging: options.LogTracking,
-                    srcWidth: sourceInfo.Width,
-                    srcHeight: sourceInfo.Height,
+                    zoomFactor: zoomAtNearDistance,
+                    metadataSet: frameMetadataSet,
+                    logTracking: options.LogTracking,
+                    trackingWidth: sourceInfo.Width,
+                    trackingHeight: sourceInfo.Height,
                     cameraClamp: cameraClamp,
                     log: WithPrefix("track"))
                 : options.Sport switch
                 {
-                    Sport.IceHockey or Sport.IceHockeyOfficial =>
+                    Sport.Soccer or Sport.Other =>
                         new LeftRightTrackStage(
                             name: "track",
-                            poolCapacity: videoFramePool.WindowSize,
-                            fps: (int)Math.Round(sourceInfo.Fps),
-                            smoothFactor: options.TrackSmoothingFactor,
-                            deadzoneFactor: 0.015,
-                            maxAccelerationAtFarDistance: 0.5,
-                            maxDecelerationAtFarDistance: 0.5,
+                            windowSize: videoFramePool.WindowSize,
+                            roundedFps: (int)Math.Round(sourceInfo.Fps),
+                            cameraMovementSmoothingFactor: options.TrackSmoothingFactor,
+                            zoomSmoothingFactor: 0.015,
+                            NeutralX: 0.5,
+                            NeutralY: 0.5,
                             fieldPointMapper: fieldPointMapper,
                             cameraFieldPoint: cameraFieldPoint,
                             nearDistance: nearDistance,
                             farDistance: farDistance,
                             zoomAtNearDistance: zoomAtNearDistance,
                             zoomAtFarDistance: zoomAtFarDistance,
-                            frameDataSet: frameMetadataSet,
-                            logging: options.LogTracking,
-                            srcWidth: sourceInfo.Width,
-                            srcHeight: sourceInfo.Height,
+                            metadataSet: frameMetadataSet,
+                            logTracking: options.LogTracking,
+                            trackingWidth: sourceInfo.Width,
+                            trackingHeight: sourceInfo.Height,
                             log: WithPrefix("track"),
-                            maxSmoothFactor: 0.70,
-                            minSmoothFactor: 0.40,
-                            targetZoom: zoomAtNearDistance,
+                            maxTargetSpeed: 0.70,
+                            maxTargetAcceleration: 0.40,
+                            fixedZoomFactor: zoomAtNearDistance,
                             cameraClamp: cameraClamp,
-                            distanceSmoothFactor: 0.2),
+                            brakeDeceleration: 0.2),
                     _ =>
                         new GenericTrackStage(
                             name: "track",
-                            poolCapacity: videoFramePool.WindowSize,
-                            fps: (int)Math.Round(sourceInfo.Fps),
-                            smoothFactor: options.TrackSmoothingFactor,
-                            deadzoneFactor: 0.015,
-                            maxAccelerationAtFarDistance: 0.5,
-                            maxDecelerationAtFarDistance: 0.5,
+                            windowSize: videoFramePool.WindowSize,
+                            roundedFps: (int)Math.Round(sourceInfo.Fps),
+                            cameraMovementSmoothingFactor: options.TrackSmoothingFactor,
+                            zoomSmoothingFactor: 0.015,
+                            NeutralX: 0.5,
+                            NeutralY: 0.5,
                             fieldPointMapper: fieldPointMapper,
                             cameraFieldPoint: cameraFieldPoint,
                             nearDistance: nearDistance,
                             farDistance: farDistance,
                             zoomAtNearDistance: zoomAtNearDistance,
                             zoomAtFarDistance: zoomAtFarDistance,
-                            frameDataSet: frameMetadataSet,
-                            logging: options.LogTracking,
-                            srcWidth: sourceInfo.Width,
-                            srcHeight: sourceInfo.Height,
+                            metadataSet: frameMetadataSet,
+                            logTracking: options.LogTracking,
+                            trackingWidth: sourceInfo.Width,
+                            trackingHeight: sourceInfo.Height,
                             log: WithPrefix("track"),
-                            maxSmoothFactor: 0.6,
-                            minSmoothFactor: 0.2,
+                            maxTargetSpeed: 0.6,
+                            maxTargetAcceleration: 0.2,
                             cameraClamp: cameraClamp,
-                            distanceSmoothFactor: 0.2)
+                            brakeDeceleration: 0.2)
                 };
 
             pipeline.AddStage(trackStage);
@@ -259,7 +258,7 @@ internal static class BasicPipelineBuilder
                 // released without rendering.
                 var trackSinkStage = new TrackSinkStage(
                     "track-sink",
-                    new Receiver<PreallocatedSlotPool<PooledFrame>>(videoFramePool),
+                    [videoFramePool],
                     WithPrefix("track-sink"));
                 pipeline.AddStage(trackSinkStage);
                 pipeline.Connect("track", 0, "track-sink", 0, PipelineBuilderCommon.CreateChannelOptions());
@@ -289,14 +288,14 @@ internal static class BasicPipelineBuilder
             var renderStage = new RenderCameraStage("camera",
                 options.OutputWidth,
                 options.OutputHeight,
-                new Receiver<PreallocatedSlotPool<PooledFrame>>(videoFramePool),
-                stridePow2: options.FrameStrideAlignment,
-                jobCap: 16,
-                internalFormat: options.InternalPixelFormat,
+                [videoFramePool],
+                strideAlignment: options.FrameStrideAlignment,
+                outputPoolCapacity: 16,
+                outputFormat: options.InternalPixelFormat,
                 pitchDegrees: (float)pitchDegrees,
                 rollDegrees: (float)rollDegrees,
-                horizontalFovDegrees: (float)cameraHorizontalFovDegrees,
-                verticalFovDegrees: (float)cameraVerticalFovDegrees,
+                textureHorizontalFovDegrees: (float)cameraHorizontalFovDegrees,
+                textureVerticalFovDegrees: (float)cameraVerticalFovDegrees,
                 threadCount: options.RenderThreads,
                 log: WithPrefix("camera"));
 
@@ -340,7 +339,7 @@ internal static class BasicPipelineBuilder
                 fps: sourceInfo.Fps,
                 internalFormat: options.InternalPixelFormat,
                 videoBitrate: options.VideoBitrate,
-                maxBitrate: Convert.ToInt32(sourceInfo.Fps) * 2,
+                keyframeInterval: Convert.ToInt32(sourceInfo.Fps) * 2,
                 includeAudioStream: outputAudio,
                 videoCodecName: encodeCodecName,
                 encodeOptions: encodeOptions,
@@ -376,12 +375,12 @@ internal static class BasicPipelineBuilder
             // start and end times.
             pipeline.ConfigureProgressTelemetry(new PipelineProgressTelemetryOptions(
                 Source: new PipelineProgressSourceConfig(
-                    DecodeFrameStageName: "decode",
-                    VideoStreamIndex: 0,
+                    StageName: "decode",
+                    OutputPort: 0,
                     TotalFrames: MediaTools.GetEffectiveTotalFrameEstimate(sourceInfo, options.VideoStartTime, options.VideoEndTime),
                     SourceFps: sourceInfo.Fps),
-                PreferredRefreshInterval: TimeSpan.FromSeconds(1),
-                ExponentialSmoothingAlpha: 0.2));
+                Interval: TimeSpan.FromSeconds(1),
+                SmoothingAlpha: 0.2));
             // Pausing is allowed only when neither the input nor the output is live, since a live
             // feed or stream cannot wait.
             pipeline.SetPausable(!sourceInfo.IsLive && !MediaTools.IsLiveStream(options.OutputPath));

@@ -95,8 +95,8 @@ internal static class StitchPipelineBuilder
             decodeOptions["output_corrupted_frames"] = "1";
         }
 
-        var leftDecodeInput = MediaTools.PrepareInput(leftInfo.ActiveSources, decodeOptions, log: null, leftInfo.ActiveSourceDurations);
-        var rightDecodeInput = MediaTools.PrepareInput(rightInfo.ActiveSources, decodeOptions, log: null, rightInfo.ActiveSourceDurations);
+        var leftDecodeInput = MediaTools.PrepareInput(leftInfo.ActiveSources, decodeOptions, inputFormat: null, leftInfo.ActiveSourceDurations);
+        var rightDecodeInput = MediaTools.PrepareInput(rightInfo.ActiveSources, decodeOptions, inputFormat: null, rightInfo.ActiveSourceDurations);
         var frameMetadataSet = new FrameMetadataSet();
         // Audio is taken only from the left input, and only when video is written. Without output
         // there is no encoder to receive it.
@@ -151,7 +151,7 @@ internal static class StitchPipelineBuilder
             {
                 logger("[builder] color matching has no effect without an output; skipping it.");
             }
-            else if (options.InternalPixelFormat is not PixelFormat.Yuv420p and not PixelFormat.Nv12)
+            else if (options.InternalPixelFormat is not PixelFormat.yuv420p and not PixelFormat.nv12)
             {
                 logger($"[builder] warning: color matching needs yuv420p or nv12 internal pixel format, got {options.InternalPixelFormat}; running without it.");
             }
@@ -161,13 +161,13 @@ internal static class StitchPipelineBuilder
             }
         }
 
-        Stage detectStage;
+        DetectStage detectStage;
         // In fixed view an empty detect stage keeps the "detect" node in place, so the connections
         // below stay the same in both modes.
         if (options.FixedViewTarget != null)
         {
             logger("[builder] fixed view: ball detection skipped (ball-model, execution-provider and buffer-seconds are ignored).");
-            detectStage = new EmptyDetectStage("detect", bufferFrames: 2, log: CreateStageLogger(logger, "detect"));
+            detectStage = new EmptyDetectStage("detect", inputFrameChannels: 2, log: CreateStageLogger(logger, "detect"));
             pipeline.AddStage(detectStage);
         }
         else
@@ -202,30 +202,29 @@ internal static class StitchPipelineBuilder
                 leftInfo.Height,
                 options.InternalPixelFormat,
                 detectEveryNFrames,
-                bufferFrames: 2,
-                fieldMask: stitchMaps,
-                fieldMaskWidth: mapWidth,
-                fieldMaskHeight: mapHeight,
-                invertFieldMask: false,
-                detectorResizeWidth: options.BallDetectorResizeWidth,
-                detectionPolygons: PipelineBuilderCommon.BuildDetectionPolygons(fieldPolygon, options.Sport, mapHeight),
+                inputFrameChannels: 2,
+                stitchMaps: stitchMaps,
+                stitchMapWidth: mapWidth,
+                stitchMapHeight: mapHeight,
+                ownsInputFrame: false,
+                resizeWidth: options.BallDetectorResizeWidth,
+                fieldBoundsPolygons: PipelineBuilderCommon.BuildDetectionPolygons(fieldPolygon, options.Sport, mapHeight),
                 confidenceThreshold: (float)options.DetectorConfidenceThreshold,
                 executionProviders: detectExecutionProviders,
                 verbose: options.DetectVerbose,
-                timingEnabled: options.DetectTimeExecution,
+                timeExecution: options.DetectTimeExecution,
                 log: CreateStageLogger(logger, "detect"));
-            pipeline.AddStage(detectStage);
             if (options.EnableMockBallDropout)
             {
                 detectStage = new MockDetectStage(
                     "detect",
-                    source: detectStage,
-                    dropoutStrategy: new RandomBallDropout(
+                    inner: detectStage,
+                    degradation: new RandomBallDropout(
                         options.MockBallDropoutMaxGapSeconds,
                         options.MockBallDropoutSeed),
-                    calculateHomography: false,
                     log: CreateStageLogger(logger, "detect"));
             }
+            pipeline.AddStage(detectStage);
         }
 
         var leftEncodeStage = new DecodeStage(
@@ -236,14 +235,14 @@ internal static class StitchPipelineBuilder
             PipelineBuilderCommon.ResolveFrameBufferFrames(options, synchronizedOutputFps ?? leftInfo.Fps),
             options.FrameBufferWorkAheadCapacity,
             options.FrameStrideAlignment,
-            selectSourceByTimestamp: !outputAudio,
+            disableAudio: !outputAudio,
             log: CreateStageLogger(logger, "decode-left"),
-            startTime: options.LeftVideoStartTime,
-            endTime: options.LeftVideoEndTime,
+            loopTimeLower: options.LeftVideoStartTime,
+            loopTimeUpper: options.LeftVideoEndTime,
             allowFrameDrop: allowFrameDrop,
-            produceSyncCoordinator: decodeSyncCoordinator,
-            syncTrackIndex: 0,
-            colorMatchFrameOrderEnabled: colorMatch);
+            coordinator: decodeSyncCoordinator,
+            participantId: 0,
+            extraVideoOutputs: colorMatch ? 1 : 0);
         pipeline.AddStage(leftEncodeStage);
 
         var rightEncodeStage = new DecodeStage(
@@ -254,14 +253,14 @@ internal static class StitchPipelineBuilder
             PipelineBuilderCommon.ResolveFrameBufferFrames(options, synchronizedOutputFps ?? rightInfo.Fps),
             options.FrameBufferWorkAheadCapacity,
             options.FrameStrideAlignment,
-            selectSourceByTimestamp: true,
+            disableAudio: true,
             log: CreateStageLogger(logger, "decode-right"),
-            startTime: options.RightVideoStartTime,
-            endTime: options.RightVideoEndTime,
+            loopTimeLower: options.RightVideoStartTime,
+            loopTimeUpper: options.RightVideoEndTime,
             allowFrameDrop: allowFrameDrop,
-            produceSyncCoordinator: decodeSyncCoordinator,
-            syncTrackIndex: 1,
-            colorMatchFrameOrderEnabled: colorMatch);
+            coordinator: decodeSyncCoordinator,
+            participantId: 1,
+            extraVideoOutputs: colorMatch ? 1 : 0);
         pipeline.AddStage(rightEncodeStage);
 
         var leftVideoFramePool = leftEncodeStage.GetFramePool();
@@ -282,7 +281,7 @@ internal static class StitchPipelineBuilder
             pitchDegrees,
             rollDegrees);
 
-        Stage trackStage;
+        GenericTrackStage trackStage;
         if (options.FixedViewTarget is { } fixedViewTarget)
         {
             // The track buffer equals the left pool window, so track can hold as many frames as
@@ -290,67 +289,67 @@ internal static class StitchPipelineBuilder
             // the encoder keeps the unrounded rate.
             trackStage = new FixedTrackStage(
                 "track",
-                bufferFrames: leftVideoFramePool.WindowSize,
-                outputFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
+                windowSize: leftVideoFramePool.WindowSize,
+                roundedFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
                 fixedViewTarget,
-                zoomAtNearDistance: zoomAtNearDistance,
-                frameMetadataSet: frameMetadataSet,
-                verbose: options.LogTracking,
-                width: mapWidth,
-                height: mapHeight,
+                zoomFactor: zoomAtNearDistance,
+                metadataSet: frameMetadataSet,
+                logTracking: options.LogTracking,
+                trackingWidth: mapWidth,
+                trackingHeight: mapHeight,
                 cameraClamp: cameraClamp,
                 log: CreateStageLogger(logger, "track"));
         }
         else
         {
-            trackStage = options.Sport is Sport.Soccer or Sport.Generalized
+            trackStage = options.Sport is Sport.Soccer or Sport.Other
                 ? new LeftRightTrackStage(
                     "track",
-                    bufferFrames: leftVideoFramePool.WindowSize,
-                    outputFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
-                    smoothingFactor: options.TrackSmoothingFactor,
-                    outlierThreshold: 0.015,
-                    approachFactorP: 0.5,
-                    approachFactorT: 0.5,
+                    windowSize: leftVideoFramePool.WindowSize,
+                    roundedFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
+                    cameraMovementSmoothingFactor: options.TrackSmoothingFactor,
+                    zoomSmoothingFactor: 0.015,
+                    NeutralX: 0.5,
+                    NeutralY: 0.5,
                     fieldPointMapper: fieldPointMapper,
                     cameraFieldPoint: cameraFieldPoint,
                     nearDistance: nearDistance,
                     farDistance: farDistance,
                     zoomAtNearDistance: zoomAtNearDistance,
                     zoomAtFarDistance: zoomAtFarDistance,
-                    frameMetadataSet: frameMetadataSet,
-                    verbose: options.LogTracking,
-                    width: mapWidth,
-                    height: mapHeight,
+                    metadataSet: frameMetadataSet,
+                    logTracking: options.LogTracking,
+                    trackingWidth: mapWidth,
+                    trackingHeight: mapHeight,
                     log: CreateStageLogger(logger, "track"),
-                    goalLookaheadSeconds: 0.7,
-                    goalWarmupSeconds: 0.4,
-                    goalZoomFactor: zoomAtNearDistance,
+                    maxTargetSpeed: 0.7,
+                    maxTargetAcceleration: 0.4,
+                    fixedZoomFactor: zoomAtNearDistance,
                     cameraClamp: cameraClamp,
-                    minTrackingSeconds: 0.2)
+                    brakeDeceleration: 0.2)
                 : new GenericTrackStage(
                     "track",
-                    bufferFrames: leftVideoFramePool.WindowSize,
-                    outputFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
-                    smoothingFactor: options.TrackSmoothingFactor,
-                    outlierThreshold: 0.015,
-                    approachFactorP: 0.5,
-                    approachFactorT: 0.5,
+                    windowSize: leftVideoFramePool.WindowSize,
+                    roundedFps: (int)Math.Round(synchronizedOutputFps ?? (leftInfo.Fps + rightInfo.Fps) / 2.0),
+                    cameraMovementSmoothingFactor: options.TrackSmoothingFactor,
+                    zoomSmoothingFactor: 0.015,
+                    NeutralX: 0.5,
+                    NeutralY: 0.5,
                     fieldPointMapper: fieldPointMapper,
                     cameraFieldPoint: cameraFieldPoint,
                     nearDistance: nearDistance,
                     farDistance: farDistance,
                     zoomAtNearDistance: zoomAtNearDistance,
                     zoomAtFarDistance: zoomAtFarDistance,
-                    frameMetadataSet: frameMetadataSet,
-                    verbose: options.LogTracking,
-                    width: mapWidth,
-                    height: mapHeight,
+                    metadataSet: frameMetadataSet,
+                    logTracking: options.LogTracking,
+                    trackingWidth: mapWidth,
+                    trackingHeight: mapHeight,
                     log: CreateStageLogger(logger, "track"),
                     0.6,
                     0.2,
                     cameraClamp: cameraClamp,
-                    minTrackingSeconds: 0.2);
+                    brakeDeceleration: 0.2);
         }
 
         pipeline.AddStage(trackStage);
@@ -400,15 +399,15 @@ internal static class StitchPipelineBuilder
             mapWidth,
             mapHeight,
             options.FrameStrideAlignment,
-            windowSize: 16,
-            internalPixelFormat: options.InternalPixelFormat,
+            outputPoolCapacity: 16,
+            outputFormat: options.InternalPixelFormat,
             pitchDegrees: (float)pitchDegrees,
             rollDegrees: (float)rollDegrees,
-            cameraHorizontalFovDegrees: (float)cameraHorizontalFovDegrees,
-            cameraVerticalFovDegrees: (float)cameraVerticalFovDegrees,
-            renderThreads: options.RenderThreads,
+            textureHorizontalFovDegrees: (float)cameraHorizontalFovDegrees,
+            textureVerticalFovDegrees: (float)cameraVerticalFovDegrees,
+            threadCount: options.RenderThreads,
             log: CreateStageLogger(logger, "camera"),
-            hasColorCorrectionInput: colorMatch);
+            colorMatch: colorMatch);
         pipeline.AddStage(fusedStage);
 
         if (colorMatch)
@@ -505,14 +504,14 @@ internal static class StitchPipelineBuilder
         pipeline.ConfigureProgressTelemetry(new PipelineProgressTelemetryOptions(
             new PipelineProgressSourceConfig(
                 StageName: "decode-left",
-                SourceIndex: 0,
-                TotalFrameEstimate: MediaTools.GetEffectiveTotalFrameEstimate(
+                OutputPort: 0,
+                TotalFrames: MediaTools.GetEffectiveTotalFrameEstimate(
                     leftInfo,
                     options.LeftVideoStartTime,
                     options.LeftVideoEndTime),
-                FpsHint: detectionFps),
-            ProgressInterval: TimeSpan.FromSeconds(1.0),
-            Alpha: 0.2));
+                SourceFps: detectionFps),
+            Interval: TimeSpan.FromSeconds(1.0),
+            SmoothingAlpha: 0.2));
 
         // Pausing is allowed only when neither input nor the output is live.
         pipeline.SetPausable(!leftInfo.IsLive && !rightInfo.IsLive && !MediaTools.IsLiveStream(options.OutputPath!));

@@ -99,6 +99,14 @@ public static partial class NumpyParser
         return new NpyHeader(descr, shape, elementCount);
     }
 
+    // v1 stores the header length as uint16, v2 and later as uint32 (both little-endian).
+    private static int ReadHeaderLength(Stream stream, int major)
+    {
+        Span<byte> length = stackalloc byte[major == 1 ? 2 : 4];
+        stream.ReadExactly(length);
+        return major == 1 ? BinaryPrimitives.ReadUInt16LittleEndian(length) : checked((int)BinaryPrimitives.ReadUInt32LittleEndian(length));
+    }
+
     private static string ParseDescr(string header)
     {
         Match match = Regex.Match(header, @"'descr'\s*:\s*'(?<descr>[^']+)'");

@@ -325,7 +325,7 @@ public static class HardwareReport
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            using var process = Process.Start(psi);
+            using var process = System.Diagnostics.Process.Start(psi);
             if (process is null) return null;
             var output = process.StandardOutput.ReadToEnd().Trim();
             // Output is read to the end before waiting, so a full pipe cannot stall the child. The

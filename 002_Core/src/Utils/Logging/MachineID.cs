@@ -37,7 +37,7 @@ public static class MachineId
         {
             try
             {
-                var process = new Process();
+                var process = new System.Diagnostics.Process();
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
@@ -86,7 +86,7 @@ public static class MachineId
                 // Fallback: query through PowerShell if registry API failed
                 try
                 {
-                    var process = new Process
+                    var process = new System.Diagnostics.Process
                     {
                         StartInfo =
                         {

@@ -1,7 +1,8 @@
 using System;
 using Core.Pipeline.Stages.Camera;
 using Core.Pipeline.Stages.Track;
-using Nornevia.Cyren;
+using Nornevia;
+using static Nornevia.Cyren;
 
 namespace Core.Utils.Media;
 
@@ -130,7 +131,7 @@ public sealed class CameraPreviewRenderer : IDisposable
         double x = Math.Clamp(targetX, bounds.MinX, bounds.MaxX);
         double y = Math.Clamp(targetY, bounds.MinY, bounds.MaxY);
         (float panYawDegrees, float panPitchDegrees, float normalizedZoom) = CameraViewMath.ComputeCameraParameters(
-            new TrackParameters(0, 0d, x, y, zoomFactor, 0d),
+            new TrackParameters(0, 0d, x, y, zoomFactor, 0d, default, null),
             _outputWidth,
             _outputHeight,
             _textureWidth,

@@ -167,11 +167,11 @@ public static class MediaTools
 
     public static Task<(MediaInfo Info, byte[]? Snapshot)> ProbeAsync(
         IReadOnlyList<string> sources,
-        Dictionary<string, string>? inputOptions,
-        string inputFormat,
-        bool captureSnapshot,
-        bool filterByHighestResolution,
-        Action<string>? log,
+        Dictionary<string, string>? inputOptions = null,
+        string? inputFormat = null,
+        bool captureSnapshot = false,
+        bool filterByHighestResolution = false,
+        Action<string>? log = null,
         CancellationToken cancellationToken = default)
     {
         return Task.Run(() =>
@@ -378,7 +378,7 @@ public static class MediaTools
         // position is tried.
         if (info.IsLive || !double.IsFinite(info.DurationSeconds) || info.DurationSeconds <= 0)
         {
-            var (frame, _, _) = reader.GetFrame(height, width, "bgra", null, log);
+            var (frame, _) = reader.GetFrame(height, width, "bgra", null, log);
             return frame is { Length: { } length } && length >= expectedBytes ? frame : null;
         }
 
@@ -386,7 +386,7 @@ public static class MediaTools
         while (true)
         {
             log($"Frame extraction try at {seek:0.###}s");
-            var (frame, _, _) = reader.GetFrame(height, width, "bgra", seek, log);
+            var (frame, _) = reader.GetFrame(height, width, "bgra", seek, log);
 
             if (frame is { Length: { } length } && length >= expectedBytes)
                 return frame;
@@ -403,8 +403,8 @@ public static class MediaTools
 
     public static PreparedInput PrepareInput(
         IReadOnlyList<string> sources,
-        Dictionary<string, string>? inputOptions,
-        string inputFormat,
+        Dictionary<string, string>? inputOptions = null,
+        string? inputFormat = null,
         IReadOnlyList<double>? sourceDurations = null)
     {
         ValidateSources(sources, nameof(sources));
@@ -428,7 +428,7 @@ public static class MediaTools
             var failure = FFmpegUtils.CreatePartsFileAsync(
                 sources,
                 partsPath,
-                preloadedDurations: durations).GetAwaiter().GetResult();
+                durations: durations).GetAwaiter().GetResult();
             if (!string.IsNullOrWhiteSpace(failure))
                 throw new InvalidOperationException(failure);
             source = partsPath;
@@ -556,7 +556,7 @@ public static class MediaTools
             DurationSeconds: durationSeconds,
             TotalFrames: NormalizeFrameCount(reader.GetFrameCount()),
             ActiveSources: activeSources,
-            ChapterDurations: [durationSeconds],
+            ActiveSourceDurations: [durationSeconds],
             ExcludedSources: [],
             IsLive: activeSources.Any(IsLiveStream));
     }
@@ -594,7 +594,7 @@ public static class MediaTools
             DurationSeconds: totalDuration,
             TotalFrames: totalFrames,
             ActiveSources: activeSources,
-            ChapterDurations: candidates.Select(candidate => candidate.Info.DurationSeconds).ToArray(),
+            ActiveSourceDurations: candidates.Select(candidate => candidate.Info.DurationSeconds).ToArray(),
             ExcludedSources: excluded,
             IsLive: candidates.Any(candidate => candidate.Info.IsLive));
     }

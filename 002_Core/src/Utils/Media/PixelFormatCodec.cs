@@ -1,5 +1,5 @@
 using System;
-using Nornevia.Cyren;
+using static Nornevia.Cyren;
 
 namespace Core.Utils.Media;
 
@@ -47,12 +47,12 @@ public static class PixelFormatCodec
     /// Maps to the native layer's layout enum. Values outside the five handled cases throw rather
     /// than falling back to a default.
     /// </summary>
-    public static CyrenPixelFormat ToCyrenPixelFormat(PixelFormat pixelFormat) => pixelFormat switch
+    public static CyrenPixelFormat ToCyrenPixelFormat(this PixelFormat pixelFormat) => pixelFormat switch
     {
         PixelFormat.bgr24 => CyrenPixelFormat.Bgr24,
         PixelFormat.rgb24 => CyrenPixelFormat.Bgr24,
         PixelFormat.bgra => CyrenPixelFormat.Bgra,
-        PixelFormat.yuv420p => CyrenPixelFormat.Yuv420P,
+        PixelFormat.yuv420p => CyrenPixelFormat.Yuv420p,
         PixelFormat.nv12 => CyrenPixelFormat.Nv12,
         _ => throw new NotSupportedException($"Unsupported pixel format '{pixelFormat}'."),
     };

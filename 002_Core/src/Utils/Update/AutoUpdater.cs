@@ -25,6 +25,8 @@ namespace Core.Utils.Update
         private const string MAC_ARM64_SIGNAL = "https://cdn.vendor.example/autocam/osx/arm64.update_signal.txt";
         private const string MAC_X86_64_SIGNAL = "https://cdn.vendor.example/autocam/osx/x86_64.update_signal.txt";
         private const string LNX_X86_64_SIGNAL = "https://cdn.vendor.example/autocam/lnx/x86_64.update_signal.txt";
+        // A set UPDATE_SIGNAL_BASE_URL replaces this base of the signal URLs (e.g. a local update server).
+        private const string SIGNAL_BASE_URL = "https://cdn.vendor.example/autocam";
 
         /// <summary>
         /// Checks if newer Autocam version is available through update signal endpoint
@@ -203,6 +205,11 @@ namespace Core.Utils.Update
             CancellationToken ct = default, Action<string>? log = null)
         {
             string? url = GetUpdateSignalUrl();
+            string? baseUrl = Environment.GetEnvironmentVariable("UPDATE_SIGNAL_BASE_URL");
+            if (url != null && !string.IsNullOrWhiteSpace(baseUrl))
+            {
+                url = baseUrl.TrimEnd('/') + url[SIGNAL_BASE_URL.Length..];
+            }
 
             if (string.IsNullOrWhiteSpace(url))
             {
@@ -359,9 +366,12 @@ namespace Core.Utils.Update
         {
             Console.WriteLine("\n" + title);
             Console.WriteLine(message + " [y/N]");
-            var key = Console.ReadKey();
+            // Without a terminal the answer is read as a line
+            var yes = Console.IsInputRedirected
+                ? string.Equals(Console.ReadLine()?.Trim(), "y", StringComparison.OrdinalIgnoreCase)
+                : Console.ReadKey().Key == ConsoleKey.Y;
             Console.WriteLine();
-            return Task.FromResult(key.Key == ConsoleKey.Y);
+            return Task.FromResult(yes);
         }
         /// <summary>
         /// Initialises the progressbar

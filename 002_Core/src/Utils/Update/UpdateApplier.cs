@@ -218,7 +218,7 @@ internal static class UpdateApplier
             var parent = Path.GetDirectoryName(InstallTarget);
             if (parent == null) return;
             foreach (var dir in Directory.EnumerateDirectories(parent, StagePrefix + "*"))
-                if (Directory.Exists(Path.Combine(dir, "old"))) Logger.Log($"[update] a previous version was left in {dir}", alsoWriteToConsole: true);
+                if (Directory.Exists(Path.Combine(dir, "old"))) Logger.Log($"[update] a previous version was left in {dir}", logToErrorStream: true);
                 else if (DateTime.UtcNow - Directory.GetLastWriteTimeUtc(dir) > StaleStageAge) DeleteDirectory(dir);
         }
         catch { }

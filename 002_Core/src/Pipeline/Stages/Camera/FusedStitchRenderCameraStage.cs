@@ -2,7 +2,8 @@ using Core.Pipeline.Stages.ColorMatch;
 using Core.Pipeline.Stages.Track;
 using Core.Utils.Media;
 using Core.Utils.Memory;
-using Nornevia.Cyren;
+using Nornevia;
+using static Nornevia.Cyren;
 
 namespace Core.Pipeline.Stages.Camera;
 

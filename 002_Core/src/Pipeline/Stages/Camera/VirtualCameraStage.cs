@@ -41,6 +41,20 @@ public abstract class VirtualCameraStage : PipelineStage, IDisposable
 
     protected PixelFormat OutputFormat { get; }
 
+    protected VirtualCameraStage(string name, IReadOnlyList<PreallocatedSlotPool<PooledFrame>> videoFramePools,
+        int outputWidth, int outputHeight, PixelFormat outputFormat, int strideAlignment, int outputPoolCapacity,
+        Action<string>? log = null, bool hasColorMatchInput = false)
+        : base(name, hasColorMatchInput ? [typeof(TrackParameters), typeof(ColorMatchTables)] : [typeof(TrackParameters)], [typeof(Frame)], log)
+    {
+        _videoFramePools = [.. videoFramePools];
+        OutputWidth = outputWidth;
+        OutputHeight = outputHeight;
+        OutputFormat = outputFormat;
+        _strideAlignment = strideAlignment;
+        _outputPoolCapacity = outputPoolCapacity;
+        _hasColorMatchInput = hasColorMatchInput;
+    }
+
     protected abstract void Transform(
         IReadOnlyList<Frame> sourceFrames,
         TrackParameters parameters,

@@ -147,7 +147,7 @@ public sealed partial class ColorMatchStage : PipelineStage, IDisposable
             _rightPlanes[0], _rightPlanes[1], _rightPlanes[2],
             right.Width, right.Height,
             _rightLinesizes[0], _rightLinesizes[1], _rightLinesizes[2],
-            ref result);
+            out result);
         if (code == 0)
         {
             _pendingFit = result;
@@ -221,7 +221,7 @@ public sealed partial class ColorMatchStage : PipelineStage, IDisposable
 
         var format = left.Format;
         // Disabling lasts for the stage's lifetime, and later frames skip fitting altogether.
-        if (format is not (PixelFormat.Yuv420p or PixelFormat.Nv12) || right.Format != left.Format)
+        if (format is not (PixelFormat.yuv420p or PixelFormat.nv12) || right.Format != left.Format)
         {
             StageLog(
                 $"warning: color matching needs yuv420p or nv12 frames, got left={left.Format} right={right.Format}; " +

@@ -1,4 +1,3 @@
-using Core.Geometry.Boxes;
 using Core.Pipeline.Stages.Detect;
 
 namespace Core.Pipeline.Stages.Debug;

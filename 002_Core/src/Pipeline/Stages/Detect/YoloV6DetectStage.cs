@@ -192,7 +192,7 @@ public sealed class YoloV6DetectStage : DetectStage, IDisposable
 	{
 		if (_detector is not null)
 		{
-			_detector.TraceLane = traceLane;
+			_detector.TraceLane = traceLane ?? default;
 		}
 	}
 

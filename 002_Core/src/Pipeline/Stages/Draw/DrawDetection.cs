@@ -133,7 +133,7 @@ public sealed class DrawDetection : DrawElement
 
 		// One width-based factor drives stroke, font and marker size so the overlay keeps its
 		// proportions across output widths.
-		var scale = GetWidthScale(context, 1920f, sizeAtNarrow: 1.0f, sizeAtFull: 6.0f);
+		var scale = GetWidthScale(context, 1920f, minScale: 1.0f, maxScale: 6.0f);
 		// Paint and font are shared instance state rewritten on every draw, so concurrent Draw
 		// calls on one instance would race.
 		_boxPaint.StrokeWidth = 2 * scale;

@@ -64,7 +64,7 @@ public sealed class DrawFieldMiniMap : DrawImage
 			bounds.Left + (nx * bounds.Width),
 			bounds.Top + (ny * bounds.Height));
 
-		float scale = GetWidthScale(context, 1920f, sizeAtNarrow: 1.0f, sizeAtFull: 6.0f);
+		float scale = GetWidthScale(context, 1920f, minScale: 1.0f, maxScale: 6.0f);
 		// Floors keep the marker and its outline visible when scaling shrinks them on narrow
 		// frames.
 		float radius = Math.Max(2f, 5f * scale);

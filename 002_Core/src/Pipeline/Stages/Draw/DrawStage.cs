@@ -23,6 +23,14 @@ public sealed class DrawStage : PipelineStage
     private SKCanvas? _directCanvas;
     private bool _disposed;
 
+    /// <summary>Takes ownership of the elements; a second Frame output is added for the preview.</summary>
+    public DrawStage(string name, IReadOnlyList<DrawElement> elements, IDrawContextFactory contextFactory, bool emitPreview = false, Action<string>? log = null)
+        : base(name, [typeof(Frame)], emitPreview ? [typeof(Frame), typeof(Frame)] : [typeof(Frame)], log)
+    {
+        _elements = elements;
+        _contextFactory = contextFactory;
+    }
+
     protected override async ValueTask ExecuteAsync(CancellationToken cancellationToken)
     {
         var reader = In<Frame>();

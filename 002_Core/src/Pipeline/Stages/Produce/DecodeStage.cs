@@ -257,7 +257,7 @@ public sealed class DecodeStage : ProduceStage, IDisposable
                 _videoOutputHeight,
                 _videoOutputWidth,
                 PixelFormatCodec.ToString(_videoPixelFormat),
-                beforeIter: () =>
+                onBeforeIter: () =>
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -441,7 +441,7 @@ public sealed class DecodeStage : ProduceStage, IDisposable
                         reader.ExitLoop();
                     }
                 },
-                video_cb: (IntPtr data,
+                onVideoData: (IntPtr data,
                            UIntPtr size,
                            double timestamp) =>
                 {
@@ -493,7 +493,7 @@ public sealed class DecodeStage : ProduceStage, IDisposable
                         nativeDecodeStartTimestamp = 0;
                     }
                 },
-                audio_cb: _disableAudio ? new FrameReader.OnDataCallback((_, _, _) => { }) : ((IntPtr data,
+                onAudioData: _disableAudio ? new FrameReader.OnDataCallback((_, _, _) => { }) : ((IntPtr data,
                             UIntPtr size,
                             double timestamp) =>
                 {

@@ -5,9 +5,9 @@ namespace Core.Pipeline.Stages.Produce;
 public enum FrameAction
 {
     /// <summary>
-    /// Keep passes the frame on, Drop discards it, and Stop ends the frame flow.
+    /// Commit passes the frame on, Drop discards it, and Stop ends the frame flow.
     /// </summary>
-    Keep,
+    Commit,
     Drop,
     Stop
 }
@@ -19,6 +19,6 @@ public enum FrameDropReason
     /// None is the reason to use when the action is not Drop.
     /// </summary>
     None,
-    Coordinated,
+    Policy,
     Synchronization
 }

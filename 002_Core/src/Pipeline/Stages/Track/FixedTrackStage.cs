@@ -1,4 +1,5 @@
 using Core.Pipeline.Stages.Detect;
+using Core.Utils.Memory;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -7,6 +8,15 @@ namespace Core.Pipeline.Stages.Track;
 public sealed class FixedTrackStage : GenericTrackStage
 {
     private readonly double _zoomFactor;
+
+    public FixedTrackStage(string name, int windowSize, int roundedFps, (double X, double Y) fixedTarget, double zoomFactor,
+        FrameMetadataSet? metadataSet = null, bool logTracking = false, int trackingWidth = 0, int trackingHeight = 0,
+        CameraClamp? cameraClamp = null, Action<string>? log = null)
+        : base(name, windowSize, roundedFps, NeutralX: fixedTarget.X, NeutralY: fixedTarget.Y, metadataSet: metadataSet,
+            logTracking: logTracking, trackingWidth: trackingWidth, trackingHeight: trackingHeight, log: log, cameraClamp: cameraClamp)
+    {
+        _zoomFactor = zoomFactor;
+    }
 
     protected override ValueTask<TrackParameters> TrackAsync(
         DetectionObservation observation,
