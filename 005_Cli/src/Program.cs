@@ -168,7 +168,7 @@ internal class Program
                 var completed = await AutoUpdater.CheckForUpdatesAsync(
                     appVersion,
                     new ConsoleUpdater(),
-                    force: false,
+                    relaunch: false,
                     log: s => Logger.Log(s));
                 return completed ? 0 : 1;
             }

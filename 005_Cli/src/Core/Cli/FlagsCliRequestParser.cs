@@ -35,7 +35,7 @@ public static class FlagsCliRequestParser
             // misspelled flag fails even when a config would have supplied the key.
             PipelineSettingsValidator.ValidateKnownKeys(
                 cliFlags,
-                PipelineSettingsConfigScope.Cli,
+                PipelineSettingsConfigScope.RunConfig,
                 "CLI");
 
             // The config file is loaded here, so a missing or unreadable file surfaces as
@@ -303,7 +303,7 @@ public static class FlagsCliRequestParser
         // document.
         var base0 = string.IsNullOrWhiteSpace(configPath)
             ? new PipelineSettingsDocument()
-            : PipelineSettings.LoadDocument(configPath, PipelineSettingsConfigScope.Cli);
+            : PipelineSettings.LoadDocument(configPath, PipelineSettingsConfigScope.RunConfig);
         // The CLI document is passed second, so its values override config keys, matching the help
         // text.
         return PipelineSettings.Merge(base0, cliFlags);
