@@ -26,9 +26,9 @@ public static class PipelineBuilderCommon
 
     private static Action<string> _log = _ => { };
 
-    internal static void RegisterLog(Action<string> log) => _log = log;
+    public static void RegisterLog(Action<string> log) => _log = log;
 
-    internal static BoundedChannelOptions CreateChannelOptions(int capacity = 16) => new(capacity)
+    public static BoundedChannelOptions CreateChannelOptions(int capacity = 16) => new(capacity)
     {
         FullMode = BoundedChannelFullMode.Wait,
         SingleReader = true,
@@ -41,7 +41,7 @@ public static class PipelineBuilderCommon
         Math.Max(1, (int)Math.Round(options.FrameBufferSeconds * fps));
 
     /// <summary>Reads the stitch maps: wh.npy holds [w, h], maps.npy w*h*5 floats.</summary>
-    internal static (float[] maps, int mapWidth, int mapHeight) ReadStitchMaps(string path)
+    public static (float[] maps, int mapWidth, int mapHeight) ReadStitchMaps(string path)
     {
         var wh = NumpyParser.ReadInt32ArrayFromNpz(path, "wh.npy").Data;
         return (NumpyParser.ReadFloatArrayFromNpz(path, "maps.npy").Data, wh[0], wh[1]);
@@ -52,7 +52,7 @@ public static class PipelineBuilderCommon
     /// they are, else the keypoint model on the snapshot image or the BGRA first frame; null when
     /// neither is available.
     /// </summary>
-    internal static unsafe IEnumerable<(double X, double Y)>? ResolveFieldPolygon(ProcessingMode mode, IReadOnlyList<(double X, double Y)>? points,
+    public static unsafe IEnumerable<(double X, double Y)>? ResolveFieldPolygon(ProcessingMode mode, IReadOnlyList<(double X, double Y)>? points,
         string? snapshotPath, string? keypointModelPath, byte[]? firstFrameBgra, (int Width, int Height) resolution, CancellationToken cancellationToken)
     {
         if (points is { Count: >= 3 })
@@ -90,17 +90,17 @@ public static class PipelineBuilderCommon
     }
 
     /// <summary>The manual pitch and roll when set, else level.</summary>
-    internal static (double pitch, double roll) ResolveCameraOrientation(PipelineOptions options, (double X, double Y)[]? polygon) =>
+    public static (double pitch, double roll) ResolveCameraOrientation(PipelineOptions options, (double X, double Y)[]? polygon) =>
         (options.CameraPitchDegrees ?? 0, options.CameraRollDegrees ?? 0);
 
     /// <summary>Zoom at the near and far distance; the track stages' defaults.</summary>
-    internal static (double zoomNear, double zoomFar) GetDefaultZoom(ProcessingMode mode, (int Width, int Height) resolution, Sport sport, bool variableZoom) => (1.2, 2.0);
+    public static (double zoomNear, double zoomFar) GetDefaultZoom(ProcessingMode mode, (int Width, int Height) resolution, Sport sport, bool variableZoom) => (1.2, 2.0);
 
     /// <summary>
     /// Maps image pixels to field metres through the 10-point polygon, with near/far zoom distances
     /// as ratios of the camera-to-far-corner distance; without a polygon the track-stage defaults.
     /// </summary>
-    internal static (PointMapper? mapper, (double x, double y) cameraFieldPoint, double near, double far) BuildFieldZoomInfrastructure(
+    public static (PointMapper? mapper, (double x, double y) cameraFieldPoint, double near, double far) BuildFieldZoomInfrastructure(
         (double X, double Y)[]? polygon, double minRatio, double maxRatio)
     {
         var field = new PlayingField();
@@ -119,24 +119,24 @@ public static class PipelineBuilderCommon
     /// Stand-in for the provider benchmark: ONNX Runtime on the CPU with the requested model, or the
     /// default ball model.
     /// </summary>
-    internal static Task<(string? ModelPath, Dictionary<string, Dictionary<string, string>>? ExecutionProviders)> DetermineOptimalOnnxExecutionProvidersAsync(string? modelPath,
+    public static Task<(string? ModelPath, Dictionary<string, Dictionary<string, string>>? ExecutionProviders)> DetermineOptimalOnnxExecutionProvidersAsync(string? modelPath,
         Dictionary<string, Dictionary<string, string>>? requested, (int Width, int Height) resolution, int resizeWidth,
         int frameDropTimestampToleranceMultiplier, int maxConsecutiveFrameDrops, int timingIntervalSeconds, float[]? fieldMask,
         int fieldMaskWidth, int fieldMaskHeight, CancellationToken cancellationToken, Sport sport) =>
         Task.FromResult<(string?, Dictionary<string, Dictionary<string, string>>?)>(
             (string.IsNullOrWhiteSpace(modelPath) ? Path.Combine(EnvironmentResolver.OnnxModelsPath, DefaultBallModelName) : modelPath, null));
 
-    internal static int ComputeDetectEveryNFrames(double fps, double seconds) => Math.Max(1, (int)Math.Round(fps * seconds));
+    public static int ComputeDetectEveryNFrames(double fps, double seconds) => Math.Max(1, (int)Math.Round(fps * seconds));
 
     /// <summary>The regions in which the detector keeps balls: the field polygon, when there is one.</summary>
-    internal static IReadOnlyList<IReadOnlyList<(double X, double Y)>>? BuildDetectionPolygons((double X, double Y)[]? polygon, Sport sport, int frameHeight) =>
+    public static IReadOnlyList<IReadOnlyList<(double X, double Y)>>? BuildDetectionPolygons((double X, double Y)[]? polygon, Sport sport, int frameHeight) =>
         polygon is { Length: > 3 } ? [polygon] : null;
 
     /// <summary>Texture FOV; a vertical 0 lets the renderer derive it.</summary>
-    internal static (double hfov, double vfov) ResolveCameraFov(PipelineOptions options, ProcessingMode mode, (int Width, int Height) resolution) =>
+    public static (double hfov, double vfov) ResolveCameraFov(PipelineOptions options, ProcessingMode mode, (int Width, int Height) resolution) =>
         (options.CameraTextureHorizontalFovDegrees ?? 180, options.CameraTextureVerticalFovDegrees ?? 0);
 
-    internal static CameraClamp? BuildCameraClamp(PipelineOptions options, ProcessingMode mode, (int Width, int Height) output,
+    public static CameraClamp? BuildCameraClamp(PipelineOptions options, ProcessingMode mode, (int Width, int Height) output,
         (int Width, int Height) texture, (double X, double Y)[]? polygon, double pitch, double roll)
     {
         var (hfov, vfov) = ResolveCameraFov(options, mode, texture);
@@ -145,7 +145,7 @@ public static class PipelineBuilderCommon
     }
 
     /// <summary>The requested encoder when it works here, else the first working one (hardware first).</summary>
-    internal static async Task<string> DetermineOptimalVideoCodecAsync(string? requested, (int Width, int Height) output, CancellationToken cancellationToken)
+    public static async Task<string> DetermineOptimalVideoCodecAsync(string? requested, (int Width, int Height) output, CancellationToken cancellationToken)
     {
         var available = await FFmpegUtils.GetAvailableVideoEncodersAsync(output, cancellationToken, _log).ConfigureAwait(false);
         if (!string.IsNullOrWhiteSpace(requested) && available.ContainsValue(requested))
@@ -156,7 +156,7 @@ public static class PipelineBuilderCommon
     }
 
     /// <summary>Overlays: the watermark (on by default), the icon, and the debug overlays. The caller owns the list.</summary>
-    internal static IReadOnlyList<DrawElement> BuildDrawElements(PipelineOptions options)
+    public static IReadOnlyList<DrawElement> BuildDrawElements(PipelineOptions options)
     {
         var elements = new List<DrawElement>();
         try
@@ -178,14 +178,14 @@ public static class PipelineBuilderCommon
         }
     }
 
-    internal static IDrawContextFactory BuildDrawContextFactory(PipelineOptions options, FrameMetadataSet metadataSet) =>
+    public static IDrawContextFactory BuildDrawContextFactory(PipelineOptions options, FrameMetadataSet metadataSet) =>
         options.EnableDebugDrawOverlay ? new DebugOverlayContextFactory(metadataSet) : new DefaultDrawContextFactory();
 
     /// <summary>
     /// Relays a live output through local HLS: the encoder writes a playlist into a temp folder,
     /// a loopback server serves it and an ffmpeg worker pushes it to the live target.
     /// </summary>
-    internal static (string encodePath, Dictionary<string, string> encodeOptions) AttachLiveRelay(Pipeline.Pipeline pipeline, string outputPath,
+    public static (string encodePath, Dictionary<string, string> encodeOptions) AttachLiveRelay(Pipeline.Pipeline pipeline, string outputPath,
         Dictionary<string, string>? encodeOptions, Action<string> log)
     {
         var relay = new HlsRelay(outputPath, log);
