@@ -16,7 +16,7 @@ public class DialogService
 
     public void Init(Window window) => ViewHolder = window;
 
-    public async Task<string[]> SelectFilesFromLocalFilesystem(string title, string[] patterns, bool allowMultiple)
+    public async Task<string[]> SelectFilesFromLocalFilesystem(string title, string[] patterns, bool allowMultiple = false)
     {
         // Without Init or an attached top level, callers get an empty result, the same as a
         // cancelled dialog.

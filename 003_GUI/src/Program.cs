@@ -19,7 +19,6 @@ using Core.Utils;
 using Core.Utils.Logging;
 using Core.Utils.Update;
 using Core.Runtime;
-using Core.Runtime.Settings;
 using GUI.Localization;
 
 namespace GUI;
@@ -189,13 +188,13 @@ internal class Program
         // never persisted), surfaced once the window is up -- so a resumed
         // session makes these re-entries visible, not silent.
         if (ignored.Count > 0)
-            wizard.ShowToast(Strings.SetupSessionKeysIgnored(string.Join(", ", ignored)), Theme.Palette.Amber, sticky: true);
+            wizard.ShowToast(Strings.SetupSessionKeysIgnored(string.Join(", ", ignored)), Theme.Palette.Amber, longLived: true);
         // Taking the failure consumes it, so the toast appears on one launch only.
         if (AutoUpdater.TakeLastUpdateFailure() is { } updateError)
-            wizard.ShowToast(Strings.UpdateFailedLastRun(updateError), Theme.Palette.Amber, sticky: true);
+            wizard.ShowToast(Strings.UpdateFailedLastRun(updateError), Theme.Palette.Amber, longLived: true);
         // A path under /Volumes/ means the app is running directly from a mounted disk image.
         if (OperatingSystem.IsMacOS() && AppContext.BaseDirectory.StartsWith("/Volumes/", StringComparison.Ordinal))
-            wizard.ShowToast(Strings.SetupRunningFromDiskImage, Theme.Palette.Amber, sticky: true);
+            wizard.ShowToast(Strings.SetupRunningFromDiskImage, Theme.Palette.Amber, longLived: true);
 
         // The final true argument is passed here and on the close event, but not in the crash
         // report.

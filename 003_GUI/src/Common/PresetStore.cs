@@ -62,7 +62,7 @@ internal static class PresetStore
         }
         catch (Exception exception)
         {
-            Logger.Log($"Presets: could not list {Directory}: {exception.Message}", error: true);
+            Logger.Log($"Presets: could not list {Directory}: {exception.Message}", logToErrorStream: true);
             return Array.Empty<Entry>();
         }
     }
@@ -111,7 +111,7 @@ internal static class PresetStore
         }
         catch (Exception exception)
         {
-            Logger.Log($"Presets: could not write the session file: {exception.Message}", error: true);
+            Logger.Log($"Presets: could not write the session file: {exception.Message}", logToErrorStream: true);
         }
     }
 
@@ -187,7 +187,7 @@ internal static class PresetStore
         }
         catch (Exception exception)
         {
-            Logger.Log($"Presets: could not delete {path}: {exception.Message}", error: true);
+            Logger.Log($"Presets: could not delete {path}: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }
@@ -209,7 +209,7 @@ internal static class PresetStore
         }
         catch (Exception exception)
         {
-            Logger.Log($"Presets: could not rename {path}: {exception.Message}", error: true);
+            Logger.Log($"Presets: could not rename {path}: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }
@@ -276,7 +276,7 @@ internal static class PresetStore
         }
         catch (Exception exception)
         {
-            Logger.Log($"Presets: could not summarise {path}: {exception.Message}", error: true);
+            Logger.Log($"Presets: could not summarise {path}: {exception.Message}", logToErrorStream: true);
             // default gives (null, null), the same result as a file missing both keys.
             return default;
         }

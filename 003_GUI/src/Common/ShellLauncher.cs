@@ -25,7 +25,7 @@ internal static class ShellLauncher
         }
         catch (Exception exception)
         {
-            Logger.Log($"Opening '{LogRedactor.Scrub(path)}' failed: {exception.Message}", error: true);
+            Logger.Log($"Opening '{LogRedactor.Scrub(path)}' failed: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }
@@ -42,7 +42,7 @@ internal static class ShellLauncher
         }
         catch (Exception exception)
         {
-            Logger.Log($"Opening '{url}' failed: {exception.Message}", error: true);
+            Logger.Log($"Opening '{url}' failed: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }
@@ -78,7 +78,7 @@ internal static class ShellLauncher
         }
         catch (Exception exception)
         {
-            Logger.Log($"Revealing '{LogRedactor.Scrub(path)}' failed: {exception.Message}", error: true);
+            Logger.Log($"Revealing '{LogRedactor.Scrub(path)}' failed: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }
@@ -115,7 +115,7 @@ internal static class ShellLauncher
         }
         catch (Exception exception)
         {
-            Logger.Log($"Revealing '{LogRedactor.Scrub(path)}' failed: {exception.Message}", error: true);
+            Logger.Log($"Revealing '{LogRedactor.Scrub(path)}' failed: {exception.Message}", logToErrorStream: true);
             return false;
         }
     }

@@ -81,7 +81,7 @@ public sealed class WorkerRunner
             }
             catch (Exception exception)
             {
-                Logger.Log($"[worker] could not delete job config: {exception.Message}", error: true);
+                Logger.Log($"[worker] could not delete job config: {exception.Message}", logToErrorStream: true);
             }
         }
     }
@@ -203,7 +203,7 @@ public sealed class WorkerRunner
                         var silence = StopGracePeriod.TotalMilliseconds - (Environment.TickCount64 - Volatile.Read(ref lastOutputTicks));
                         if (silence <= 0)
                         {
-                            Logger.Log("[worker] no output within the stop grace period; killing the worker.", error: true);
+                            Logger.Log("[worker] no output within the stop grace period; killing the worker.", logToErrorStream: true);
                             KillQuietly(process);
                             await process.WaitForExitAsync(CancellationToken.None);
                             break;
@@ -246,14 +246,14 @@ public sealed class WorkerRunner
 
                 return code switch
                 {
-                    0 => ProcessingRunStatus.Completed,
+                    0 => ProcessingRunStatus.Succeeded,
                     1 => ProcessingRunStatus.Failed,
                     // 2: the worker rejected the job; a reported error event keeps its payload.
                     2 => errorReported ? ProcessingRunStatus.Failed : FailUsage(callbacks),
-                    3 => ProcessingRunStatus.Cancelled,
-                    4 => ProcessingRunStatus.Failed,
-                    5 => ProcessingRunStatus.VideoReopenRequired,
-                    _ => stopRequested ? ProcessingRunStatus.Cancelled : FailUnexpected(code, callbacks)
+                    3 => ProcessingRunStatus.Canceled,
+                    4 => ProcessingRunStatus.Refused,
+                    5 => ProcessingRunStatus.Limited,
+                    _ => stopRequested ? ProcessingRunStatus.Canceled : FailUnexpected(code, callbacks)
                 };
             }
             finally
@@ -298,7 +298,7 @@ public sealed class WorkerRunner
                 case "progress":
                     var update = new ProcessingProgressUpdate(
                         Enum.Parse<ProcessingRunStatus>(root.GetProperty("status").GetString()!),
-                        root.GetProperty("decoded").GetInt64(),
+                        root.GetProperty("processed").GetInt64(),
                         root.GetProperty("dropped").GetInt64(),
                         root.TryGetProperty("total", out var total) && total.ValueKind == JsonValueKind.Number
                             ? total.GetInt64()
@@ -308,7 +308,7 @@ public sealed class WorkerRunner
                         root.TryGetProperty("etaMs", out var eta) && eta.ValueKind == JsonValueKind.Number
                             ? TimeSpan.FromMilliseconds(eta.GetDouble())
                             : null,
-                        root.TryGetProperty("fps", out var fps) && fps.ValueKind == JsonValueKind.Number
+                        root.TryGetProperty("sourceFps", out var fps) && fps.ValueKind == JsonValueKind.Number
                             ? fps.GetDouble()
                             : null);
                     callbacks.OnProgress?.Invoke(update);
@@ -331,7 +331,7 @@ public sealed class WorkerRunner
         }
         catch (Exception exception)
         {
-            Logger.Log($"[worker] unreadable event: {exception.Message}", error: true);
+            Logger.Log($"[worker] unreadable event: {exception.Message}", logToErrorStream: true);
         }
 
         return null;
@@ -353,7 +353,7 @@ public sealed class WorkerRunner
         }
         catch (Exception exception)
         {
-            Logger.Log($"[worker] control '{command}' not delivered: {exception.Message}", error: true);
+            Logger.Log($"[worker] control '{command}' not delivered: {exception.Message}", logToErrorStream: true);
         }
     }
 

@@ -40,7 +40,7 @@ public sealed class AcBitrateRow : UserControl
         _onChanged = onChanged;
 
         _autoText = AcText.Make(Strings.BitrateAutoChip, new TextStyleToken(
-            Size: 11, Weight: FontWeight.Bold, Brush: Palette.TextBrush, CharacterSpacing: 0.4));
+            Size: 11, Weight: FontWeight.Bold, Foreground: Palette.TextBrush, LetterSpacing: 0.4));
         _autoText.VerticalAlignment = VerticalAlignment.Center;
         _autoText.Transitions = [Anim.Brush(TextBlock.ForegroundProperty, Motion.Micro)];
 
@@ -107,7 +107,7 @@ public sealed class AcBitrateRow : UserControl
         _value.LostFocus += (_, _) => ApplyState();   // normalise the typed text on commit
 
         var unit = AcText.Make(Strings.BitrateUnit, new TextStyleToken(
-            Size: 11.5, Weight: FontWeight.Normal, Brush: Palette.Text3Brush));
+            Size: 11.5, Weight: FontWeight.Normal, Foreground: Palette.Text3Brush));
         unit.VerticalAlignment = VerticalAlignment.Center;
         unit.Margin = new Thickness(2, 0, 6, 0);
 
@@ -162,7 +162,7 @@ public sealed class AcBitrateRow : UserControl
     private Control MakeStepper(string glyph, double delta)
     {
         var label = AcText.Make(glyph, new TextStyleToken(
-            Size: 15, Weight: FontWeight.SemiBold, Brush: Palette.Text2Brush));
+            Size: 15, Weight: FontWeight.SemiBold, Foreground: Palette.Text2Brush));
         label.HorizontalAlignment = HorizontalAlignment.Center;
         label.VerticalAlignment   = VerticalAlignment.Center;
 

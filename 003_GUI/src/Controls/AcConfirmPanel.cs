@@ -12,7 +12,7 @@ namespace GUI.Controls;
 public class AcConfirmPanel : StackPanel
 {
     private static readonly TextStyleToken MessageStyle = new(
-        Size: 13.5, Weight: FontWeight.Normal, Brush: Palette.Text2Brush);
+        Size: 13.5, Weight: FontWeight.Normal, Foreground: Palette.Text2Brush);
 
     public AcConfirmPanel(string message, string confirmLabel, string cancelLabel,
                           Action<bool> onAnswer)

@@ -1,5 +1,4 @@
 using System;
-using AutocamCore;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;

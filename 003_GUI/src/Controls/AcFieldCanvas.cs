@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AutocamCore;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -500,7 +499,7 @@ public sealed class AcFieldCanvas : Control
         base.Render(context);
         if (_paintSuppressed || Bounds.Width <= 0 || Bounds.Height <= 0) { return; }
 
-        context.FillRectangle(Theme.Palette.BgDeepBrush, new Rect(Bounds.Size));
+        context.FillRectangle(GUI.Theme.Palette.BgDeepBrush, new Rect(Bounds.Size));
         context.Custom(new SkiaDrawOperation(new Rect(Bounds.Size), RenderToCanvas));
     }
 

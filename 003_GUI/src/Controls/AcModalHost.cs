@@ -103,13 +103,13 @@ namespace GUI.Controls
             Children.Add(_modal);
 
             // The card is capped to 92% of the host's width and 86% of its height.
-            this.GetObservable(BoundsProperty).Subscribe(bounds =>
+            this.GetObservable(BoundsProperty).Subscribe(new AnonymousObserver<Rect>(bounds =>
             {
                 // Math.Max keeps the caps non-negative before the first layout, when bounds may
                 // still be zero. Example: a 1000×700 host gives a card of at most 920×602.
                 _modal.MaxWidth = Math.Max(0, bounds.Width * 0.92);
                 _modal.MaxHeight = Math.Max(0, bounds.Height * 0.86);
-            });
+            }));
 
             // Escape: the modal host is what holds the focus inside it (it focuses itself when
             // shown), not the pane behind.

@@ -105,7 +105,7 @@ public class AcSegmented : UserControl
 
     public AcSegmented(
         IReadOnlyList<AcSegmentItem> items,
-        int selectedIndex,
+        int selectedIndex = 0,
         Action<int>? onSelected = null,
         string? label = null)
     {
@@ -124,7 +124,7 @@ public class AcSegmented : UserControl
                     Weight: FontWeight.Bold,
                     Foreground: Palette.Text2Brush,
                     LetterSpacing: 0.77,
-                    Upper: true));
+                    Uppercase: true));
             lead.VerticalAlignment = VerticalAlignment.Center;
 
             panel.Children.Add(

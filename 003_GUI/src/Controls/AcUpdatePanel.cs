@@ -39,7 +39,8 @@ public class AcUpdatePanel : StackPanel
         _percent = AcText.MakeTabular(Localization.Strings.UpdatePercent(0), ProgressStyle);
         _percent.HorizontalAlignment = HorizontalAlignment.Center;
         // Starts indeterminate until SetProgress supplies a value.
-        _bar = AcProgressBar.CreateStretched(8, indeterminate: true);
+        _bar = AcProgressBar.CreateStretched(8);
+        _bar.IsIndeterminate = true;
         // Hidden until ShowProgress; its children start as the label and the bar, and a Cancel
         // button is appended as a third child later.
         _progressPanel = new StackPanel { Spacing = 12, IsVisible = false, Children = { _percent, _bar } };
@@ -61,7 +62,7 @@ public class AcUpdatePanel : StackPanel
 
         // The cancel button is built on the first call only.
         if (_progressPanel.Children.Count == 2)
-            _progressPanel.Children.Add(new AcButton(Localization.Strings.UpdateCancel, onCancel, "dark", buttonSize: "sm") { HorizontalAlignment = HorizontalAlignment.Center });
+            _progressPanel.Children.Add(new AcButton(Localization.Strings.UpdateCancel, onCancel, "dark", size: "sm") { HorizontalAlignment = HorizontalAlignment.Center });
     }
 
     /// <summary>
@@ -79,6 +80,7 @@ public class AcUpdatePanel : StackPanel
     /// </summary>
     public void SetProgress(int percent)
     {
+        _bar.IsIndeterminate = false;
         _bar.Value = percent / 100.0;
         _percent.Text = Localization.Strings.UpdatePercent(percent);
     }

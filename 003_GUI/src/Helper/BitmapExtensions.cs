@@ -10,7 +10,7 @@ namespace GUI.Helper
         /// The stream is disposed on return, so the Bitmap must have read all the bytes during
         /// construction.
         /// </summary>
-        public static Bitmap ConvertByteArrayToBitmap(byte[] imageBytes)
+        public static Bitmap ConvertByteArrayToBitmap(this byte[] imageBytes)
         {
             using var memStream = new MemoryStream(imageBytes);
 

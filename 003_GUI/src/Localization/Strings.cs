@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Metadata;
-using Core.Localization;
 using Core.Runtime;
 
 namespace GUI.Localization;

@@ -29,5 +29,5 @@ public static class Typography
     public static readonly TextStyleToken ButtonLabel = new(12.5, FontWeight.SemiBold, Palette.TextBrush);
 
     /// <summary>Uppercased settings-section label.</summary>
-    public static readonly TextStyleToken FieldLabel = new(11.5, FontWeight.SemiBold, Palette.Text2Brush, 0.46, uppercase: true);
+    public static readonly TextStyleToken FieldLabel = new(11.5, FontWeight.SemiBold, Palette.Text2Brush, 0.46, Uppercase: true);
 }

@@ -31,7 +31,7 @@ sealed class UpdateFlow
     /// <summary>
     /// The demo flag is accepted but not read here.
     /// </summary>
-    public UpdateFlow(WizardWindow window, bool demo)
+    public UpdateFlow(WizardWindow window, bool demoMode)
     {
         _window = window;
         // The overlay's decline callback re-marks the window as having an update available, so
@@ -60,7 +60,6 @@ sealed class UpdateFlow
             await AutoUpdater.CheckForUpdatesAsync(
                 EnvironmentResolver.AppVersion,
                 _ui,
-                silent: true,
                 log: message => Logger.Log(message, true));
         }
         finally
@@ -156,7 +155,7 @@ sealed class UpdateOverlayUI : IUpdaterUI
             _onDeclined();
             _progressClosed = true;
             Dismiss();
-            _window.ShowToast(message, Palette.Amber, noAutoDismiss: true);
+            _window.ShowToast(message, Palette.Amber, longLived: true);
         });
     }
 
@@ -185,7 +184,7 @@ sealed class UpdateOverlayUI : IUpdaterUI
                 // of failing silently.
                 if (accepted && !ShellLauncher.TryOpenUrl(url))
                 {
-                    _window.ShowToast(Strings.UpdateOpenLinkFailed, Palette.Amber, noAutoDismiss: true);
+                    _window.ShowToast(Strings.UpdateOpenLinkFailed, Palette.Amber, longLived: true);
                 }
             }, Strings.UpdateDownload);
             _window.ShowModal(panel, "New version available!");
@@ -233,7 +232,7 @@ sealed class UpdateOverlayUI : IUpdaterUI
         // From here the action cancels the download, and the modal cannot be
         // dismissed by clicking outside.
         _panel.ShowProgress(message, CancelDownload);
-        _window.ShowModal(_panel, title, canDismiss: false);
+        _window.ShowModal(_panel, title, dismissible: false);
     }
 
     private void Answer(bool accepted)

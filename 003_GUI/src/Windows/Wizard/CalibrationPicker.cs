@@ -25,7 +25,7 @@ internal static class CalibrationPicker
     private const double ModalWidth = 760;
     private const double ListHeight = 380;
 
-    private static readonly TextStyleToken GroupStyle = new(10.5, FontWeight.SemiBold, Palette.Text3Brush, letterSpacing: 0.6, uppercase: true);
+    private static readonly TextStyleToken GroupStyle = new(10.5, FontWeight.SemiBold, Palette.Text3Brush, LetterSpacing: 0.6, Uppercase: true);
     private static readonly TextStyleToken TitleStyle = new(13, FontWeight.SemiBold, Palette.TextBrush);
     private static readonly TextStyleToken SubStyle = new(11.5, FontWeight.Normal, Palette.Text3Brush);
 
@@ -78,7 +78,7 @@ internal static class CalibrationPicker
         // The subtitle is the only prose in the header, so let it wrap.
         if (content.Children[0] is TextBlock subtitle) subtitle.TextWrapping = TextWrapping.Wrap;
 
-        host.ShowModal(content, Strings.CalibChooseTitle, ModalWidth, closeOnOverlayTap: true);
+        host.ShowModal(content, Strings.CalibChooseTitle, ModalWidth, dismissible: true);
         // Deferred a frame so the modal is actually on screen -- focusing the search box synchronously
         // fails to find a realised TextBox.
         Dispatcher.UIThread.Post(search.FocusInput, DispatcherPriority.Background);
@@ -190,7 +190,7 @@ internal static class CalibrationPicker
             }
 
             Grid grid = new() { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-            IconControl icon = new(model.IsCustom ? Icons.Folder : Icons.Camera)
+            IconControl icon = new(model.IsCustom ? Icons.Folder : Icons.Camera, 16, 2)
             { Foreground = Palette.Text2Brush, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(icon, 0);
             Grid.SetColumn(info, 1);

@@ -99,18 +99,15 @@ internal sealed class FilteredSourceSelectionState
 		{
 			var result = await MediaTools.ProbeAsync(
 				sortedSources,
-				ownerProcessId: null,
-				dataRoot: null,
-				isRetry: false,
-				allowLabelInference: true,
+				filterByHighestResolution: true,
 				log: message => Logger.Log($"[{_logTag}] {message}", true),
 				cancellationToken: cancellation.Token);
-			var info = result.MediaInfo;
+			var info = result.Info;
 			// Live sources or an empty result leave nothing prepared, and PlaybackInput stays
 			// null.
 			var prepared = info.IsLive || info.ActiveSources is null || info.ActiveSources.Count == 0
 				? null
-				: MediaTools.PrepareInput(info.ActiveSources, durations: info.ActiveSourceDurations);
+				: MediaTools.PrepareInput(info.ActiveSources, sourceDurations: info.ActiveSourceDurations);
 
 			await Dispatcher.UIThread.InvokeAsync(() =>
 			{
@@ -119,11 +116,11 @@ internal sealed class FilteredSourceSelectionState
 				if (cancellation.IsCancellationRequested || version != SelectionVersion)
 					return;
 
-				ActiveSources = result.MediaInfo.ActiveSources.ToArray();
+				ActiveSources = result.Info.ActiveSources.ToArray();
 				LastProbeError = ActiveSources.Count > 0
 					? null
 					: Strings.SourceNoValidVideos;
-				LastMediaInfo = result.MediaInfo;
+				LastMediaInfo = result.Info;
 				PlaybackInput = prepared;
 
 				// A count mismatch means the probe dropped some files, and the user is told how

@@ -40,7 +40,7 @@ public sealed class LanguagePicker : AcButton
         hint.TextWrapping = TextWrapping.Wrap;
         hint.Margin = new Thickness(2, 12, 2, 0);
         content.Children.Add(hint);
-        _host.ShowModal(content, Strings.LanguageTitle, closeOnOverlayTap: true);
+        _host.ShowModal(content, Strings.LanguageTitle, dismissible: true);
     }
 
     private void Choose(string locale)

@@ -63,32 +63,32 @@ public sealed class LicenceChip : UserControl
         {
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
-            Foreground = Theme.Palette.TextBrush,
+            Foreground = GUI.Theme.Palette.TextBrush,
             VerticalAlignment = VerticalAlignment.Center
         };
         // The same day count feeds both the chip line and the popup note, so the two always agree.
         int days = 10;
         _limitLine = AcText.Make(
             Strings.LicenceLimitLine(days),
-            new Theme.TextStyleToken(10.5, FontWeight.Normal, Theme.Palette.AmberBrush));
+            new GUI.Theme.TextStyleToken(10.5, FontWeight.Normal, GUI.Theme.Palette.AmberBrush));
         _limitNote = AcText.Make(
             Strings.LicenceLimitNote(days),
-            new Theme.TextStyleToken(12, FontWeight.Normal, Theme.Palette.AmberBrush));
+            new GUI.Theme.TextStyleToken(12, FontWeight.Normal, GUI.Theme.Palette.AmberBrush));
         _limitNote.TextWrapping = TextWrapping.Wrap;
         _limitNote.MaxWidth = 262; // popup inner width: 290 minus 2 x the 14 padding
         _limitNote.Margin = new Thickness(0, 7, 0, 0);
 
         _idText = AcText.MakeTabular(
             string.Empty,
-            new Theme.TextStyleToken(11, FontWeight.Normal, Theme.Palette.Text3Brush));
+            new GUI.Theme.TextStyleToken(11, FontWeight.Normal, GUI.Theme.Palette.Text3Brush));
         _idText.VerticalAlignment = VerticalAlignment.Center;
 
         _chip = new Border
         {
             Height = 40,
-            CornerRadius = Theme.Metrics.RadiusChip,
-            BorderBrush = Theme.Palette.SurfaceHighBrush,
-            BorderThickness = Theme.Metrics.Hairline,
+            CornerRadius = GUI.Theme.Metrics.RadiusChip,
+            BorderBrush = GUI.Theme.Palette.SurfaceHighBrush,
+            BorderThickness = GUI.Theme.Metrics.Hairline,
             Background = Brushes.Transparent,
             Padding = new Thickness(14, 0),
             Transitions = new Avalonia.Animation.Transitions
@@ -136,7 +136,7 @@ public sealed class LicenceChip : UserControl
             Text = Strings.LicenceManageLink,
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
-            Foreground = Theme.Palette.GreenBrush,
+            Foreground = GUI.Theme.Palette.GreenBrush,
             HorizontalAlignment = HorizontalAlignment.Center,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
@@ -148,19 +148,19 @@ public sealed class LicenceChip : UserControl
 
         _popupChrome = new Border
         {
-            Background = Theme.Palette.SurfaceHighBrush,
-            BorderBrush = Theme.Palette.LineBrush,
-            BorderThickness = Theme.Metrics.Hairline,
-            CornerRadius = Theme.Metrics.RadiusControl,
+            Background = GUI.Theme.Palette.SurfaceHighBrush,
+            BorderBrush = GUI.Theme.Palette.LineBrush,
+            BorderThickness = GUI.Theme.Metrics.Hairline,
+            CornerRadius = GUI.Theme.Metrics.RadiusControl,
             MinWidth = 290,
             Padding = new Thickness(14),
-            BoxShadow = Theme.Shadows.Menu,
+            BoxShadow = GUI.Theme.Shadows.Menu,
             Opacity = 0,
             RenderTransform = TransformOperations.Parse("translateY(-6px)"),
             Transitions = new Avalonia.Animation.Transitions
             {
-                Anim.Double(Visual.OpacityProperty, Theme.Motion.Popover),
-                Anim.Transform(Theme.Motion.Popover)
+                Anim.Double(Visual.OpacityProperty, GUI.Theme.Motion.Popover),
+                Anim.Transform(GUI.Theme.Motion.Popover)
             },
             Child = new StackPanel
             {
@@ -173,7 +173,7 @@ public sealed class LicenceChip : UserControl
                     new Border
                     {
                         Height = 1,
-                        Background = Theme.Palette.LineBrush,
+                        Background = GUI.Theme.Palette.LineBrush,
                         Margin = new Thickness(0, 9)
                     },
                     _key,
@@ -224,8 +224,8 @@ public sealed class LicenceChip : UserControl
         var root = new Panel { Children = { _chip, _popup } };
         Content = root;
 
-        PointerEntered += (_, _) => _chip.BorderBrush = Theme.Palette.Text2Brush;
-        PointerExited += (_, _) => _chip.BorderBrush = Theme.Palette.SurfaceHighBrush;
+        PointerEntered += (_, _) => _chip.BorderBrush = GUI.Theme.Palette.Text2Brush;
+        PointerExited += (_, _) => _chip.BorderBrush = GUI.Theme.Palette.SurfaceHighBrush;
         _chip.PointerPressed += (_, e) =>
         {
             Toggle();
@@ -403,7 +403,7 @@ public sealed class LicenceChip : UserControl
             }
             _closing = false;
             _popup.IsOpen = false;
-        }, Theme.Motion.Popover);
+        }, GUI.Theme.Motion.Popover);
     }
 
     private void Refresh()
@@ -454,34 +454,34 @@ public sealed class LicenceChip : UserControl
         _limitLine.IsVisible = limited;
         _limitNote.IsVisible = limited;
 
-        _dot.Background = limited ? Theme.Palette.AmberBrush : Theme.Palette.GreenBrush;
+        _dot.Background = limited ? GUI.Theme.Palette.AmberBrush : GUI.Theme.Palette.GreenBrush;
         // The glow is kept for the green state only.
         _dot.BoxShadow = limited ? default : DotGlow;
 
         _rowLicence.Text = hasLicence ? productName : "-";
-        _rowLicence.Foreground = Theme.Palette.TextBrush;
+        _rowLicence.Foreground = GUI.Theme.Palette.TextBrush;
         // The popup row shows up to the last 16 characters, or "-" when the id could not be read.
         _rowMachine.Text = machineId.Length > 16 ? machineId[^16..] : machineId.Length > 0 ? machineId : "-";
 
         if (!hasLicence)
         {
             _rowStatus.Text = "-";
-            _rowStatus.Foreground = Theme.Palette.TextBrush;
+            _rowStatus.Foreground = GUI.Theme.Palette.TextBrush;
         }
         else if (ended)
         {
             _rowStatus.Text = Strings.LicenceExpiredOn(endTime);
-            _rowStatus.Foreground = Theme.Palette.AmberBrush;
+            _rowStatus.Foreground = GUI.Theme.Palette.AmberBrush;
         }
         else if (unverified)
         {
             _rowStatus.Text = Strings.LicenceStateUnverified;
-            _rowStatus.Foreground = Theme.Palette.AmberBrush;
+            _rowStatus.Foreground = GUI.Theme.Palette.AmberBrush;
         }
         else
         {
             _rowStatus.Text = Strings.LicenceExpiresOn(endTime);
-            _rowStatus.Foreground = Theme.Palette.GreenBrush;
+            _rowStatus.Foreground = GUI.Theme.Palette.GreenBrush;
         }
     }
 
@@ -567,7 +567,7 @@ public sealed class LicenceChip : UserControl
     private static TextBlock RowValue() =>
         AcText.MakeTabular(
             string.Empty,
-            new Theme.TextStyleToken(12, FontWeight.SemiBold, Theme.Palette.TextBrush));
+            new GUI.Theme.TextStyleToken(12, FontWeight.SemiBold, GUI.Theme.Palette.TextBrush));
 
     private static Control Row(string label, TextBlock value)
     {
@@ -577,7 +577,7 @@ public sealed class LicenceChip : UserControl
         {
             Text = label,
             FontSize = 12,
-            Foreground = Theme.Palette.Text2Brush,
+            Foreground = GUI.Theme.Palette.Text2Brush,
             VerticalAlignment = VerticalAlignment.Center
         };
         // The caption docks left and the value fills the rest, right-aligned against the popup

@@ -51,7 +51,7 @@ internal static class PresetPicker
         {
             host.CloseModal();
             onImport();
-        }, kind: "dark", size: "sm", icon: Icons.Folder);
+        }, variant: "dark", size: "sm", icon: Icons.Folder);
 
         StackPanel body = new() { Spacing = 12 };
         body.Children.Add(AcText.Make(Strings.PresetChooseSubtitle, new TextStyleToken(12, FontWeight.Normal, Palette.Text3Brush)));
@@ -151,12 +151,12 @@ internal static class PresetPicker
                 void ShowActions(bool confirmingOverwrite)
                 {
                     actions.Children.Clear();
-                    actions.Children.Add(new AcButton(confirmingOverwrite ? Strings.PresetOverwriteConfirm : Strings.PresetRenameSave, () => Commit(confirmingOverwrite), kind: confirmingOverwrite ? "red" : "green", size: "sm"));
+                    actions.Children.Add(new AcButton(confirmingOverwrite ? Strings.PresetOverwriteConfirm : Strings.PresetRenameSave, () => Commit(confirmingOverwrite), variant: confirmingOverwrite ? "red" : "green", size: "sm"));
                     actions.Children.Add(new AcButton(Strings.PresetRenameCancel, () =>
                     {
                         renaming = null;
                         Render();
-                    }, kind: "dark", size: "sm"));
+                    }, variant: "dark", size: "sm"));
                 }
 
                 // Any edit after the question appears withdraws it, so a confirmation can't apply
@@ -173,12 +173,12 @@ internal static class PresetPicker
                 };
                 ShowActions(false);
 
-                Grid line = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
+                Grid editLine = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
                 Grid.SetColumn(field, 0);
                 Grid.SetColumn(actions, 1);
-                line.Children.Add(field);
-                line.Children.Add(actions);
-                var edit = Shell(new StackPanel { Children = { line, question } });
+                editLine.Children.Add(field);
+                editLine.Children.Add(actions);
+                var edit = Shell(new StackPanel { Children = { editLine, question } });
                 Avalonia.Threading.Dispatcher.UIThread.Post(field.FocusInput, Avalonia.Threading.DispatcherPriority.Background);
                 return edit;
             }
@@ -201,12 +201,12 @@ internal static class PresetPicker
                     // Reloaded even after a failed delete so the list reflects the store.
                     entries = PresetStore.List();
                     Render();
-                }, kind: "red", size: "sm"));
+                }, variant: "red", size: "sm"));
                 tools.Children.Add(new AcButton(Strings.PresetDeleteKeep, () =>
                 {
                     confirmingDelete = null;
                     Render();
-                }, kind: "dark", size: "sm"));
+                }, variant: "dark", size: "sm"));
             }
             else
             {
@@ -217,13 +217,13 @@ internal static class PresetPicker
                     renaming = entry.Path;
                     confirmingDelete = null;
                     Render();
-                }, kind: "ghost", size: "sm"));
+                }, variant: "ghost", size: "sm"));
                 tools.Children.Add(new AcButton(Strings.PresetDelete, () =>
                 {
                     confirmingDelete = entry.Path;
                     renaming = null;
                     Render();
-                }, kind: "ghost", size: "sm"));
+                }, variant: "ghost", size: "sm"));
             }
 
             Grid line = new() { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };

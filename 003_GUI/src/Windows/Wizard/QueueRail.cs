@@ -18,7 +18,7 @@ internal sealed partial class QueueRail : UserControl
 	public const double RailWidth = 300;
 
 	private static readonly TextStyleToken HeadingStyle = new TextStyleToken(
-		11.5, FontWeight.SemiBold, Palette.Text2Brush, LetterSpacing: 0.7, Upper: true);
+		11.5, FontWeight.SemiBold, Palette.Text2Brush, LetterSpacing: 0.7, Uppercase: true);
 
 	private static readonly TextStyleToken NameStyle = new TextStyleToken(12.5, FontWeight.SemiBold, Palette.TextBrush);
 	private static readonly TextStyleToken DetailStyle = new TextStyleToken(11, FontWeight.Normal, Palette.Text3Brush);
@@ -56,7 +56,7 @@ internal sealed partial class QueueRail : UserControl
 		section.Margin = new Avalonia.Thickness(0, 14, 0, 0);
 
 		var setUp = DashedShell(new AcButton(Strings.QueueSetUpAnother, onSetUpAnother,
-			Variant: "ghost", Size: "sm", Icon: Icons.Plus)
+			variant: "ghost", size: "sm", icon: Icons.Plus)
 		{
 			HorizontalAlignment = HorizontalAlignment.Stretch
 		});
@@ -96,7 +96,7 @@ internal sealed partial class QueueRail : UserControl
 			_currentHost.Children.Add(Card(running, running: true, index: 0, last: true));
 		else if (_queue.Count > 0)
 			_currentHost.Children.Add(new AcButton(Strings.QueueStartNext, _onStartNext,
-				Variant: "green", Size: "sm", Icon: Icons.Play) { HorizontalAlignment = HorizontalAlignment.Stretch });
+				variant: "green", size: "sm", icon: Icons.Play) { HorizontalAlignment = HorizontalAlignment.Stretch });
 		else
 			_currentHost.Children.Add(Placeholder(Strings.QueueIdle));
 
@@ -144,7 +144,7 @@ internal sealed partial class QueueRail : UserControl
 			arrows.Children.Add(MoveButton(Icons.ChevronDown, Strings.QueueMoveDown, job.Id, 1, !last));
 
 			var remove = new AcButton(string.Empty, () => _queue.Remove(job.Id),
-				Variant: "ghost", Size: "sm", Icon: Icons.X) { VerticalAlignment = VerticalAlignment.Center };
+				variant: "ghost", size: "sm", icon: Icons.X) { VerticalAlignment = VerticalAlignment.Center };
 			ToolTip.SetTip(remove, Strings.QueueRemove);
 
 			Grid.SetColumn(arrows, 0);
@@ -184,7 +184,7 @@ internal sealed partial class QueueRail : UserControl
 	private Control MoveButton(Geometry icon, string tip, int id, int delta, bool enabled)
 	{
 		var button = new AcButton(string.Empty, () => _queue.Move(id, delta),
-			Variant: "ghost", Size: "sm", Icon: icon)
+			variant: "ghost", size: "sm", icon: icon)
 		{
 			IsEnabled = enabled
 		};

@@ -30,7 +30,7 @@ internal static class SnapshotProvider
 
 	/// <summary>The thing worth keying on: what was chosen, in what mode.</summary>
 	public static string KeyFor(PipelineOptions options) =>
-		$"{options.Mode}|{string.Join("|", options.Mode == ProcessingMode.Versus ? options.LeftInput.Concat(options.RightInput) : options.Input)}";
+		$"{options.Mode}|{string.Join("|", options.Mode == ProcessingMode.Stitch ? options.LeftInput.Concat(options.RightInput) : options.Input)}";
 
 	/// <summary>
 	/// Starts an extraction, or returns the one already running or finished
@@ -38,7 +38,7 @@ internal static class SnapshotProvider
 	/// </summary>
 	public static Task<string> GetAsync(PipelineOptions options)
 	{
-		if (options.Mode == ProcessingMode.Versus)
+		if (options.Mode == ProcessingMode.Stitch)
 			return Task.FromResult(string.Empty);
 
 		var key = KeyFor(options);

@@ -394,6 +394,8 @@ public class WizardWindow : Window, IWizardHost
 
     public bool IsProcessing => _processing.IsRunning;
 
+    public bool IsEditingJob => _editingJobId is not null;
+
     /// <summary>Hands "download and install" to the host.</summary>
     public Action? UpdateRequested { get; set; }
 
@@ -490,7 +492,7 @@ public class WizardWindow : Window, IWizardHost
         if (_queue.Count == 0) return;
         // A user stop halts the whole queue; a failure only warns and carries on with the next
         // job.
-        if (status == ProcessingRunStatus.Cancelled)
+        if (status == ProcessingRunStatus.Canceled)
         {
             ShowToast(Strings.QueueHaltedByStop, Palette.Amber);
             return;

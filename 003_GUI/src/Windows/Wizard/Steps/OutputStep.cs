@@ -344,13 +344,12 @@ public sealed class OutputStep : WizardStep
 
     private Control BuildActions()
     {
-        _submit = new AcButton(Strings.OutputStart, Submit, variant: "green", size: "xl", icon: Icons.Play,
-            granted: false)
+        _submit = new AcButton(Strings.OutputStart, Submit, variant: "green", size: "xl", icon: Icons.Play)
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(0, 16, 0, 0),
         };
-        var savePreset = new AcButton(Strings.OutputSavePreset, SavePreset, variant: "ghost", size: null, granted: false)
+        var savePreset = new AcButton(Strings.OutputSavePreset, SavePreset, variant: "ghost", size: null)
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(0, 10, 0, 0),
@@ -364,7 +363,7 @@ public sealed class OutputStep : WizardStep
     {
         var options = GlobalVariableHolder.Options;
         var sportName = Strings.SportName(options.Sport);
-        var modeName = options.Mode == ProcessingMode.Combine ? Strings.OutputRigStitch : Strings.OutputRigSingle;
+        var modeName = options.Mode == ProcessingMode.Stitch ? Strings.OutputRigStitch : Strings.OutputRigSingle;
         var source = DescribeSource(options);
         var fieldMarking = Strings.OutputFieldMarked(options.FieldPolygonPoints?.Count ?? 0);
         var framing = DescribeFraming(options);
@@ -480,7 +479,7 @@ public sealed class OutputStep : WizardStep
             + options.FrameBufferWorkAheadCapacity;
         // Combine reads two feeds, so the input-side buffers count twice. The output buffers and
         // the map bytes count once.
-        var feedCount = options.Mode == ProcessingMode.Combine ? 2 : 1;
+        var feedCount = options.Mode == ProcessingMode.Stitch ? 2 : 1;
         var inputFrameBytes = FrameBytes(input);
         // Example for one 1080p feed to 1080p output, where inputFrames is 100: 1.6e9 + 148 x
         // 3,110,400 + 56 x 3,110,400, about 2.23e9 bytes before map bytes.
@@ -506,7 +505,7 @@ public sealed class OutputStep : WizardStep
         // overwrite fresh ones.
         var generation = ++_ramGeneration;
         var options = GlobalVariableHolder.Options;
-        var stitch = options.Mode == ProcessingMode.Combine;
+        var stitch = options.Mode == ProcessingMode.Stitch;
         var snapshot = options.VideoSnapshotPath ?? string.Empty;
         var maps = options.StitchMapsPath ?? string.Empty;
         var size = GlobalVariableHolder.SourceWidth is { } width && GlobalVariableHolder.SourceHeight is { } height
@@ -580,7 +579,7 @@ public sealed class OutputStep : WizardStep
     /// <summary>Seconds of footage a run produces: the play range's length, else the source length (past the start for a single source); null when unknown.</summary>
     private static double? EstimateDurationSeconds(PipelineOptions options)
     {
-        bool stitched = options.Mode == ProcessingMode.Combine;
+        bool stitched = options.Mode == ProcessingMode.Stitch;
         // Stitch runs take their range from the right-side timing fields.
         var start = stitched ? options.RightVideoStartTime : options.VideoStartTime;
         var end = stitched ? options.RightVideoEndTime : options.VideoEndTime;
@@ -614,7 +613,7 @@ public sealed class OutputStep : WizardStep
     /// <summary>Stitch: the per-side file counts; single: the first file's redacted base name with "+N more".</summary>
     private static string DescribeSource(PipelineOptions options)
     {
-        if (options.Mode == ProcessingMode.Combine)
+        if (options.Mode == ProcessingMode.Stitch)
         {
             var left = options.LeftInput?.Count ?? 0;
             var right = options.RightInput?.Count ?? 0;
@@ -678,7 +677,7 @@ public sealed class OutputStep : WizardStep
         {
             // Each Edit button captures its own step number. Rows built without a step get no
             // button.
-            var edit = new AcButton(Strings.OutputEdit, () => _host.GoToStep(target), variant: "ghost", size: "sm", icon: null, granted: false) { VerticalAlignment = VerticalAlignment.Center };
+            var edit = new AcButton(Strings.OutputEdit, () => _host.GoToStep(target), variant: "ghost", size: "sm", icon: null) { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(edit, 2);
             grid.Children.Add(edit);
         }
@@ -710,7 +709,7 @@ public sealed class OutputStep : WizardStep
 
     private AcTextField MakeKeyField()
     {
-        var field = new AcTextField(Strings.OutputStreamKey, secret: true);
+        var field = new AcTextField(Strings.OutputStreamKey, isPassword: true);
         field.AddTrailingAction(Strings.SourcePaste, async () =>
         {
             if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard)
@@ -1104,12 +1103,12 @@ public sealed class OutputStep : WizardStep
         }
 
         // Without its source files the run can't start: send the user back to the source step.
-        var sourceResolved = GlobalVariableHolder.Options.Mode == ProcessingMode.Combine
+        var sourceResolved = GlobalVariableHolder.Options.Mode == ProcessingMode.Stitch
             ? GlobalVariableHolder.Options.LeftInput.Count > 0 && GlobalVariableHolder.Options.RightInput.Count > 0
             : GlobalVariableHolder.Options.Input.Count > 0;
         if (!sourceResolved)
         {
-            _host.ShowToast(GlobalVariableHolder.Options.Mode == ProcessingMode.Combine
+            _host.ShowToast(GlobalVariableHolder.Options.Mode == ProcessingMode.Stitch
                 ? Strings.SourceSelectBothFiles
                 : Strings.SourceSelectFileFirst, Palette.Red);
             _host.RequestSourceFlash();
@@ -1224,8 +1223,8 @@ public sealed class OutputStep : WizardStep
             Spacing = 8,
             Children =
             {
-                new AcButton(Strings.OutputFieldGateProceed, () => { _host.CloseModal(); proceed(); }, variant: "amber", size: "sm", icon: null, granted: false),
-                new AcButton(backLabel, () => { _host.CloseModal(); back(); }, variant: "dark", size: "sm", icon: null, granted: false),
+                new AcButton(Strings.OutputFieldGateProceed, () => { _host.CloseModal(); proceed(); }, variant: "amber", size: "sm", icon: null),
+                new AcButton(backLabel, () => { _host.CloseModal(); back(); }, variant: "dark", size: "sm", icon: null),
             },
         };
         var content = new StackPanel { Spacing = 12, Children = { body, buttons } };
@@ -1294,7 +1293,7 @@ public sealed class OutputStep : WizardStep
     private static string SuggestedPresetName()
     {
         var options = GlobalVariableHolder.Options;
-        var modeName = options.Mode == ProcessingMode.Combine ? Strings.OutputRigStitch : Strings.OutputRigSingle;
+        var modeName = options.Mode == ProcessingMode.Stitch ? Strings.OutputRigStitch : Strings.OutputRigSingle;
         // The suggestion is sanitized, so it already passes the store's name rules before the user
         // edits it.
         return PresetStore.Sanitize(Strings.SportName(options.Sport) + " - " + modeName);

@@ -73,6 +73,7 @@ public sealed class SourceCameraPanel : UserControl
     {
         _host = host;
         _selectionChanged = selectionChanged;
+        _discovery = new Utils.CameraInterface.Providers.Onvif.OnvifDiscoveryService();
         _selectionState = new FilteredSourceSelectionState(
             "Camera input",
             Strings.SourceCameraInput,
@@ -252,7 +253,7 @@ public sealed class SourceCameraPanel : UserControl
                 {
                     // Scanning again in a few seconds is the recovery; the
                     // reason should still reach the log file.
-                    Logger.Log("Camera discovery error: " + ex.Message, isError: true);
+                    Logger.Log("Camera discovery error: " + ex.Message, logToErrorStream: true);
                 }
                 // This is set after failed passes too, so the "none found" row can still appear
                 // when every scan errors out.
@@ -275,7 +276,7 @@ public sealed class SourceCameraPanel : UserControl
         }
         var entry = new CameraEntry { Camera = camera };
         _entries.Add(entry);
-        Logger.Log($"Camera discovered: {camera.IpAddress} {camera.Manufacturer} {camera.Model}", isError: true);
+        Logger.Log($"Camera discovered: {camera.IpAddress} {camera.Manufacturer} {camera.Model}", logToErrorStream: true);
         RebuildRows();
         // Runs without being awaited. Any failure only reaches the log, and the row stays at "sign
         // in required".
@@ -340,7 +341,7 @@ public sealed class SourceCameraPanel : UserControl
         }
         else
         {
-            Logger.Log($"Camera auto-connect failed for {entry.Camera.IpAddress}: {error}", isError: true);
+            Logger.Log($"Camera auto-connect failed for {entry.Camera.IpAddress}: {error}", logToErrorStream: true);
             // Only an authentication failure marks the credentials stale. A timeout or network
             // error leaves them usable for the next attempt.
             if (error.StartsWith("Authentification error", StringComparison.Ordinal))
@@ -460,28 +461,28 @@ public sealed class SourceCameraPanel : UserControl
         if (entry.Connected)
         {
             var preview = new AcButton(string.Empty, () => ShowPreviewModal(entry),
-                role: "ghost", size: "sm", icon: Icons.Camera);
+                variant: "ghost", size: "sm", icon: Icons.Camera);
             ToolTip.SetTip(preview, Strings.CameraPreview);
             actions.Children.Add(preview);
             actions.Children.Add(new AcButton(Strings.CameraRecordings, () => ShowRecordingsModal(entry),
-                role: "green", size: "sm"));
+                variant: "green", size: "sm"));
             if (_stitch)
             {
                 actions.Children.Add(new AcButton(Strings.CameraUseAsLeft, () => UseLiveStreamAsync(entry, CameraSide.Left),
-                    role: "dark", size: "sm"));
+                    variant: "dark", size: "sm"));
                 actions.Children.Add(new AcButton(Strings.CameraUseAsRight, () => UseLiveStreamAsync(entry, CameraSide.Right),
-                    role: "dark", size: "sm"));
+                    variant: "dark", size: "sm"));
             }
             else
             {
                 actions.Children.Add(new AcButton(Strings.CameraUseLiveStream, () => UseLiveStreamAsync(entry),
-                    role: "dark", size: "sm"));
+                    variant: "dark", size: "sm"));
             }
         }
         else
         {
             actions.Children.Add(new AcButton(Strings.CameraSignIn, () => ShowSignInModal(entry),
-                role: "ghost", size: "sm"));
+                variant: "ghost", size: "sm"));
         }
 
         var row = new Grid
@@ -541,7 +542,7 @@ public sealed class SourceCameraPanel : UserControl
         var (url, error) = await entry.Client.GetLiveStreamUrlAsync();
         if (!string.IsNullOrEmpty(error))
         {
-            Logger.Log(error, isError: true);
+            Logger.Log(error, logToErrorStream: true);
             _host.ShowToast(Strings.CameraLiveStreamFailed, Palette.Red);
             return;
         }
@@ -598,14 +599,14 @@ public sealed class SourceCameraPanel : UserControl
         if (_stitch)
         {
             actions.Children.Add(new AcButton(Strings.CameraUseAsLeft, () => AssignFromPreview(entry, CameraSide.Left),
-                role: "green", size: "sm"));
+                variant: "green", size: "sm"));
             actions.Children.Add(new AcButton(Strings.CameraUseAsRight, () => AssignFromPreview(entry, CameraSide.Right),
-                role: "green", size: "sm"));
+                variant: "green", size: "sm"));
         }
         else
         {
             actions.Children.Add(new AcButton(Strings.CameraUseLiveStream, () => AssignFromPreview(entry, null),
-                role: "green", size: "sm"));
+                variant: "green", size: "sm"));
         }
 
         var body = new StackPanel
@@ -669,7 +670,7 @@ public sealed class SourceCameraPanel : UserControl
                     if (bytes is null || bytes.Length == 0)
                     {
                         string scrubbed = LogRedactor.Scrub(error ?? string.Empty);
-                        Logger.Log("Camera preview snapshot failed: " + scrubbed, isError: true);
+                        Logger.Log("Camera preview snapshot failed: " + scrubbed, logToErrorStream: true);
                         status.Text = Strings.CameraPreviewFailed;
                         status.Foreground = Palette.AmberBrush;
                         detail.Text = scrubbed;
@@ -686,7 +687,7 @@ public sealed class SourceCameraPanel : UserControl
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        Logger.Log("Camera preview decode failed: " + ex.Message, isError: true);
+                        Logger.Log("Camera preview decode failed: " + ex.Message, logToErrorStream: true);
                         await Task.Delay(SnapshotRetryDelay, token);
                         continue;
                     }
@@ -781,7 +782,7 @@ public sealed class SourceCameraPanel : UserControl
             {
                 connect!.IsEnabled = true;
             }
-        }, role: "green");
+        }, variant: "green");
 
         var actions = new StackPanel
         {
@@ -798,7 +799,7 @@ public sealed class SourceCameraPanel : UserControl
                 entry.SavedUsername = null;
                 _host.CloseModal();
                 _host.ShowToast(Strings.CameraForgotten);
-            }, role: "ghost"));
+            }, variant: "ghost"));
         }
 
         var body = new StackPanel
@@ -851,7 +852,7 @@ public sealed class SourceCameraPanel : UserControl
         var progressBar = new AcProgressBar(180) { VerticalAlignment = VerticalAlignment.Center };
         var progressText = new TextBlock { FontSize = 12, Foreground = Palette.Text2Brush, VerticalAlignment = VerticalAlignment.Center };
         CancellationTokenSource? downloadCts = null;
-        var cancelDownload = new AcButton(Strings.CameraDownloadCancel, () => downloadCts?.Cancel(), role: "dark", size: "sm");
+        var cancelDownload = new AcButton(Strings.CameraDownloadCancel, () => downloadCts?.Cancel(), variant: "dark", size: "sm");
         var progressRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -948,7 +949,7 @@ public sealed class SourceCameraPanel : UserControl
             {
                 search.IsEnabled = true;
             }
-        }, role: "green", size: "sm");
+        }, variant: "green", size: "sm");
 
         sdToggle = new AcButton(entry.Recording ? Strings.CameraStopRecording : Strings.CameraStartRecording, async () =>
         {
@@ -972,7 +973,7 @@ public sealed class SourceCameraPanel : UserControl
             {
                 sdToggle.IsEnabled = true;
             }
-        }, role: "red", size: "sm", icon: Icons.Record);
+        }, variant: "red", size: "sm", icon: Icons.Record);
 
         download = new AcButton(Strings.CameraDownloadSelected, async () =>
         {
@@ -1025,7 +1026,7 @@ public sealed class SourceCameraPanel : UserControl
                 download.IsEnabled = true;
                 progressRow.IsVisible = false;
             }
-        }, role: "dark", size: "sm");
+        }, variant: "dark", size: "sm");
 
         import = new AcButton(Strings.CameraImportAsSource, async () =>
         {
@@ -1044,7 +1045,7 @@ public sealed class SourceCameraPanel : UserControl
                     // A recording whose URL cannot be resolved is logged and skipped. The import
                     // fails only when none resolve.
                     if (string.IsNullOrEmpty(urlError)) urls.Add(videoUrl);
-                    else Logger.Log(urlError, isError: true);
+                    else Logger.Log(urlError, logToErrorStream: true);
                 }
                 if (urls.Count == 0)
                 {
@@ -1066,7 +1067,7 @@ public sealed class SourceCameraPanel : UserControl
             {
                 import.IsEnabled = true;
             }
-        }, role: "green", size: "sm") { IsVisible = !_stitch }; // stitch needs one source per side — import stays hidden
+        }, variant: "green", size: "sm") { IsVisible = !_stitch }; // stitch needs one source per side — import stays hidden
 
         var timeRow = new Grid
         {

@@ -62,7 +62,7 @@ public sealed class SourceStep : WizardStep
         /// </summary>
         public static SourceIdentity Capture(PipelineOptions options)
         {
-            if (options.Mode != ProcessingMode.Stitching)
+            if (options.Mode != ProcessingMode.Stitch)
                 return new SourceIdentity(options.Mode, options.Input.ToArray(), Array.Empty<string>(),
                     Array.Empty<string>());
 
@@ -165,7 +165,7 @@ public sealed class SourceStep : WizardStep
     /// current mode are non-empty.
     /// </summary>
     public override bool? IsComplete =>
-        GlobalVariableHolder.Options.Mode == ProcessingMode.Stitching
+        GlobalVariableHolder.Options.Mode == ProcessingMode.Stitch
             ? GlobalVariableHolder.Options.LeftInput.Count > 0 &&
               GlobalVariableHolder.Options.RightInput.Count > 0
             : GlobalVariableHolder.Options.Input.Count > 0;
@@ -266,7 +266,7 @@ public sealed class SourceStep : WizardStep
 
     private void FlashInputs(FlashSide sides)
     {
-        if (_builtMode != ProcessingMode.Stitching)
+        if (_builtMode != ProcessingMode.Stitch)
         {
             // Single mode: flash the source of the active kind.
             if (_kind == SourceKind.File)
@@ -313,14 +313,14 @@ public sealed class SourceStep : WizardStep
         _snapshotPath = options.VideoSnapshotPath ?? string.Empty;
         _stitchMapsPath = options.StitchMapsPath;
         // Stitch artifacts only count in stitching mode with the maps file present on disk.
-        if (options.Mode != ProcessingMode.Stitching || !File.Exists(_stitchMapsPath))
+        if (options.Mode != ProcessingMode.Stitch || !File.Exists(_stitchMapsPath))
         {
             // Stitch artifacts only count in stitching mode with the maps on disk.
             _stitchMapsPath = string.Empty;
             _snapshotPath = string.Empty;
         }
 
-        if (options.Mode == ProcessingMode.Stitching)
+        if (options.Mode == ProcessingMode.Stitch)
         {
             // If either side is live the kind becomes Stream, and only the first URL of each side
             // is kept.
@@ -364,7 +364,7 @@ public sealed class SourceStep : WizardStep
         SeedTrimFromOptions();
 
         // Loaded options can carry prepared stitch artifacts — show them.
-        if (_builtMode == ProcessingMode.Stitching && _stitchMapsPath.Length > 0)
+        if (_builtMode == ProcessingMode.Stitch && _stitchMapsPath.Length > 0)
             ShowPreparedResult();
     }
 
@@ -372,7 +372,7 @@ public sealed class SourceStep : WizardStep
     {
         var options = GlobalVariableHolder.Options;
 
-        if (options.Mode == ProcessingMode.Stitching)
+        if (options.Mode == ProcessingMode.Stitch)
         {
             var (left, right, error, flash) = await ResolveStitchSidesAsync();
             if (error.Length > 0)
@@ -611,7 +611,7 @@ public sealed class SourceStep : WizardStep
     // A camera selection change in stitching mode invalidates the prepared artifacts.
     private void OnCameraSelectionChanged()
     {
-        if (_builtMode != ProcessingMode.Stitching) return;
+        if (_builtMode != ProcessingMode.Stitch) return;
         ResetPreparedArtifacts();
     }
 
@@ -622,7 +622,7 @@ public sealed class SourceStep : WizardStep
 
         _kind = kind;
         // A kind switch in stitching mode discards the prepared artifacts.
-        if (_builtMode == ProcessingMode.Stitching)
+        if (_builtMode == ProcessingMode.Stitch)
             ResetPreparedArtifacts();
         if (_kind == SourceKind.Camera)
             _cameraPanel.StartDiscovery();
@@ -639,7 +639,7 @@ public sealed class SourceStep : WizardStep
         // _rebuilding suppresses the artifact reset that the URL fields' Text setter would
         // otherwise trigger during construction.
         _rebuilding = true;
-        var stitching = GlobalVariableHolder.Options.Mode == ProcessingMode.Stitching;
+        var stitching = GlobalVariableHolder.Options.Mode == ProcessingMode.Stitch;
         _builtMode = GlobalVariableHolder.Options.Mode;
         _subtitle.Text = stitching ? Strings.SourceSubtitleStitch : Strings.SourceSubtitleSingle;
 
@@ -884,7 +884,7 @@ public sealed class SourceStep : WizardStep
         MediaInfo media = default;
         // The player only follows a probed, non-live single-mode file with a positive duration. In
         // every other case it closes.
-        if (_builtMode == ProcessingMode.Single && _kind == SourceKind.File
+        if (_builtMode == ProcessingMode.Basic && _kind == SourceKind.File
                                                 && _fileState.PlaybackInput is { } playback
                                                 && _fileState.LastMediaInfo is { IsLive: false, DurationSeconds: > 0 } info)
         {
@@ -980,7 +980,7 @@ public sealed class SourceStep : WizardStep
         _seededTrim = true;
         double? start;
         double? end;
-        if (options.Mode == ProcessingMode.Stitching)
+        if (options.Mode == ProcessingMode.Stitch)
         {
             // The stitch trim start is shared by both sides, so the stored per-side start times
             // are split into a common whole-second origin plus each side's residual offset.
@@ -1305,7 +1305,7 @@ public sealed class SourceStep : WizardStep
                 store(text);
                 // Guarded by _rebuilding: BuildPanels recreates the widgets
                 // and Text fires on construction.
-                if (!_rebuilding && _builtMode == ProcessingMode.Stitching)
+                if (!_rebuilding && _builtMode == ProcessingMode.Stitch)
                     ResetPreparedArtifacts();
             });
         field.AddTrailingAction(Strings.SourcePaste, async () =>

@@ -47,13 +47,13 @@ public sealed class SetupStep : WizardStep
             Icons.RigSingle,
             Strings.SetupRigSingle,
             Strings.SetupRigSingleBody,
-            () => SelectRig(Core.Runtime.ProcessingMode.Polygon)
+            () => SelectRig(Core.Runtime.ProcessingMode.Basic)
         );
         _rigStitch = new AcSelectionCard(
             Icons.RigStitch,
             Strings.SetupRigStitch,
             Strings.SetupRigStitchBody,
-            () => SelectRig(Core.Runtime.ProcessingMode.Stitching)
+            () => SelectRig(Core.Runtime.ProcessingMode.Stitch)
         );
         var rigGrid = MakeCardGrid(300, 16, _rigSingle, _rigStitch);
 
@@ -202,8 +202,8 @@ public sealed class SetupStep : WizardStep
     private void SyncFromState()
     {
         var mode = GlobalVariableHolder.Options.Mode;
-        _rigSingle.IsSelected = mode == Core.Runtime.ProcessingMode.Polygon;
-        _rigStitch.IsSelected = mode == Core.Runtime.ProcessingMode.Stitching;
+        _rigSingle.IsSelected = mode == Core.Runtime.ProcessingMode.Basic;
+        _rigStitch.IsSelected = mode == Core.Runtime.ProcessingMode.Stitch;
 
         var sport = GlobalVariableHolder.Options.Sport;
         foreach (var (value, card) in _sportCards)
@@ -282,7 +282,7 @@ public sealed class SetupStep : WizardStep
             // Apply the preset first and compute which steps it completed. If Apply throws,
             // nothing below runs, so the cached source info and the wizard progress stay
             // unchanged.
-            var load = PresetLoad.Apply(path, applyKnownKeys: true);
+            var load = PresetLoad.Apply(path, acceptAdvanced: true);
             var done = PresetLoad.DoneSteps(load);
 
             // Clear the cached source info so it is recomputed.
@@ -331,7 +331,7 @@ public sealed class SetupStep : WizardStep
             // The full exception goes to the log, while the toast shows only its message.
             Core.Utils.Logging.Logger.Log(
                 $"Failed to load processing configuration: {ex}",
-                logLevel: true
+                logToErrorStream: true
             );
             _host.ShowToast(
                 Strings.SetupConfigLoadError(ex.Message),
