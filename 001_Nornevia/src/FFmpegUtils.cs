@@ -169,8 +169,9 @@ public static class FFmpegUtils
             if (string.IsNullOrWhiteSpace(url)) continue;
             // Inside a single-quoted concat entry a quote can't be escaped directly, so each '
             // becomes '\'' (close the quote, add an escaped quote, reopen). For example, it's.mp4
-            // is written as file 'it'\''s.mp4'.
-            string fixedUrl = url.Replace("'", "'\\''");
+            // is written as file 'it'\''s.mp4'. The demuxer resolves relative entries against the
+            // list's folder, so relative paths are written absolute; URLs are kept as they are.
+            string fixedUrl = (url.Contains("://") ? url : Path.GetFullPath(url)).Replace("'", "'\\''");
             lines.Add($"file '{fixedUrl}'");
             if (durations != null) {
                 // urlIndex counts only the URLs that were written, because blank ones are skipped

@@ -7,8 +7,8 @@ using Core.Runtime;
 
 namespace Cli.Tests;
 
-/// <summary>Clips made once with ffmpeg: two short ones with audio (run joined, as inputs shorter than the
-/// 3 s tracking buffer give no video) and one past the 10-minute limit.</summary>
+/// <summary>Clips made once with ffmpeg: two short ones with audio (run joined) and one past the 10-minute
+/// limit.</summary>
 public sealed class Clips : IDisposable
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("cli-tests-").FullName;
@@ -143,6 +143,8 @@ public sealed class CliJobTests(Clips clips) : IClassFixture<Clips>
             var cli = new Cli("--mode", "basic", "--input", url, "--end", "3", "--output", output, "--output-resolution", "320x180");
             Assert.Equal(0, cli.Exit());
             Assert.InRange(double.Parse(Probe(output, "stream=duration -select_streams v")), 2.9, 3.1);
+            // Audio from before the first decodable frame must not shift the video's start.
+            Assert.Equal(0, double.Parse(Probe(output, "stream=start_time -select_streams v")));
         }
         finally { sender.Kill(); }
     }

@@ -120,6 +120,15 @@ public sealed class PipelineTests(MediaFixture media) : IClassFixture<MediaFixtu
     }
 
     [Fact]
+    public async Task ClipShorterThanTheTrackWindowGivesAllItsFrames()
+    {
+        var pipeline = await BasicPipelineBuilder.BuildAsync(Basic("left.mp4", "short.mp4") with { FixedViewTarget = (0.5, 0.5), FrameBufferSeconds = 3 }, null);
+        await pipeline.RunAsync().WaitAsync(Timeout);
+
+        Assert.Equal("video|160|90|25", Probe("short.mp4")[0]);
+    }
+
+    [Fact]
     public async Task PauseHoldsProductionAndResumeFinishes()
     {
         var pipeline = await BasicPipelineBuilder.BuildAsync(Basic("basic.mp4", "paused.mp4") with { FixedViewTarget = (0.5, 0.5) }, null);

@@ -544,7 +544,7 @@ public static class MediaTools
         var rawFps = reader.GetFps();
         // Frame rates outside 1-250 are treated as unreliable and replaced by 25, so
         // ValidateCandidateMediaInfo's FPS check never fails for these readers.
-        var fps = rawFps > 1d && rawFps < 250d ? rawFps : 25d;
+        var fps = rawFps >= 1d && rawFps < 250d ? rawFps : 25d;
         var durationSeconds = reader.GetDuration();
 
         return new MediaInfo(

@@ -94,7 +94,8 @@ public abstract class VirtualCameraStage : PipelineStage, IDisposable
         var output = Out<Frame>(0);
 
         // Remembered so that frames still buffered after the track input ends are rendered with
-        // the last known parameters.
+        // the last known parameters, also when the input is shorter than the window and no track
+        // ever primed it.
         Track.TrackParameters? latestTrack = null;
 
         while (true)
@@ -113,6 +114,7 @@ public abstract class VirtualCameraStage : PipelineStage, IDisposable
                 return;
             }
 
+            latestTrack = track;
             if (!_windowPrimed)
             {
                 // Nothing is consumed while the window is unprimed. Tracks that arrive before
@@ -142,7 +144,6 @@ public abstract class VirtualCameraStage : PipelineStage, IDisposable
                 _windowPrimed = true;
             }
           
-            latestTrack = track;
             await ConsumeAndWriteAsync(track, colorMatchInput, output, cancellationToken).ConfigureAwait(false);
         }
     }
@@ -233,8 +234,8 @@ public abstract class VirtualCameraStage : PipelineStage, IDisposable
         ChannelWriter<Frame> output,
         CancellationToken cancellationToken)
     {
-        // If no track was ever consumed there are no parameters to render with, so buffered frames
-        // are only released.
+        // If no track ever arrived there are no parameters to render with, so buffered frames are
+        // only released.
         if (latestTrack is null)
         {
             DrainAllPoolsReleaseOnly();

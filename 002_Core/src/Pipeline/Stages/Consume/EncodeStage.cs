@@ -56,6 +56,7 @@ public sealed class EncodeStage : ConsumeStage, IIncompleteOutputReporter
         }
 
         Frame? packed = null;
+        var firstFrame = true;
         try
         {
             await foreach (var frame in In<Frame>(0).ReadAllAsync(cancellationToken).ConfigureAwait(false))
@@ -64,6 +65,11 @@ public sealed class EncodeStage : ConsumeStage, IIncompleteOutputReporter
                     break;
                 try
                 {
+                    // Audio ahead of the first frame (a live source joined between keyframes) is dropped, so
+                    // the writer rebases both streams to the first frame's timestamp.
+                    while (firstFrame && audio.TryPeek(out var early) && early.Timestamp < frame.Timestamp)
+                        audio.TryDequeue(out _);
+                    firstFrame = false;
                     WriteAudio(writer, audio, frame.Timestamp);
                     // The writer takes tightly packed planes; aligned rows are repacked first.
                     var source = frame;
