@@ -22,6 +22,8 @@ typedef struct {
 	uint8_t *buf, *abuf;
 	atomic_int exit, looping;
 	double lwr, upr, last_ts;
+	int ntp;                                /* "use_ntp": timestamps on the sender's clock (RTCP, PRFT) */
+	double ntp_off[2];
 	ffio_msg_cb msg;
 	ffio_acquire_cb acquire;
 	ffio_data_cb on[2];
@@ -75,6 +77,9 @@ API void *FrameReader_open(const char *path, const char *opt, const char *fmt, f
 	const AVInputFormat *ifmt = fmt && *fmt ? av_find_input_format(fmt) : NULL;
 	int e;
 	r->msg = msg, r->lwr = -INFINITY, r->si[0] = r->si[1] = -1;
+	r->ntp = av_dict_get(d, "use_ntp", NULL, 0) && atoi(av_dict_get(d, "use_ntp", NULL, 0)->value);
+	r->ntp_off[0] = r->ntp_off[1] = NAN;
+	av_dict_set(&d, "use_ntp", NULL, 0);
 	r->fc = avformat_alloc_context();
 	r->fc->interrupt_callback = (AVIOInterruptCB){ interrupted, r };
 	if (fmt && *fmt && !ifmt)
@@ -200,6 +205,10 @@ static void decode(Reader *r, int t, AVPacket *p)
 		int64_t pts = r->frm->best_effort_timestamp;
 		double fps = t || pts != AV_NOPTS_VALUE ? 0 : FrameReader_get_fps(r);   /* no pts: last + 1/fps */
 		double ts = pts != AV_NOPTS_VALUE ? pts * av_q2d(r->fc->streams[r->si[t]]->time_base) : r->last_ts + (fps > 0 ? 1 / fps : t ? 0 : 0.04);
+		if (r->ntp) {   /* frames before the first clock anchor are held back */
+			if (isnan(r->ntp_off[t])) { av_frame_unref(r->frm); continue; }
+			ts += r->ntp_off[t];
+		}
 		if (t) audio(r, r->frm, ts);
 		else video(r, r->frm, r->last_ts = ts);
 		av_frame_unref(r->frm);
@@ -231,8 +240,13 @@ API void FrameReader_start_loop(void *h, int oh, int ow, const char *pix, ffio_b
 			decode(r, 1, NULL);
 			break;
 		}
-		for (int t = 0; t < 2; t++)
-			if (r->pkt->stream_index == r->si[t]) decode(r, t, r->pkt);
+		for (int t = 0; t < 2; t++) {
+			AVProducerReferenceTime *prft = r->ntp ? (void *)av_packet_get_side_data(r->pkt, AV_PKT_DATA_PRFT, NULL) : NULL;
+			if (r->pkt->stream_index != r->si[t]) continue;
+			if (prft && r->pkt->pts != AV_NOPTS_VALUE)   /* sender wall clock of this packet */
+				r->ntp_off[t] = prft->wallclock / 1e6 - r->pkt->pts * av_q2d(r->fc->streams[r->si[t]]->time_base);
+			decode(r, t, r->pkt);
+		}
 		av_packet_unref(r->pkt);
 	}
 	atomic_store(&r->looping, 0);
