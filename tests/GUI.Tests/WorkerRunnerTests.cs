@@ -21,6 +21,8 @@ public class WorkerRunnerTests
         File.WriteAllText(script, """
             #!/bin/sh
             [ "$1" = worker ] && [ "$2" = --config ] && [ -f "$3" ] || exit 2
+            # A job with an input is a real one: ProcessingTests links the built CLI here.
+            grep -q '"input"' "$3" && exec "$0.real" "$@"
             echo "plain log line"
             echo '@acgui {"type":"progress","status":"Running","processed":120,"dropped":2,"total":300,"msPerFrame":4.5,"elapsedMs":5000,"etaMs":7500,"sourceFps":25}'
             [ -n "$FAKE_STATUS" ] && echo "@acgui {\"type\":\"status\",\"status\":\"$FAKE_STATUS\"}"

@@ -30,11 +30,23 @@ public sealed class AutocamTheme : Styles
         text.Setters.Add(new Setter(TextBlock.ForegroundProperty, Palette.TextBrush));
         Add(text);
 
+        // Tooltips take a dark surface: the light default would hide the light text set above.
+        Style tips = new(x => x.Is<ToolTip>());
+        tips.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, Palette.SurfaceHighBrush));
+        tips.Setters.Add(new Setter(TemplatedControl.BorderBrushProperty, Palette.LineBrush));
+        Add(tips);
+
         Style inputs = new(x => x.Is<TextBox>());
         // Selection uses the 25% green so selected text stays readable; the caret uses solid
         // green.
         inputs.Setters.Add(new Setter(TextBox.SelectionBrushProperty, Palette.GreenA25Brush));
         inputs.Setters.Add(new Setter(TextBox.CaretBrushProperty, Palette.GreenBrush));
         Add(inputs);
+
+        // Where a platform cannot make a popup window transparent, its rounded corners show this
+        // fallback fill (white by default) instead of the content behind it.
+        Style popups = new(x => x.Is<PopupRoot>());
+        popups.Setters.Add(new Setter(TopLevel.TransparencyBackgroundFallbackProperty, Palette.BgContentBrush));
+        Add(popups);
     }
 }

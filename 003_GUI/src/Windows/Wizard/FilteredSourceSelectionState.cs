@@ -26,7 +26,7 @@ internal sealed class FilteredSourceSelectionState
 		string logTag,
 		string displayLabel,
 		Action<string, Color> notify,
-		bool probeSingleSource = false)
+		bool probeSingleSource = true)
 	{
 		_logTag = logTag;
 		_displayLabel = displayLabel;

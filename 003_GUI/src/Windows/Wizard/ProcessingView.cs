@@ -353,8 +353,9 @@ internal sealed class ProcessingView : UserControl
         }
         _status.Text = status switch
         {
-            ProcessingRunStatus.Succeeded or ProcessingRunStatus.Limited => Strings.ProcessingStatusFinished,
-            ProcessingRunStatus.Canceled => Strings.ProcessingStatusStopped,
+            ProcessingRunStatus.Succeeded => Strings.ProcessingStatusFinished,
+            // A limited run stopped at the cap, as its done panel says.
+            ProcessingRunStatus.Canceled or ProcessingRunStatus.Limited => Strings.ProcessingStatusStopped,
             _ => Strings.ProcessingStatusFailed,
         };
         for (int i = 0; i < _stages.Length; i++)

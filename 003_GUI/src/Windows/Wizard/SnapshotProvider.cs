@@ -115,7 +115,7 @@ internal static class SnapshotProvider
 					break;
 				}
 				Logger.Log($"Failed to save snapshot from ts: {Math.Round(seekTime, 1)}s", true);
-				seekTime /= 2;
+				seekTime = isStream ? minSeek : seekTime / 2;
 			}
 
 			// The file check covers every exit: success, cancellation, an exception or running out

@@ -145,6 +145,9 @@ public sealed class FieldMarkingStep : WizardStep
             return;
         }
         int version = ++_loadVersion;
+        // The previous source's frame is hidden (and loaded again if wanted back) until this one's is shown.
+        _canvas.IsVisible = false;
+        _frameKey = string.Empty;
         ShowStatus(Strings.FieldLoadingFrame);
         string path;
         try
@@ -178,6 +181,7 @@ public sealed class FieldMarkingStep : WizardStep
         _frameKey = key;
         _framePath = path;
         _canvas.SetBitmap(bitmap);
+        _canvas.IsVisible = true;
         ShowStatus(null);
         SyncPoints();
     }
@@ -236,7 +240,7 @@ public sealed class FieldMarkingStep : WizardStep
 
     private async void AutoMark()
     {
-        if (_canvas.Bitmap is not { } bitmap || _framePath is not { } framePath) return;
+        if (!_canvas.IsVisible || _canvas.Bitmap is not { } bitmap || _framePath is not { } framePath) return;
         var options = GlobalVariableHolder.Options;
         _autoMark.IsEnabled = false;
         ShowStatus(Strings.FieldLookingForField);

@@ -10,9 +10,11 @@ using Avalonia.Media.Imaging;
 using Core.Runtime;
 using Core.Runtime.Builders;
 using Core.Utils.Logging;
+using Core.Utils.Media;
 using GUI.Controls;
 using GUI.Localization;
 using GUI.Theme;
+using SkiaSharp;
 
 namespace GUI.Windows.Wizard.Steps;
 
@@ -30,6 +32,9 @@ public sealed class FramingStep : WizardStep
     private readonly TextBlock _intro;
     private readonly TextBlock _unmarkedNote;
     private readonly TextBlock _rendered;
+    // What the camera renders at the lowest and highest zoom, through Core's preview renderer.
+    private readonly Image _lowView = ViewImage(), _highView = ViewImage();
+    private SKBitmap? _frame;
     private readonly TextBlock _defaults;
     private readonly AcSelectionCard _broadcast, _tactical, _custom, _fixed;
     private readonly AcSlider _low = new(1, 6, 1, 0.1), _high = new(1, 6, 2, 0.1), _single = new(1, 6, 1, 0.1);
@@ -73,10 +78,14 @@ public sealed class FramingStep : WizardStep
         _preview.HighZoomDragged += (_, zoom) => SetZoom(null, zoom);
         _preview.LowAnchorDragged += (_, anchor) =>
         {
-            if (GlobalVariableHolder.Options.FixedViewTarget is null) return;
-            GlobalVariableHolder.Options.FixedViewTarget = (anchor.X, anchor.Y);
-            MarkDirty("fixed-view");
+            if (GlobalVariableHolder.Options.FixedViewTarget is not null)
+            {
+                GlobalVariableHolder.Options.FixedViewTarget = (anchor.X, anchor.Y);
+                MarkDirty("fixed-view");
+            }
+            Sync();
         };
+        _preview.HighAnchorDragged += (_, _) => Sync();
         _rendered = Wrapped(string.Empty, new TextStyleToken(12, FontWeight.SemiBold, Palette.Text2Brush));
 
         _low.ValueChanged += (_, v) => SetZoom(v, null);
@@ -125,6 +134,7 @@ public sealed class FramingStep : WizardStep
                 _preview,
                 Wrapped(Strings.FramingDragHint, new TextStyleToken(11.5, FontWeight.Normal, Palette.Text3Brush)),
                 _rendered,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { _lowView, _highView } },
                 _lowRow,
                 _highRow,
                 _singleRow,
@@ -161,9 +171,12 @@ public sealed class FramingStep : WizardStep
             var path = options.Mode == ProcessingMode.Stitch ? options.VideoSnapshotPath ?? string.Empty : await SnapshotProvider.GetAsync(options);
             if (version != _loadVersion || !File.Exists(path)) return;
             var image = await Task.Run(() => new Bitmap(path));
+            var frame = await Task.Run(() => SKBitmap.Decode(path)?.Copy(SKColorType.Bgra8888));
             if (version != _loadVersion) return;
             _imageKey = key;
             _preview.SetImage(image);
+            _frame?.Dispose();
+            _frame = frame;
             Sync();
         }
         catch (Exception e)
@@ -214,6 +227,9 @@ public sealed class FramingStep : WizardStep
 
         var polygon = o.FieldPolygonPoints is { } points ? [.. points] : (ValueTuple<double, double>[]?)null;
         var (pitch, roll) = PipelineBuilderCommon.ResolveCameraOrientation(o, polygon);
+        RenderView(_lowView, _preview.LowAnchor, low, hfov, vfov, pitch, roll);
+        _highView.IsVisible = variable && !isFixed;
+        if (_highView.IsVisible) RenderView(_highView, _preview.HighAnchor, high, hfov, vfov, pitch, roll);
         _fov.Value = hfov;
         _pitch.Value = pitch;
         _roll.Value = roll;
@@ -318,6 +334,25 @@ public sealed class FramingStep : WizardStep
         chip.Background = isAuto ? Palette.GreenButtonBrush : Palette.SurfaceHighBrush;
         ((TextBlock)chip.Child!).Foreground = isAuto ? Palette.TextBrush : Palette.Text3Brush;
     }
+
+    private void RenderView(Image view, Point anchor, double zoom, double hfov, double vfov, double pitch, double roll)
+    {
+        if (_frame is null) return;
+        try
+        {
+            using var renderer = new CameraPreviewRenderer((int)view.Width, (int)view.Height, _frame.Width, _frame.Height, _frame.RowBytes,
+                (float)hfov, (float)vfov, (float)pitch, (float)roll);
+            using var frame = renderer.Render(_frame.GetPixels(), anchor.X, anchor.Y, zoom);
+            view.Source = new Bitmap(Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque, frame.GetPlanePointer(0),
+                new PixelSize(frame.Width, frame.Height), new Vector(96, 96), frame.GetPlaneStride(0));
+        }
+        catch (Exception e)
+        {
+            Logger.Log($"Framing view could not be rendered: {e.Message}", logToErrorStream: true);
+        }
+    }
+
+    private static Image ViewImage() => new() { Width = 320, Height = 180, Stretch = Stretch.Uniform };
 
     private static Control WithAuto(Control row, Border chip) =>
         new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12, Children = { row, chip.Col(1) } };

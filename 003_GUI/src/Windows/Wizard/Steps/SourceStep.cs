@@ -1593,9 +1593,9 @@ public sealed class SourceStep : WizardStep
     private void UpdateCalibrationLabels()
     {
         if (_calibLeft.Label is not null)
-            _calibLeft.Label.Text = _splitCalib ? Strings.SourceCalibrationLeftLabel : Strings.SourceCalibrationLabel;
+            _calibLeft.Label.Text = (_splitCalib ? Strings.SourceCalibrationLeftLabel : Strings.SourceCalibrationLabel).ToUpper(CultureInfo.CurrentCulture);
         if (_calibRight.Label is not null)
-            _calibRight.Label.Text = Strings.SourceCalibrationRightLabel;
+            _calibRight.Label.Text = Strings.SourceCalibrationRightLabel.ToUpper(CultureInfo.CurrentCulture);
     }
 
     // Picker result for one slot: a listed calibration, or "custom", which

@@ -286,7 +286,6 @@ public sealed class SetupStep : WizardStep
             var done = PresetLoad.DoneSteps(load);
 
             // Clear the cached source info so it is recomputed.
-            GlobalVariableHolder.SeededPolygonMode = null;
             GlobalVariableHolder.SourceFps = null;
             GlobalVariableHolder.SourceWidth = null;
             GlobalVariableHolder.SourceHeight = null;
