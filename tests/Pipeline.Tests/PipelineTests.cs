@@ -173,6 +173,31 @@ public sealed class PipelineTests(MediaFixture media) : IClassFixture<MediaFixtu
     }
 
     [Fact]
+    public void AutoAlignmentRecoversPitchAndRollFromTheMarkingAndManualValuesWin()
+    {
+        // The field seen from 30 m behind and 10 m above the near touchline centre, turned 5°, as the
+        // renderer reads it: texture = Rx(roll)·Rz(pitch)·Ry(yaw)·world on a 180° cylinder of 1920×640.
+        var (p, r, yaw) = (12 * Math.PI / 180, 4 * Math.PI / 180, 5 * Math.PI / 180);
+        var polygon = new PlayingField().PolygonPoints.Select(f =>
+        {
+            var (x, y, z) = (f.y + 30, -10.0, -f.x);
+            (x, z) = (x * Math.Cos(yaw) + z * Math.Sin(yaw), z * Math.Cos(yaw) - x * Math.Sin(yaw));
+            (x, y) = (x * Math.Cos(p) - y * Math.Sin(p), x * Math.Sin(p) + y * Math.Cos(p));
+            (y, z) = (y * Math.Cos(r) - z * Math.Sin(r), y * Math.Sin(r) + z * Math.Cos(r));
+            return ((0.5 - Math.Atan2(z, x) / Math.PI) * 1920, (0.5 - y / Math.Sqrt(x * x + z * z) / (Math.PI / 3)) * 640);
+        }).ToArray();
+        var o = PipelineOptions.CreateBasic();
+
+        var (pitch, roll) = PipelineBuilderCommon.ResolveCameraOrientation(o, polygon, (1920, 640));
+        Assert.Equal(12, pitch, 1.0);
+        Assert.Equal(4, roll, 1.0);
+        (o.CameraPitchDegrees, o.CameraRollDegrees) = (-3, 2);
+        Assert.Equal((-3.0, 2.0), PipelineBuilderCommon.ResolveCameraOrientation(o, polygon, (1920, 640)));
+        (o.CameraPitchDegrees, o.EnableAutoCameraAlignment) = (null, false);
+        Assert.Equal((0.0, 2.0), PipelineBuilderCommon.ResolveCameraOrientation(o, polygon, (1920, 640)));
+    }
+
+    [Fact]
     public async Task StitchWritesTheViewOfTwoClips()
     {
         var o = PipelineOptions.CreateStitch();

@@ -139,7 +139,8 @@ public class TimestampSyncTests : StitchRun, IClassFixture<Cameras>
         Assert.Contains("[builder] timestamp synchronization enabled", log);
         var pairs = int.Parse(Regex.Matches(log, @"processed=(\d+)")[^1].Groups[1].Value);
         var frames = Probe("live.mp4", "stream=r_frame_rate,nb_read_frames -select_streams v").Split(',', '/').Select(int.Parse).ToArray();
-        Assert.Equal(pairs, frames[2]);
+        // One frame per pair; the last left frame may find no right partner before the cutoff.
+        Assert.InRange(frames[2], pairs - 1, pairs);
         Assert.InRange(pairs * frames[1] / (double)frames[0], 1.9, 2.1);
     }
 }

@@ -60,7 +60,7 @@ internal static class BasicPipelineBuilder
                     inputResolution,
                     cancellationToken)?
                 .ToArray();
-            var (pitchDegrees, rollDegrees) = PipelineBuilderCommon.ResolveCameraOrientation(options, fieldPolygon);
+            var (pitchDegrees, rollDegrees) = PipelineBuilderCommon.ResolveCameraOrientation(options, fieldPolygon, inputResolution);
             logger($"[builder] camera orientation resolved to pitch={pitchDegrees:0.##} roll={rollDegrees:0.##}");
 
             var (defaultZoomAtNearDistance, defaultZoomAtFarDistance) = PipelineBuilderCommon.GetDefaultZoom(ProcessingMode.Basic, inputResolution, options.Sport, true);

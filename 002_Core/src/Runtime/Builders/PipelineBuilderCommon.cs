@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Core.ML;
@@ -89,9 +90,42 @@ public static class PipelineBuilderCommon
         }
     }
 
-    /// <summary>The manual pitch and roll when set, else level.</summary>
-    public static (double pitch, double roll) ResolveCameraOrientation(PipelineOptions options, (double X, double Y)[]? polygon) =>
-        (options.CameraPitchDegrees ?? 0, options.CameraRollDegrees ?? 0);
+    /// <summary>
+    /// The manual pitch and roll when set, else with auto alignment the tilt that levels the marked
+    /// field (polygon in pixels of <paramref name="resolution"/>), else level.
+    /// </summary>
+    public static (double pitch, double roll) ResolveCameraOrientation(PipelineOptions options, (double X, double Y)[]? polygon,
+        (int Width, int Height) resolution)
+    {
+        var (pitch, roll) = options.EnableAutoCameraAlignment ? EstimateCameraTilt(options, polygon, resolution) : (0, 0);
+        return (options.CameraPitchDegrees ?? pitch, options.CameraRollDegrees ?? roll);
+    }
+
+    /// <summary>
+    /// Texture rays as the renderer reads them (CameraClamp): texture = Rx(roll)·Rz(-pitch param)·world.
+    /// Each field line spans a plane with the camera; the touchlines' planes meet in their
+    /// direction, the cross lines' (i, 9 - i) in theirs, and the two give the field's up, which is
+    /// (sin p, cos p cos roll, cos p sin roll) with p = -pitch. Degenerate or implausible → level.
+    /// </summary>
+    private static (double pitch, double roll) EstimateCameraTilt(PipelineOptions options, (double X, double Y)[]? polygon, (int Width, int Height) size)
+    {
+        if (polygon is not { Length: 10 } || size.Width <= 0 || size.Height <= 0)
+            return (0, 0);
+        var (hfov, vfov) = ResolveCameraFov(options, options.Mode, size);
+        var a = hfov * Math.PI / 180;
+        var h = vfov > 0 ? vfov * Math.PI / 180 : a * size.Height / size.Width;
+        var t = polygon.Select(p => (a * (0.5 - p.X / size.Width), (1 - p.Y / size.Height) * h - h / 2))
+            .Select(p => new Vector3((float)Math.Cos(p.Item1), (float)p.Item2, (float)Math.Sin(p.Item1))).ToArray();
+        var lines = Enumerable.Range(0, 5).Select(i => Vector3.Cross(t[i], t[9 - i])).ToArray();
+        var up = Vector3.Normalize(Vector3.Cross(Vector3.Cross(PairSum(t[..5]), PairSum(t[5..])), PairSum(lines)));
+        up = up.Y < 0 ? -up : up;
+        var (pitch, roll) = (-Math.Asin(up.X) * 180 / Math.PI, Math.Atan2(up.Z, up.Y) * 180 / Math.PI);
+        return Math.Abs(pitch) <= 60 && Math.Abs(roll) <= 30 ? (pitch, roll) : (0, 0);
+
+        // Sum of the ordered pairs' cross products: the common normal of vectors in one plane.
+        static Vector3 PairSum(Vector3[] v) =>
+            v.SelectMany((x, i) => v.Skip(i + 1).Select(y => Vector3.Cross(x, y))).Aggregate(Vector3.Zero, (s, c) => s + c);
+    }
 
     /// <summary>Zoom at the near and far distance; the track stages' defaults.</summary>
     public static (double zoomNear, double zoomFar) GetDefaultZoom(ProcessingMode mode, (int Width, int Height) resolution, Sport sport, bool variableZoom) => (1.2, 2.0);

@@ -112,7 +112,7 @@ internal static class StitchPipelineBuilder
             null,
             stitchedResolution,
             cancellationToken)?.ToArray();
-        var (pitchDegrees, rollDegrees) = PipelineBuilderCommon.ResolveCameraOrientation(options, fieldPolygon);
+        var (pitchDegrees, rollDegrees) = PipelineBuilderCommon.ResolveCameraOrientation(options, fieldPolygon, stitchedResolution);
         logger($"[builder] camera orientation resolved to pitch={pitchDegrees:0.##} roll={rollDegrees:0.##}");
         var (defaultMinZoomFactor, defaultMaxZoomFactor) = PipelineBuilderCommon.GetDefaultZoom(ProcessingMode.Stitch, stitchedResolution, options.Sport, true);
         // A null, zero or negative override falls back to the sport and resolution default.

@@ -226,7 +226,7 @@ public sealed class FramingStep : WizardStep
             : Strings.FramingDefaultsSingle(Strings.SportName(o.Sport), defaultLow);
 
         var polygon = o.FieldPolygonPoints is { } points ? [.. points] : (ValueTuple<double, double>[]?)null;
-        var (pitch, roll) = PipelineBuilderCommon.ResolveCameraOrientation(o, polygon);
+        var (pitch, roll) = PipelineBuilderCommon.ResolveCameraOrientation(o, polygon, Resolution());
         RenderView(_lowView, _preview.LowAnchor, low, hfov, vfov, pitch, roll);
         _highView.IsVisible = variable && !isFixed;
         if (_highView.IsVisible) RenderView(_highView, _preview.HighAnchor, high, hfov, vfov, pitch, roll);
