@@ -23,9 +23,13 @@ public sealed class Headless : IDisposable
         // and ffmpeg come from the checkout; presets, the session and app state go to a home of the test run.
         RuntimeHelpers.RunClassConstructor(typeof(WorkerRunnerTests).TypeHandle);
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("gui-home").FullName);
+        // The update check asks a closed loopback port, unless a test serves a signal.
+        Environment.SetEnvironmentVariable("UPDATE_SIGNAL_BASE_URL", ClosedPort);
         NativeLibraryLoader.ConfigurePath(Path.Combine(Root, "dev_runtime", "mio"));
         FFmpegUtils.Configure(Path.Combine(Root, "dev_runtime", "mio", "ffmpeg"));
     }
+
+    public const string ClosedPort = "http://127.0.0.1:9/";
 
     private static string SourceFolder([CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
 

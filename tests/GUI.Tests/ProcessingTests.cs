@@ -244,7 +244,7 @@ public class ProcessingTests(Headless ui)
         }
         finally
         {
-            Environment.SetEnvironmentVariable("UPDATE_SIGNAL_BASE_URL", null);
+            Environment.SetEnvironmentVariable("UPDATE_SIGNAL_BASE_URL", Headless.ClosedPort);
             server.Kill();
         }
     });
