@@ -19,6 +19,8 @@ public class App : Application
         Name = "Autocam";
         // SimpleTheme is the only style added here, so controls rely on it for their default look.
         Styles.Add(new SimpleTheme());
+        // The palette is dark, so the base theme's own parts (tooltips, scroll bars) follow it.
+        RequestedThemeVariant = ThemeVariant.Dark;
     }
 
     public override void OnFrameworkInitializationCompleted()

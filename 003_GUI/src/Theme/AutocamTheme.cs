@@ -30,12 +30,6 @@ public sealed class AutocamTheme : Styles
         text.Setters.Add(new Setter(TextBlock.ForegroundProperty, Palette.TextBrush));
         Add(text);
 
-        // Tooltips take a dark surface: the light default would hide the light text set above.
-        Style tips = new(x => x.Is<ToolTip>());
-        tips.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, Palette.SurfaceHighBrush));
-        tips.Setters.Add(new Setter(TemplatedControl.BorderBrushProperty, Palette.LineBrush));
-        Add(tips);
-
         Style inputs = new(x => x.Is<TextBox>());
         // Selection uses the 25% green so selected text stays readable; the caret uses solid
         // green.

@@ -60,8 +60,6 @@ public class WizardWindow : Window, IWizardHost
     {
         Styles.Add(AutocamTheme.Instance);
         Styles.Add(AcStyles.Instance);
-        // The palette is dark, so the base theme's own parts (tooltips, scroll bars) follow it.
-        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
         Title = "AlraLia Autocam " + EnvironmentResolver.AppVersion;
         Icon = AppIcon.Load();
         Width = 1180;
