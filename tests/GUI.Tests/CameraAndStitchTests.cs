@@ -14,6 +14,8 @@ using GUI.Windows.Wizard;
 using GUI.Windows.Wizard.Steps;
 using Nornevia;
 
+using static GUI.Tests.Headless;
+
 namespace GUI.Tests;
 
 /// <summary>
@@ -159,12 +161,6 @@ public class CameraAndStitchTests(Headless ui)
         T? found = default;
         await Until(() => (found = root.GetLogicalDescendants().OfType<T>().FirstOrDefault(match)) is not null);
         return found!;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var watch = Stopwatch.StartNew(); !condition(); await Task.Delay(50))
-            if (watch.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException();
     }
 
     /// <summary>A wizard host that keeps the toasts and the open modal.</summary>

@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using GUI.Controls;
 using Nornevia;
 
 namespace GUI.Tests;
@@ -39,6 +43,20 @@ public sealed class Headless : IDisposable
     public Task Run(Func<Task> body) => _session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
     public void Dispose() => _session.Dispose();
+
+    public static bool Shows(Control control, string text) => control.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
+
+    public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().First(match ?? (_ => true));
+
+    public static void Click(Control root, string text) => Find<AcButton>(root, b => b.Text == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Waits up to 30 s on the UI thread for a condition.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 600 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
 }
 
 [CollectionDefinition("Headless")]

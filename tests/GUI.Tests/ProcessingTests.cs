@@ -13,6 +13,8 @@ using GUI.Windows.Wizard;
 using GUI.Windows.Wizard.Steps;
 using Nornevia;
 
+using static GUI.Tests.Headless;
+
 namespace GUI.Tests;
 
 /// <summary>
@@ -65,22 +67,9 @@ public class ProcessingTests(Headless ui)
         public void NotifyInputSourceChanged() { }
     }
 
-    private static bool Shows(Control control, string text) => control.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
-
-    private static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
-        root.GetLogicalDescendants().OfType<T>().First(match ?? (_ => true));
-
-    private static void Click(Control root, string text) => Find<AcButton>(root, b => b.Text == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     private static void Press(Control target, params Key[] keys)
     {
         foreach (var key in keys) target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 600 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 
     private static ProcessingView View(ProcessingQueue queue, TaskCompletionSource<ProcessingRunStatus> finished, Action stop) =>

@@ -13,6 +13,8 @@ using GUI.Windows.Wizard;
 using GUI.Windows.Wizard.Steps;
 using Nornevia;
 
+using static GUI.Tests.Headless;
+
 namespace GUI.Tests;
 
 /// <summary>
@@ -60,21 +62,9 @@ public class WizardStepTests(Headless ui)
         GlobalVariableHolder.SeededPolygonMode = null;
     }
 
-    private static bool Shows(Control control, string text) => control.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control => root.GetLogicalDescendants().OfType<T>().First(match);
-
-    private static void Click(Control root, string text) => Find<AcButton>(root, b => b.Text == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     private static void Press(Control target, Key key, int times = 1)
     {
         for (int i = 0; i < times; i++) target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 
     private static byte[] Png(Image view)
