@@ -129,7 +129,7 @@ loop_seek(Gst.SeekFlags.FLUSH); feed.set_state(Gst.State.PLAYING)
 factory = GstRtspServer.RTSPMediaFactory(shared=True)
 # Sender reports (RTCP, the stream's clock anchors for timestamp sync) every half second from the start.
 factory.connect('media-configure', lambda f, m: m.connect('prepared', lambda m: [m.get_stream(i).get_rtpsession().set_property('rtcp-min-interval', 500000000) for i in range(m.n_streams())]))
-factory.set_launch('( intervideosrc channel=live ! videoconvert ! x264enc tune=zerolatency speed-preset=ultrafast key-int-max=25 ! rtph264pay name=pay0 pt=96 config-interval=1 )')
+factory.set_launch('( intervideosrc channel=live ! videorate ! video/x-raw,framerate=25/1 ! videoconvert ! x264enc tune=zerolatency speed-preset=ultrafast key-int-max=25 ! rtph264pay name=pay0 pt=96 config-interval=1 )')
 perms = GstRtspServer.RTSPPermissions()
 perms.add_role_from_structure(Gst.Structure.from_string('user, media.factory.access=(boolean)true, media.factory.construct=(boolean)true')[0])
 factory.set_permissions(perms)
