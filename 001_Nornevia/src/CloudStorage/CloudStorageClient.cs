@@ -147,7 +147,7 @@ public sealed partial class CloudStorageClient
     {
         var body = new Dictionary<string, object?>();
         // Empty lists are left out of the body rather than sent as empty arrays.
-        if (parts.Length != 0) body["parts"] = parts.Select(p => new { p.Number, p.Size, p.Duration });
+        if (parts.Length != 0) body["parts"] = parts.Select(p => new { number = p.Number, size = p.Size, duration = p.Duration });
         if (uploaded.Length != 0) body["uploaded"] = uploaded;
         if (skipped.Length != 0)  body["skipped"]  = skipped;
         var answer = await Send(HttpMethod.Post, $"/assets/{assetId}/declare", body, ct);
