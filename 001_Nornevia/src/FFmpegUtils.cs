@@ -205,7 +205,8 @@ public static class FFmpegUtils
             return $"Argument error in {nameof(SaveVideoSnapshotAsync)}: url is null.";
         if (string.IsNullOrWhiteSpace(outputImagePath))
             return $"Argument error in {nameof(SaveVideoSnapshotAsync)}: {nameof(outputImagePath)} is null.";
-        Directory.CreateDirectory(Path.GetDirectoryName(outputImagePath) ?? string.Empty);
+        if (Path.GetDirectoryName(outputImagePath) is { Length: > 0 } outputImageDirectory)
+            Directory.CreateDirectory(outputImageDirectory);
         NumberFormatInfo format = new() { NumberDecimalSeparator = "." };
         // Zero means no -ss option at all. The custom NumberFormatInfo forces a dot separator
         // whatever the current culture.
@@ -294,7 +295,8 @@ public static class FFmpegUtils
             return $"Argument error in {nameof(DownloadAndCombineAsync)}: {nameof(partsFilePath)} is null.";
         if (string.IsNullOrWhiteSpace(outputFilePath))
             return $"Argument error in {nameof(DownloadAndCombineAsync)}: {nameof(outputFilePath)} is null.";
-        Directory.CreateDirectory(Path.GetDirectoryName(outputFilePath) ?? string.Empty);
+        if (Path.GetDirectoryName(outputFilePath) is { Length: > 0 } outputFileDirectory)
+            Directory.CreateDirectory(outputFileDirectory);
         // FFmpeg writes `-progress` key=value lines to this file periodically.
         string tempProgressFilePath = Path.GetTempFileName();
         // The initial zero lets the receiver show a started state before FFmpeg produces any
