@@ -64,7 +64,7 @@ public class MediaEncoder : IDisposable
     /// The caller's buffer may be reused after this returns, so the bytes are copied first. size
     /// must not exceed the bytes readable at ptr.
     /// </summary>
-    private static unsafe void EnqueueData(BlockingCollection<(byte[] Data, int Size, double Timestamp)> queue, IntPtr ptr, int size, double timestamp)
+    private unsafe void EnqueueData(BlockingCollection<(byte[] Data, int Size, double Timestamp)> queue, IntPtr ptr, int size, double timestamp)
     {
         // Copy data from pointer to byte array before adding to queue
         byte[] copy = new byte[size];
@@ -73,7 +73,7 @@ public class MediaEncoder : IDisposable
             Buffer.MemoryCopy((void*)ptr, dest, size, size);
         }
 
-        queue.Add((copy, size, timestamp));
+        queue.Add((copy, size, timestamp), Cts.Token);
     }
 
     private void ProcessQueues(CancellationToken token)
