@@ -119,15 +119,11 @@ public abstract class OnnxModel : IDisposable
                     {
                         using var cudaOptions = new OrtCUDAProviderOptions();
                         cudaOptions.UpdateOptions(epOpts);
-                        var sessionWithCuda = SessionOptions.MakeSessionOptionWithCudaProvider(cudaOptions);
-                        sessionOptions.Dispose();
-                        sessionOptions = sessionWithCuda;
+                        sessionOptions.AppendExecutionProvider_CUDA(cudaOptions);
                     }
                     else
                     {
-                        var sessionWithCuda = SessionOptions.MakeSessionOptionWithCudaProvider(0);
-                        sessionOptions.Dispose();
-                        sessionOptions = sessionWithCuda;
+                        sessionOptions.AppendExecutionProvider_CUDA(0);
                     }
                 }
                 else if (!IsBuiltInProvider(epName))
