@@ -156,7 +156,7 @@ public class YoloV6ObjectDetector : OnnxModel
     }
 
     /// <summary>
-    /// Polygons with three or fewer points are dropped; an empty result becomes null so the filter
+    /// Polygons with fewer than three points are dropped; an empty result becomes null so the filter
     /// is skipped instead of rejecting everything.
     /// </summary>
     static (double x, double y)[][]? NormalizePolygons(IReadOnlyList<IReadOnlyList<(double x, double y)>>? polygons)
@@ -167,7 +167,7 @@ public class YoloV6ObjectDetector : OnnxModel
         List<(double x, double y)[]> normalized = new(polygons.Count);
         foreach (IReadOnlyList<(double x, double y)>? polygon in polygons)
         {
-            if (polygon == null || polygon.Count <= 3)
+            if (polygon == null || polygon.Count < 3)
                 continue;
 
             normalized.Add(polygon.ToArray());
