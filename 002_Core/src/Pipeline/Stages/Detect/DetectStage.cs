@@ -96,6 +96,8 @@ public abstract class DetectStage : PipelineStage
 
 		try
 		{
+			await OnStartedAsync(cancellationToken).ConfigureAwait(false);
+
 			while (true)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
