@@ -180,7 +180,9 @@ public sealed class DrawDetection : DrawElement
 	private static bool TryGetDetection(DrawContext context, out DetectionBox detection)
 	{
 		// Prefer an explicit Detection property when the context exposes one.
-		if (DetectionProperty?.GetValue(context) is DetectionBox debugDetection)
+		if (DetectionProperty is not null
+			&& DetectionProperty.DeclaringType?.IsInstanceOfType(context) == true
+			&& DetectionProperty.GetValue(context) is DetectionBox debugDetection)
 		{
 			detection = debugDetection;
 			return true;
