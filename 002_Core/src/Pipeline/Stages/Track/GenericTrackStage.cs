@@ -24,7 +24,7 @@ public class GenericTrackStage : TrackStage {
 
 	protected readonly PointMapper _fieldPointMapper;
 	protected readonly (double x, double y) _cameraFieldPoint;
-	protected (double x, double y) _lastKnownBallLocation;
+	protected (double x, double y) _lastKnownBallLocation = (double.NaN, double.NaN);
 	double _smoothedZoomFactor;
 	readonly double _nearDistance;
 	readonly double _farDistance;
@@ -168,9 +168,8 @@ public class GenericTrackStage : TrackStage {
 
 	double CalculateZoomFactor((double x, double y) ballLocation, out double ballDistance) {
 		ballDistance = GeometryTools.Distance(_cameraFieldPoint, ballLocation);
-		// The distance is NaN while no location has been mapped, because the default location is
-		// (0, 0), only when the camera point is also unset... so check finiteness rather than
-		// relying on a sentinel.
+		// The distance is NaN while no location has been mapped, because the location starts as
+		// (NaN, NaN), so check finiteness rather than relying on a sentinel.
 		if (double.IsNaN(ballDistance) || double.IsInfinity(ballDistance)) {
 			ballDistance = double.NaN;
 			return _smoothedZoomFactor;
