@@ -95,6 +95,7 @@ namespace Core.Utils.Update
             string payloadFile = Path.Combine(workDir, UpdateApplier.PayloadFileName);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             UpdateApplier.Helper? helper = null;
+            bool helperStarted = false;
 
             // store changes to temp directory
             try
@@ -144,6 +145,7 @@ namespace Core.Utils.Update
                 {
                     log?.Invoke("* installing update " + newVersion + ", log: " + helper.LogPath);
                     Core.Utils.Process.ProcessRunner.StartDetached(helper.Executable, helper.Args);
+                    helperStarted = true;
 
                     // Wait until the installer has started
                     if (helper.StartMarker != null)
@@ -172,6 +174,11 @@ namespace Core.Utils.Update
             catch (Exception ex)
             {
                 log?.Invoke("* update failed: " + ex.Message);
+                if (helperStarted)
+                {
+                    ui.Failed("The installer was started but did not report back. It may still be running; let it finish before updating again.");
+                    return false;
+                }
                 TryDelete(payloadFile);
                 UpdateApplier.DiscardStage(helper?.Stage);
                 ui.Failed("The update could not be installed. Autocam was not changed.");
