@@ -195,8 +195,8 @@ namespace GUI.Common
             if (OperatingSystem.IsMacOS())
             {
                 // Add-or-replace, so an existing item is updated in place rather than duplicated.
-                int exit = RunSecurity(["add-generic-password", "-U",
-                    "-s", KeychainService, "-a", ip, "-w", password], out _);
+                int exit = RunSecurityFromInput(["add-generic-password", "-U",
+                    "-s", KeychainService, "-a", ip, "-w", password]);
                 // Throwing here makes Save log the failure and skip the index update, so no entry
                 // exists without a password behind it.
                 if (exit != 0) throw new InvalidOperationException($"the keychain rejected the item");
@@ -270,6 +270,37 @@ namespace GUI.Common
         private static string PasswordFilePath(string ip) =>
             Path.Combine(EnvironmentResolver.AutocamPersistentPath,
                 $"camera_pw_{ip.Replace(':', '_')}.txt");
+
+        /// <summary>
+        /// Runs /usr/bin/security in interactive mode and writes this command to its standard input,
+        /// so the arguments stay off the command line. Returns nonzero when the tool reports an error.
+        /// </summary>
+        private static int RunSecurityFromInput(string[] args)
+        {
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = "/usr/bin/security",
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            startInfo.ArgumentList.Add("-i");
+
+            using var process = Process.Start(startInfo)
+                ?? throw new InvalidOperationException("could not start /usr/bin/security");
+            // Each argument is double-quoted with backslash and quote escaped, so it is read as one
+            // argument by the tool's command parser.
+            process.StandardInput.Write(string.Join(" ", args.Select(a =>
+                "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")) + "\n");
+            process.StandardInput.Close();
+            process.StandardOutput.ReadToEnd();
+            string error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            // In interactive mode a failed command may still exit 0, so an error message counts
+            // as failure.
+            return process.ExitCode != 0 ? process.ExitCode : (error.Trim().Length > 0 ? 1 : 0);
+        }
 
         /// <summary>
         /// Runs /usr/bin/security with these arguments and returns its exit code and standard output.
