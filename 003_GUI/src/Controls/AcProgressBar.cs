@@ -131,6 +131,11 @@ public class AcProgressBar : UserControl
 
         // Hidden controls must not run animations, and the sweep must not survive its control.
         DetachedFromVisualTree += (_, _) => StopSweep();
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (_isIndeterminate && IsVisible && !_suspended)
+                StartSweep();
+        };
         PropertyChanged += (_, e) =>
         {
             if (e.Property != IsVisibleProperty)
