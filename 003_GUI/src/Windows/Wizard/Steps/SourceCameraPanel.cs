@@ -1039,7 +1039,7 @@ public sealed class SourceCameraPanel : UserControl
             try
             {
                 var urls = new List<string>();
-                foreach (var file in checkedFiles)
+                foreach (var file in checkedFiles.ToList())
                 {
                     var (videoUrl, urlError) = await client.GetVideoUrlAsync(file);
                     // A recording whose URL cannot be resolved is logged and skipped. The import
