@@ -96,6 +96,7 @@ internal class Program
         }
 
         ICameraClient camera = new ReolinkClient();
+        bool restoreRecording = false;
 
         try
         {
@@ -134,6 +135,7 @@ internal class Program
             {
                 return;
             }
+            restoreRecording = recordingEnabled;
 
             var snapWatch = System.Diagnostics.Stopwatch.StartNew();
 
@@ -283,6 +285,10 @@ internal class Program
         }
         finally
         {
+            if (restoreRecording)
+            {
+                ErrorOccurred(await camera.SetRecordingEnabledAsync(true, CancellationToken.None));
+            }
             cts.Dispose();
         }
 
