@@ -169,7 +169,7 @@ public class ReolinkAuthenticator
     {
         if (!string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password))
         {
-            return $"&user={Username}&password={Password}";
+            return $"&user={Uri.EscapeDataString(Username)}&password={Uri.EscapeDataString(Password)}";
         }
         else
         {
@@ -186,7 +186,7 @@ public class ReolinkAuthenticator
             return false;
         }
 
-        byte[] publicKeyBytes = serverCertificate.GetPublicKey();
+        byte[] publicKeyBytes = serverCertificate.PublicKey.ExportSubjectPublicKeyInfo();
 
         if (publicKeyBytes == null)
         {
