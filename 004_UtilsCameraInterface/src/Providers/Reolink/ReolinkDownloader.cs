@@ -94,7 +94,7 @@ public class ReolinkDownloader
 		IProgress<ProgressInfo>? progress,
 		CancellationToken cancellationToken)
 	{
-		string outputFileName;
+		string outputFileName = string.Empty;
 		// A single clip keeps its camera name. Several clips get a name covering their span, for
 		// example "..._20240101_080000_to_20240101_093000.mp4", where the second stamp is the last
 		// clip's EndTime.
@@ -102,7 +102,7 @@ public class ReolinkDownloader
 		{
 			outputFileName = Path.GetFileName(files.First().Name);
 		}
-		else
+		else if (files.Count > 1)
 		{
 			var firstStart = files.First().StartTime.ToString("yyyyMMdd_HHmmss");
 			var lastStartTime = files.Last().EndTime.ToString("yyyyMMdd_HHmmss");
@@ -238,6 +238,7 @@ public class ReolinkDownloader
 		// Every task starts at once, but only maxConcurrency of them pass this gate at a time.
 		var semaphore = new SemaphoreSlim(maxConcurrency);
 		var downloadTasks = new List<Task>();
+		string? firstError = null;
 
 		// throttle and wait - kind of wait all but runs maxConcurrency in parallel
 		foreach (var file in files)
@@ -272,11 +273,12 @@ public class ReolinkDownloader
 					}
 					throw; // Re-throw to let caller know the operation was cancelled.
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
 					lock (currentProgressInfo)
 					{
 						currentProgressInfo.FilesFailed++;
+						firstError ??= ex.Message.Trim();
 					}
 				}
 				finally
@@ -296,7 +298,7 @@ public class ReolinkDownloader
 		// Final progress report is handled within the loop or in finally blocks of each task.
 		// If cancellation occurs midway, some files might be marked as failed.
 
-		return null;
+		return firstError;
 	}
 
 	private async Task DownloadAsyncWithRetry(VideoFile file, string destinationPath,
