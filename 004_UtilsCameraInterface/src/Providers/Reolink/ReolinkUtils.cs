@@ -260,9 +260,9 @@ namespace Utils.CameraInterface.Providers.Reolink
             int rtspPort = 554;
             string previewChannel = "01";
             string stream = "main"; // main or sub
-            // Credentials are placed in the URL as they are, without escaping, so characters such
-            // as @ or : in them change how the URL parses.
-            string url = $"rtsp://{_auth.Username}:{_auth.Password}@{_auth.Ip}:{rtspPort}/Preview_{previewChannel}_{stream}";
+            // Credentials are percent-escaped before being placed in the URL, so characters such
+            // as @ or : in them do not change how the URL parses.
+            string url = $"rtsp://{Uri.EscapeDataString(_auth.Username ?? string.Empty)}:{Uri.EscapeDataString(_auth.Password ?? string.Empty)}@{_auth.Ip}:{rtspPort}/Preview_{previewChannel}_{stream}";
             return (url, null);
         }
 
