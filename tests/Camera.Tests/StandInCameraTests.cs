@@ -9,7 +9,7 @@ namespace Camera.Tests;
 /// <summary>Runs stubs/camera on its own loopback address (ports 80 and 554 need root).</summary>
 public sealed class StandInCamera : IDisposable
 {
-    public const string Address = "127.0.0.42", Password = "test-pw";
+    public const string Address = "127.0.0.42", Password = "te/st&pw@1"; // /, & and @ must reach the camera escaped, in queries and in the RTSP address
     readonly Process _process;
 
     public StandInCamera()

@@ -127,6 +127,25 @@ public class NativeMediaTests
     }
 
     [Fact]
+    public async Task CancelledEncoderRefusesFramesInsteadOfBlockingTheProducer()
+    {
+        using var cts = new CancellationTokenSource();
+        var encoder = new MediaEncoder(Path.Combine(TestMedia.Dir, "cancelled.mp4"), "bgra", H, W, 25, 1_000_000, hasAudio: false, cancellationToken: cts.Token);
+        var frame = Marshal.AllocHGlobal(W * H * 4);
+        try
+        {
+            cts.Cancel();
+            // More frames than the queue holds: once nothing takes them, only the token can free the producer.
+            var producer = Task.Run(() => { for (int i = 0; i < 10; i++) encoder.EnqueueVideoData(frame, W * H * 4, i / 25.0); });
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => producer.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(frame);
+        }
+    }
+
+    [Fact]
     public void ImageConverterRoundTripKeepsPattern()
     {
         var bgra = new byte[W * H * 4];
