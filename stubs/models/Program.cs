@@ -1,4 +1,4 @@
-// Stand-in for the ball and keypoint detector weights, which cannot be had (D10). Writes two tiny
+// Stand-in for the ball and keypoint detector weights, which cannot be had. Writes two tiny
 // ONNX models with the signatures Core's ML code expects:
 //  - ball_detector.onnx: YOLOv6 signature, images float [B,3,H,W] -> outputs float [B,1,6] rows
 //    [cx, cy, w, h, class, score]; it finds the brightest pixel (score = its mean RGB).

@@ -1,4 +1,4 @@
-// Stand-in for the external stitcher program that the GUI's "Prepare stitching" runs (SourceStep, D13).
+// Stand-in for the external stitcher program that the GUI's "Prepare stitching" runs (SourceStep).
 // Arguments: left right (--calib p | --calibs l r) --json_output J --image_output I --maps_output M --ffmpeg F
 // --cyren C --events [--offset_left x --offset_right y]. It probes both inputs with the ffprobe beside F, writes
 // side-by-side panorama maps (M: .npz with wh.npy int32 [w, h] and maps.npy float32 w*h*5: left x/y, right x/y,
