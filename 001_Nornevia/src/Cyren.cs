@@ -191,7 +191,7 @@ public static unsafe partial class Cyren
         }
 
         // Render contexts leave IsStitch false and every stitch field at zero.
-        var context = new CyrenContext(handle)
+        return new CyrenContext(handle)
         {
             PixFmt = (int)format,
             TexWidth = textureWidth,
@@ -200,7 +200,6 @@ public static unsafe partial class Cyren
             SrcStride1 = srcStride1,
             SrcStride2 = srcStride2
         };
-        return context;
     }
 
     /// <summary>
@@ -238,7 +237,7 @@ public static unsafe partial class Cyren
             throw new InvalidOperationException("cyren_context_create_stitch failed (bad args or coordinate contract violation).");
         }
 
-        var context = new CyrenContext(handle)
+        return new CyrenContext(handle)
         {
             PinnedMaps = maps,
             PixFmt = (int)format,
@@ -259,7 +258,6 @@ public static unsafe partial class Cyren
             RightStride1 = rightStride1,
             RightStride2 = rightStride2
         };
-        return context;
     }
 
     public static void SetOutput(CyrenContext context, int outWidth, int outHeight, int dstStride0, int dstStride1, int dstStride2)
