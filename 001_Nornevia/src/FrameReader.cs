@@ -422,7 +422,7 @@ public partial class FrameReader
 		// Keep the loop open until the first frame is copied, but bound it:
 		// a request that lands in an undecodable hole never sets
 		// obtainedTimestamp and the loop would otherwise run to EOF.
-		int framesSeen = 0;
+		int iterations = 0;
 		byte[]? bytes = null;
 		double obtainedTimestamp = 0.0;
 		if(timestamp != null) {
@@ -434,7 +434,7 @@ public partial class FrameReader
 		// The before-iteration callback counts iterations rather than decoded frames, so the cap
 		// also ends the loop when iterations pass without producing any video data.
 		StartLoop(h, w, pixfmt_out, () => {
-			if(++framesSeen > MaxGetFrameAttempts)
+			if(++iterations > MaxGetFrameAttempts)
 			{
 				log($"[Nornevia.FrameReader.GetFrame] frame cap ({MaxGetFrameAttempts}) reached without a usable frame; giving up");
 				ExitLoop();

@@ -196,7 +196,7 @@ public class VideoPlayer
 
         // Frames decoded but not yet shown, filled by OnDataVideo and drained by OnBeforeLoopIter
         // on the reader thread.
-        var BTQ = new Queue<(IntPtr, double)>();
+        var BitmapQueue = new Queue<(IntPtr, double)>();
         var BitmapIndex = 0;
         var Bitmaps = new List<IntPtr>(8);
         for (int i = 0; i < 8; i++)
@@ -284,7 +284,7 @@ public class VideoPlayer
                             {
                                 Log($"Nornevia.VideoPlayer: seek to {t:F3} failed on a network source - ending loop");
                                 OnNetworkSeekFailed?.Invoke();
-                                BTQ.Clear();
+                                BitmapQueue.Clear();
                                 seek_message.OnRejected?.Invoke("seek failed on a network source");
                                 reader.ExitLoop();
                                 endLoop = true;
@@ -297,7 +297,7 @@ public class VideoPlayer
                                 // jump in timestamps would be slept out or skipped.
                                 Waveplay?.Flush();
                                 Timer_Restart();
-                                BTQ.Clear();
+                                BitmapQueue.Clear();
                                 if (LoopPause)
                                 {
                                     // While paused, this lets exactly one frame from the new
@@ -411,11 +411,11 @@ public class VideoPlayer
             // single frame when stepping while paused.
             while (true)
             {
-                if (endLoop || !BTQ.TryDequeue(out var ctx))
+                if (endLoop || !BitmapQueue.TryDequeue(out var frame))
                 {
                     return;
                 }
-                OnNewFrame_(ctx.Item1, ctx.Item2);
+                OnNewFrame_(frame.Item1, frame.Item2);
                 if (skipUntilNextFrame)
                 {
                     break;
@@ -524,7 +524,7 @@ public class VideoPlayer
             // For file and network sources, a frame is dropped when 8 are already buffered, which
             // matches the 8 bitmap buffers so a queued bitmap is never overwritten. The encoder
             // still receives every frame.
-            if (reader?.IsSourceCaptureDevice() != true && BTQ.Count >= 8)
+            if (reader?.IsSourceCaptureDevice() != true && BitmapQueue.Count >= 8)
             {
                 return;
             }
@@ -537,7 +537,7 @@ public class VideoPlayer
             }
             else
             {
-                BTQ.Enqueue((bitmap, timestamp));
+                BitmapQueue.Enqueue((bitmap, timestamp));
             }
         }
         void OnDataAudio(IntPtr data, UIntPtr size, double timestamp)
