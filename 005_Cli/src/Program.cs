@@ -29,9 +29,9 @@ internal class Program
             LogToStdout: !isWorker,
             LogToStderr: true));
 
-        var exitCode = 0;
+        var exitCode = ExitCode.Success;
         var runCancellation = new CancellationTokenSource();
-        var stopCancellation = new List<PosixSignalRegistration>();
+        var stopSignalRegistrations = new List<PosixSignalRegistration>();
         var runFinished = false;
         var runActive = false;
         var stopHandlerBlocked = false;
@@ -53,7 +53,7 @@ internal class Program
             {
                 Logger.Log($"[cli] stop requested ({context.Signal}); exiting.");
                 Logger.ShutdownAsync().GetAwaiter().GetResult();
-                Environment.Exit(3);
+                Environment.Exit(ExitCode.Canceled);
                 return;
             }
 
@@ -104,7 +104,7 @@ internal class Program
         {
             // Registrations stay alive until the finally block; disposing them restores default
             // signal behaviour.
-            stopCancellation.Add(PosixSignalRegistration.Create(signal, OnStopSignal));
+            stopSignalRegistrations.Add(PosixSignalRegistration.Create(signal, OnStopSignal));
         }
 
         try
@@ -131,7 +131,7 @@ internal class Program
                     // message.
                     WorkerEmit(new { type = "error", message = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message });
                 }
-                return 2;
+                return ExitCode.UsageError;
             }
 
             if (!invocation.IsWorker)
@@ -159,7 +159,7 @@ internal class Program
             {
                 PrintInvocation(invocation.EffectiveFlags);
                 Logger.Log(FlagsCliRequestParser.BuildUsageText(invocation.IncludeHiddenHelp));
-                return 0;
+                return ExitCode.Success;
             }
 
             if (invocation.Command == CliCommandKind.Update)
@@ -170,7 +170,7 @@ internal class Program
                     new ConsoleUpdater(),
                     relaunch: false,
                     log: s => Logger.Log(s));
-                return completed ? 0 : 1;
+                return completed ? ExitCode.Success : ExitCode.Failed;
             }
 
             if (invocation.Command == CliCommandKind.WinMlDownload)
@@ -181,7 +181,7 @@ internal class Program
                 Logger.Log($"[cli] Windows ML execution providers newly installed: {(newlyInstalled.Count > 0 ? string.Join(", ", newlyInstalled) : "none")}");
                 // The exit code follows the failure flag, not the count, so nothing newly
                 // installed still gives 0.
-                return WindowsMlRuntime.EnsureReadyFailed ? 1 : 0;
+                return WindowsMlRuntime.EnsureReadyFailed ? ExitCode.Failed : ExitCode.Success;
             }
 
             if (invocation.Command == CliCommandKind.Activate)
@@ -210,7 +210,7 @@ internal class Program
             if (invocation.Request == null)
             {
                 Logger.Log("[cli] Invalid CLI invocation: missing processing request.");
-                return 2;
+                return ExitCode.UsageError;
             }
             // The output path may hold a stream key, so it is registered for redaction before the
             // flags are printed.
@@ -280,7 +280,7 @@ internal class Program
             {
                 WorkerEmit(new { type = "error", message = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message, detail = ex.ToString() });
             }
-            exitCode = 1;
+            exitCode = ExitCode.Failed;
         }
         finally
         {
@@ -290,7 +290,7 @@ internal class Program
             // on it.
             if (!Volatile.Read(ref stopHandlerBlocked))
             {
-                foreach (var registration in stopCancellation)
+                foreach (var registration in stopSignalRegistrations)
                 {
                     registration.Dispose();
                 }

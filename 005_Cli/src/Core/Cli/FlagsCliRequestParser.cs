@@ -301,11 +301,11 @@ public static class FlagsCliRequestParser
         var configPath = PipelineSettings.GetOptional(cliFlags, "config");
         // A blank or whitespace path counts as no config, and the merge starts from an empty
         // document.
-        var base0 = string.IsNullOrWhiteSpace(configPath)
+        var configFlags = string.IsNullOrWhiteSpace(configPath)
             ? new PipelineSettingsDocument()
             : PipelineSettings.LoadDocument(configPath, PipelineSettingsConfigScope.RunConfig);
         // The CLI document is passed second, so its values override config keys, matching the help
         // text.
-        return PipelineSettings.Merge(base0, cliFlags);
+        return PipelineSettings.Merge(configFlags, cliFlags);
     }
 }
