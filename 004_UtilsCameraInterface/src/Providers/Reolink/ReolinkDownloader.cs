@@ -105,8 +105,8 @@ public class ReolinkDownloader
 		else if (files.Count > 1)
 		{
 			var firstStart = files.First().StartTime.ToString("yyyyMMdd_HHmmss");
-			var lastStartTime = files.Last().EndTime.ToString("yyyyMMdd_HHmmss");
-			outputFileName = $"Reolink_WA_{firstStart}_to_{lastStartTime}.mp4";
+			var lastEndTime = files.Last().EndTime.ToString("yyyyMMdd_HHmmss");
+			outputFileName = $"Reolink_WA_{firstStart}_to_{lastEndTime}.mp4";
 		}
 
 		var outputFilePath = Path.Combine(destinationDirectory, outputFileName);
