@@ -130,7 +130,7 @@ public sealed class CameraPreviewRenderer : IDisposable
         // range CameraClamp allows for this zoom.
         double x = Math.Clamp(targetX, bounds.MinX, bounds.MaxX);
         double y = Math.Clamp(targetY, bounds.MinY, bounds.MaxY);
-        (float panYawDegrees, float panPitchDegrees, float normalizedZoom) = CameraViewMath.ComputeCameraParameters(
+        (float left, float top, float fovDegrees) = CameraViewMath.ComputeCameraParameters(
             new TrackParameters(0, 0d, x, y, zoomFactor, 0d, default, null),
             _outputWidth,
             _outputHeight,
@@ -165,9 +165,9 @@ public sealed class CameraPreviewRenderer : IDisposable
                 _textureStride,
                 0,
                 0,
-                panYawDegrees,
-                panPitchDegrees,
-                normalizedZoom);
+                left,
+                top,
+                fovDegrees);
             return output;
         }
         catch

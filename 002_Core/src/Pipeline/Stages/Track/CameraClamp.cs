@@ -39,13 +39,13 @@ public sealed record CameraClamp(
     /// </summary>
     public (double min, double max, double minV, double maxV) Bounds(double zoom, double uCenter, double vCenter)
     {
-        var camera = CameraViewMath.ComputeCameraFovDegrees(
+        var fovDegrees = CameraViewMath.ComputeCameraFovDegrees(
             TextureWidth,
             TextureHeight,
             (float)Math.Max(zoom, 0.001),
             TextureHorizontalFovDegrees,
             TextureVerticalFovDegrees);
-        var tanHalfFov = Math.Tan(camera * DegreesToRadians * 0.5);
+        var tanHalfFov = Math.Tan(fovDegrees * DegreesToRadians * 0.5);
 
         var min = SolveLowest(u => LeftOk(u, vCenter, tanHalfFov));
         var max = SolveHighest(u => RightOk(u, vCenter, tanHalfFov));
@@ -194,13 +194,13 @@ public sealed record CameraClamp(
         var y = (1 - vCenter) * cylH - cylH * 0.5;
         var dir = new Vec(Math.Cos(x), y, Math.Sin(x)).RotateZ(pitch).Normalized();
         // Degenerates when dir is parallel to world up (0,1,0).
-        var world = new Vec(0, 1, 0).Cross(dir).Normalized();
-        var roof = dir.Cross(world);
-        world = Rodrigues(world, dir, roll);
-        roof = Rodrigues(roof, dir, roll);
+        var right = new Vec(0, 1, 0).Cross(dir).Normalized();
+        var up = dir.Cross(right);
+        right = Rodrigues(right, dir, roll);
+        up = Rodrigues(up, dir, roll);
         // Side axes are scaled so NDC ±1 reaches the frustum edge; horizontal extent includes the
         // output aspect.
-        return new CameraBasis(dir, world * (aspect * tanHalfFov), roof * tanHalfFov, angular, cylH, pitch);
+        return new CameraBasis(dir, right * (aspect * tanHalfFov), up * tanHalfFov, angular, cylH, pitch);
     }
 
     private static Vec Rodrigues(Vec v, Vec k, double rad)
@@ -227,10 +227,10 @@ public sealed record CameraClamp(
         var world = new Vec(Math.Cos(az), (1 - v) * b.CylinderHeight - 0.5 * b.CylinderHeight, Math.Sin(az))
             .RotateZ(b.PitchRad);
         var depth = world.Dot(b.Dir);
-        var rayDen = b.RightScaled.Dot(b.RightScaled);
-        var roofDen = b.UpScaled.Dot(b.UpScaled);
-        var nx = world.Dot(b.RightScaled) / rayDen;
-        var ny = world.Dot(b.UpScaled) / roofDen;
+        var rightDen = b.RightScaled.Dot(b.RightScaled);
+        var upDen = b.UpScaled.Dot(b.UpScaled);
+        var nx = world.Dot(b.RightScaled) / rightDen;
+        var ny = world.Dot(b.UpScaled) / upDen;
         // Points at or behind the camera, or a NaN depth, are flagged invalid and keep unprojected
         // nx, ny.
         return !(depth > 0) ? (nx, ny, false) : (nx / depth, ny / depth, true);
