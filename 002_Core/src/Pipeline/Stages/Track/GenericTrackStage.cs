@@ -91,7 +91,7 @@ public class GenericTrackStage : TrackStage {
 		// The output lags the input by windowSize - 1 frames, so each result describes the oldest
 		// frame of the window while detections after it are already known.
 		long oldestWindowFrameId = SubtractFrameIds(newestWindowFrameId, _windowSize - 1);
-		int oneSecondAheadFrameId = _fps;
+		int oneSecondFrameCount = _fps;
 
 		PruneMetadata(oldestWindowFrameId);
 
@@ -104,10 +104,10 @@ public class GenericTrackStage : TrackStage {
 		// Looks one second either side of the output frame (2 * fps + 1 frames) to place the ball
 		// on the field for zoom.
 		List<DetectionObservation> oneSecondAheadWindowDetections = CollectDetections(
-			SubtractFrameIds(oldestWindowFrameId, oneSecondAheadFrameId),
-			AddFrameIds(oldestWindowFrameId, oneSecondAheadFrameId));
+			SubtractFrameIds(oldestWindowFrameId, oneSecondFrameCount),
+			AddFrameIds(oldestWindowFrameId, oneSecondFrameCount));
 
-		if (TryGetWeightedBallLocation(oneSecondAheadWindowDetections, RadiusWeight(oldestWindowFrameId, oneSecondAheadFrameId), out double oneSecondAheadBallX, out double oneSecondAheadBallY)) {
+		if (TryGetWeightedBallLocation(oneSecondAheadWindowDetections, RadiusWeight(oldestWindowFrameId, oneSecondFrameCount), out double oneSecondAheadBallX, out double oneSecondAheadBallY)) {
 			(double x, double y) imageBallLocation = (oneSecondAheadBallX, oneSecondAheadBallY);
 			(double x, double y) mappedBallLocation = TryMapBallToField(imageBallLocation);
 			if (double.IsFinite(mappedBallLocation.x) && double.IsFinite(mappedBallLocation.y)) {
@@ -190,10 +190,10 @@ public class GenericTrackStage : TrackStage {
 		double limitDeltaSeconds = 1.0 / _fps;
 		// Speeds are divided by zoom, so a 2x crop moves half as fast in normalized units; zoom
 		// below 1 is treated as 1.
-		double inverseZoom = Math.Max(1.0, zoomFactor);
-		double maxSpeed = _maxTargetSpeed / inverseZoom;
-		double maxAcceleration = _maxTargetAcceleration / inverseZoom;
-		double brakeDecel = _brakeDeceleration / inverseZoom;
+		double clampedZoom = Math.Max(1.0, zoomFactor);
+		double maxSpeed = _maxTargetSpeed / clampedZoom;
+		double maxAcceleration = _maxTargetAcceleration / clampedZoom;
+		double brakeDecel = _brakeDeceleration / clampedZoom;
 		var (minX, maxX, minY, maxY) = _cameraClamp?.Bounds(zoomFactor, _smoothedTargetX, _smoothedTargetY)
 			?? (0.0, 1.0, 0.0, 1.0);
 

@@ -127,16 +127,16 @@ public abstract class TrackStage : PipelineStage
                     // Each synthesized id is shifted back by windowSize - 1 from the missed id.
                     // With windowSize 4 and missed id 13 the synthesized id is 10. The drop-set
                     // lookup below uses this shifted id, not the missed id.
-                    long missedId = missedSourceFrameIds[i] - _windowSize + 1;
+                    long synthesizedId = missedSourceFrameIds[i] - _windowSize + 1;
 
                     // If a downstream stage already dropped this frame-id there's nothing to fill in
                     // for - skip rather than create a torn output timeline.
-                    if (droppedSourceFrameIds.Remove(missedId)) continue;
+                    if (droppedSourceFrameIds.Remove(synthesizedId)) continue;
 
                     // Equal time steps between the previous emitted parameters and the current ones.
                     double t = (i + 1) / (double)steps;
-                    var catchup = InterpolateTrackParameters(prev, next, t, missedId);
-                    MetadataSet.Insert(missedId, trackParameters: catchup);
+                    var catchup = InterpolateTrackParameters(prev, next, t, synthesizedId);
+                    MetadataSet.Insert(synthesizedId, trackParameters: catchup);
                     await outputWriter.WriteAsync(catchup, cancellationToken).ConfigureAwait(false);
                     // This only has an effect inside the loop; the assignment after the loop
                     // overwrites it with the real parameters.
