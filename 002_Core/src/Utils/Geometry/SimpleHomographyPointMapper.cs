@@ -80,14 +80,14 @@ public class SimpleHomographyPointMapper : PointMapper
                 throw new InvalidOperationException("Points can't be null.");
             }
 
-            var tmp = new SimpleHomographyPointMapper();
-            var outcome = tmp.LearnMapping(src.ToArray(), dst.ToArray());
+            var mapper = new SimpleHomographyPointMapper();
+            var outcome = mapper.LearnMapping(src.ToArray(), dst.ToArray());
             if (!string.IsNullOrEmpty(outcome))
             {
                 throw new Exception(outcome);
             }
 
-            return tmp;
+            return mapper;
         }
         catch
         {
