@@ -1,8 +1,8 @@
 namespace Core.Utils.Media;
 
 /// <summary>
-/// Why a selected source camera was excluded from processing at snapshot validation
-/// (RunConfig.md camera field rules). Distinct enumerators for distinct branches.
+/// Why a selected source camera was excluded from processing at snapshot validation.
+/// Distinct enumerators for distinct branches.
 /// </summary>
 public enum SourceExclusionReason
 {

@@ -5,8 +5,8 @@ namespace Core.Utils.Update;
 
 /// <summary>
 /// UI callbacks for the SelfUpdater, decoupling the update logic from any concrete UI
-/// (CLI, Avalonia, …). Lives in AutocamCore (Core.Utils.Update per cross-reserve
-/// rule 17 — cross-cutting main-library service, not pipeline DI) so the
+/// (CLI, Avalonia, …). Lives in AutocamCore (Core.Utils.Update —
+/// cross-cutting main-library service, not pipeline DI) so the
 /// library and any embedding frontend can share the seam.
 /// The updater never throws for expected conditions — failures are delivered
 /// through <see cref="Failed"/>. The cancellation token, not the exception
