@@ -170,9 +170,9 @@ public static class WindowsMlRuntime
             IReadOnlyList<OrtEpDevice> devices = OrtEnv.Instance().GetEpDevices();
             // Grouped by provider, e.g. two GPU devices under one EP show as "OpenVINO(GPU Intel,
             // NPU Intel)".
-            IEnumerable<string> intakes = devices.GroupBy(device => device.EpName).Select(group =>
+            IEnumerable<string> providers = devices.GroupBy(device => device.EpName).Select(group =>
                 $"{ShortName(group.Key)}({string.Join(", ", group.Select(device => $"{device.HardwareDevice.Type} {device.HardwareDevice.Vendor}"))})");
-            parts.Add($"EPs: {string.Join(", ", intakes)}");
+            parts.Add($"EPs: {string.Join(", ", providers)}");
             // One device can appear under several providers; deduplicating on HardwareKey lists
             // each physical device once.
             IEnumerable<string> hardware = devices.Select(device => device.HardwareDevice).DistinctBy(HardwareKey).Select(DescribeHardware);

@@ -294,17 +294,17 @@ public class YoloV6ObjectDetector : OnnxModel
         // from construction.
         fixed (float* tensorBasePtr = &inputTensor.Buffer.Span.GetPinnableReference())
         {
-            float* xPtr = tensorBasePtr + batchOffset;
-            float* yPtr = xPtr + frameSize;
-            float* zPtr = xPtr + 2 * frameSize;
+            float* rPtr = tensorBasePtr + batchOffset;
+            float* gPtr = rPtr + frameSize;
+            float* bPtr = rPtr + 2 * frameSize;
 
             byte* srcPtr = dstPtr;
 
             for (int i = 0; i < scaledSize; i++)
             {
-                xPtr[i] = *srcPtr * (1f / 255f);
-                yPtr[i] = srcPtr[1] * (1f / 255f);
-                zPtr[i] = srcPtr[2] * (1f / 255f);
+                rPtr[i] = *srcPtr * (1f / 255f);
+                gPtr[i] = srcPtr[1] * (1f / 255f);
+                bPtr[i] = srcPtr[2] * (1f / 255f);
 
                 srcPtr += 3;
             }
@@ -323,8 +323,8 @@ public class YoloV6ObjectDetector : OnnxModel
         int numDetections = predictions.Dimensions[1];
         if (numDetections == 0) return boxes;
 
-        int pastIndex = predictions.Dimensions[2];
-        ReadOnlySpan<float> pastView = ((DenseTensor<float>)predictions).Buffer.Span;
+        int stride = predictions.Dimensions[2];
+        ReadOnlySpan<float> values = ((DenseTensor<float>)predictions).Buffer.Span;
 
         // Scale factors (Resized -> Original Frame)
         float scaleX = (float)frameWidth / _resizedWidth;
@@ -343,14 +343,14 @@ public class YoloV6ObjectDetector : OnnxModel
             // considered.
             if (_polygons != null)
             {
-                float pointX = pastView[i * pastIndex] * scaleX;
-                float pointY = pastView[i * pastIndex + 1] * scaleY;
+                float pointX = values[i * stride] * scaleX;
+                float pointY = values[i * stride + 1] * scaleY;
 
                 if (!GeometryTools.PointInsideAnyPolygon(_polygons, (pointX, pointY)))
                     continue;
             }
 
-            float score = pastView[i * pastIndex + 5];
+            float score = values[i * stride + 5];
             if (score > maxScore)
             {
                 maxScore = score;
@@ -362,13 +362,13 @@ public class YoloV6ObjectDetector : OnnxModel
         if (maxScore < _confidenceThreshold)
             return boxes;
 
-        int offset = bestIdx * pastIndex;
-        float x = pastView[offset + 0];
-        float y = pastView[offset + 1];
-        float w = pastView[offset + 2];
-        float h = pastView[offset + 3];
-        float confidence = pastView[offset + 5];
-        float categoryF = pastView[offset + 4];
+        int offset = bestIdx * stride;
+        float x = values[offset + 0];
+        float y = values[offset + 1];
+        float w = values[offset + 2];
+        float h = values[offset + 3];
+        float confidence = values[offset + 5];
+        float categoryF = values[offset + 4];
 
         // Convert xywh (center representation) to x1y1x2y2
         float x1 = (x - w / 2f) * scaleX;

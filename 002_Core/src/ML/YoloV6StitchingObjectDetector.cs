@@ -92,8 +92,8 @@ public class YoloV6StitchingObjectDetector : YoloV6ObjectDetector
 
         float scaleX = (float)frameWidth / _resizedWidth;
         float scaleY = (float)frameHeight / _scaledHeight;
-        float seamWidth = _stitchWidth;
-        float seamHeight = _stitchHeight;
+        float panoramaWidth = _stitchWidth;
+        float panoramaHeight = _stitchHeight;
         DetectionBox? best = null;
         float bestConfidence = float.NegativeInfinity;
 
@@ -123,13 +123,13 @@ public class YoloV6StitchingObjectDetector : YoloV6ObjectDetector
                     continue;
 
                 // Box size is scaled with the input scale only, not warped through the stitch map.
-                float scaleFactorX = Math.Max(0f, boxWidth * scaleX);
-                float scaleFactorY = Math.Max(0f, boxHeight * scaleY);
+                float scaledBoxWidth = Math.Max(0f, boxWidth * scaleX);
+                float scaledBoxHeight = Math.Max(0f, boxHeight * scaleY);
 
-                float x1 = Math.Clamp(centerX - scaleFactorX * 0.5f, 0f, seamWidth);
-                float y1 = Math.Clamp(centerY - scaleFactorY * 0.5f, 0f, seamHeight);
-                float x2 = Math.Clamp(centerX + scaleFactorX * 0.5f, 0f, seamWidth);
-                float y2 = Math.Clamp(centerY + scaleFactorY * 0.5f, 0f, seamHeight);
+                float x1 = Math.Clamp(centerX - scaledBoxWidth * 0.5f, 0f, panoramaWidth);
+                float y1 = Math.Clamp(centerY - scaledBoxHeight * 0.5f, 0f, panoramaHeight);
+                float x2 = Math.Clamp(centerX + scaledBoxWidth * 0.5f, 0f, panoramaWidth);
+                float y2 = Math.Clamp(centerY + scaledBoxHeight * 0.5f, 0f, panoramaHeight);
 
                 // On equal confidence the earlier detection, left side first, is kept.
                 if (best == null || confidence > bestConfidence)
