@@ -112,9 +112,9 @@ public static class PipelineBuilderCommon
         if (polygon is not { Length: 10 } || size.Width <= 0 || size.Height <= 0)
             return (0, 0);
         var (hfov, vfov) = ResolveCameraFov(options, options.Mode, size);
-        var a = hfov * Math.PI / 180;
-        var h = vfov > 0 ? vfov * Math.PI / 180 : a * size.Height / size.Width;
-        var t = polygon.Select(p => (a * (0.5 - p.X / size.Width), (1 - p.Y / size.Height) * h - h / 2))
+        var hfovRad = hfov * Math.PI / 180;
+        var vfovRad = vfov > 0 ? vfov * Math.PI / 180 : hfovRad * size.Height / size.Width;
+        var t = polygon.Select(p => (hfovRad * (0.5 - p.X / size.Width), (1 - p.Y / size.Height) * vfovRad - vfovRad / 2))
             .Select(p => new Vector3((float)Math.Cos(p.Item1), (float)p.Item2, (float)Math.Sin(p.Item1))).ToArray();
         var lines = Enumerable.Range(0, 5).Select(i => Vector3.Cross(t[i], t[9 - i])).ToArray();
         var up = Vector3.Normalize(Vector3.Cross(Vector3.Cross(PairSum(t[..5]), PairSum(t[5..])), PairSum(lines)));

@@ -57,7 +57,7 @@ internal static class StitchPipelineBuilder
             options.RightInput!,
             log: message => logger($"[right reader] {message}"),
             cancellationToken: cancellationToken).ConfigureAwait(false);
-        double? leadTime = null;
+        double? timestampToleranceSeconds = null;
         double? synchronizedOutputFps = null;
         var decodeOptions = new Dictionary<string, string>(StringComparer.Ordinal);
         if (options.EnableStitchTimestampSync)
@@ -75,15 +75,15 @@ internal static class StitchPipelineBuilder
             // The pairing tolerance is 90% of one frame interval of the slower input, so two
             // frames a full interval apart are never paired. At 25 fps this is 0.04 * 0.9 = 0.036
             // s.
-            leadTime = (1.0 / slowerSourceFps) * 0.9;
+            timestampToleranceSeconds = (1.0 / slowerSourceFps) * 0.9;
             int synchronizedFrameBufferWindowFrames = PipelineBuilderCommon.ResolveFrameBufferFrames(options, synchronizedOutputFps.Value);
-            logger($"[builder] timestamp synchronization enabled; pairedFps={synchronizedOutputFps.Value:0.###}, tolerance={leadTime.Value:0.###}s, frameBufferWindow={synchronizedFrameBufferWindowFrames} pairs for each decoder. Waiting for PRFT/NTP clock anchors before synchronized stitch output begins.");
+            logger($"[builder] timestamp synchronization enabled; pairedFps={synchronizedOutputFps.Value:0.###}, tolerance={timestampToleranceSeconds.Value:0.###}s, frameBufferWindow={synchronizedFrameBufferWindowFrames} pairs for each decoder. Waiting for PRFT/NTP clock anchors before synchronized stitch output begins.");
         }
 
         var decodeSyncCoordinator = new ProduceSyncCoordinator(
             2,
             options.DecodeProduceAheadWindow,
-            leadTime);
+            timestampToleranceSeconds);
         // Two readers must both reach the open barrier before either produces. This matches the
         // two sync tracks, indices 0 and 1, given to the decoders below.
         decodeSyncCoordinator.ConfigureReaderOpenBarrier(2);
@@ -227,7 +227,7 @@ internal static class StitchPipelineBuilder
             pipeline.AddStage(detectStage);
         }
 
-        var leftEncodeStage = new DecodeStage(
+        var leftDecodeStage = new DecodeStage(
             "decode-left",
             leftInfo,
             leftDecodeInput,
@@ -243,9 +243,9 @@ internal static class StitchPipelineBuilder
             coordinator: decodeSyncCoordinator,
             participantId: 0,
             extraVideoOutputs: colorMatch ? 1 : 0);
-        pipeline.AddStage(leftEncodeStage);
+        pipeline.AddStage(leftDecodeStage);
 
-        var rightEncodeStage = new DecodeStage(
+        var rightDecodeStage = new DecodeStage(
             "decode-right",
             rightInfo,
             rightDecodeInput,
@@ -261,10 +261,10 @@ internal static class StitchPipelineBuilder
             coordinator: decodeSyncCoordinator,
             participantId: 1,
             extraVideoOutputs: colorMatch ? 1 : 0);
-        pipeline.AddStage(rightEncodeStage);
+        pipeline.AddStage(rightDecodeStage);
 
-        var leftVideoFramePool = leftEncodeStage.GetFramePool();
-        var rightVideoFramePool = rightEncodeStage.GetFramePool();
+        var leftVideoFramePool = leftDecodeStage.GetFramePool();
+        var rightVideoFramePool = rightDecodeStage.GetFramePool();
 
         var (cameraHorizontalFovDegrees, cameraVerticalFovDegrees) = PipelineBuilderCommon.ResolveCameraFov(
             options,
@@ -383,10 +383,10 @@ internal static class StitchPipelineBuilder
         // a root path, which is skipped.
         if (!MediaTools.IsNetworkStreamOutput(options.OutputPath!))
         {
-            string? softwareEncodeOutputDirectory = Path.GetDirectoryName(Path.GetFullPath(options.OutputPath!));
-            if (!string.IsNullOrEmpty(softwareEncodeOutputDirectory))
+            string? outputDirectory = Path.GetDirectoryName(Path.GetFullPath(options.OutputPath!));
+            if (!string.IsNullOrEmpty(outputDirectory))
             {
-                Directory.CreateDirectory(softwareEncodeOutputDirectory);
+                Directory.CreateDirectory(outputDirectory);
             }
         }
         logger($"[builder] Cyren render running on {options.RenderThreads} threads");
@@ -414,8 +414,8 @@ internal static class StitchPipelineBuilder
         {
             AddColorMatchStage(
                 pipeline,
-                leftEncodeStage,
-                rightEncodeStage,
+                leftDecodeStage,
+                rightDecodeStage,
                 stitchMaps,
                 mapWidth,
                 mapHeight,
@@ -440,12 +440,12 @@ internal static class StitchPipelineBuilder
         pipeline.AddStage(drawStage);
 
         string encodeOutputPath;
-        Dictionary<string, string>? encodeOptionsWithConnectionId;
+        Dictionary<string, string>? encodeOptions;
         // Live streams go through a relay unless direct streaming is set. The relay supplies the
         // actual encode target and options.
         if (MediaTools.IsLiveStream(options.OutputPath!) && !options.DirectStreaming)
         {
-            (encodeOutputPath, encodeOptionsWithConnectionId) = PipelineBuilderCommon.AttachLiveRelay(
+            (encodeOutputPath, encodeOptions) = PipelineBuilderCommon.AttachLiveRelay(
                 pipeline,
                 options.OutputPath!,
                 options.EncodeOptions,
@@ -454,7 +454,7 @@ internal static class StitchPipelineBuilder
         else
         {
             encodeOutputPath = options.OutputPath!;
-            encodeOptionsWithConnectionId = options.EncodeOptions;
+            encodeOptions = options.EncodeOptions;
         }
 
         var encodeStage = new EncodeStage(
@@ -468,7 +468,7 @@ internal static class StitchPipelineBuilder
             keyframeInterval: Convert.ToInt32(synchronizedOutputFps ?? leftInfo.Fps) * 2,
             outputAudio,
             videoCodec,
-            encodeOptionsWithConnectionId,
+            encodeOptions,
             CreateStageLogger(logger, "encode"));
         pipeline.AddStage(encodeStage);
 
