@@ -318,17 +318,17 @@ public static class EnvironmentResolver
             var config = new[] { "Release", "Debug" };
             // The base directory's last folder is taken as the runtime identifier, e.g.
             // ".../bin/Debug/win-x64/" gives "win-x64".
-            var runtimeIdentifierPath = new DirectoryInfo(_baseDir.Value).Name;
+            var runtimeIdentifier = new DirectoryInfo(_baseDir.Value).Name;
 
-            foreach (var configPath in config)
+            foreach (var configuration in config)
             {
-                var autocamCli = Path.Combine(_rootPath.Value, "005_Cli", "bin", configPath, runtimeIdentifierPath, autocamCliExecutableName);
+                var autocamCli = Path.Combine(_rootPath.Value, "005_Cli", "bin", configuration, runtimeIdentifier, autocamCliExecutableName);
                 if (File.Exists(autocamCli))
                     return autocamCli;
             }
 
             // Default to the first configuration if neither exists
-            return Path.Combine(_rootPath.Value, "005_Cli", "bin", config[0], runtimeIdentifierPath, autocamCliExecutableName);
+            return Path.Combine(_rootPath.Value, "005_Cli", "bin", config[0], runtimeIdentifier, autocamCliExecutableName);
         }
 
         // In production the CLI ships next to this assembly on every platform, macOS included.

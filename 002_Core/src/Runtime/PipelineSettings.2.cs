@@ -877,10 +877,10 @@ namespace Core.Runtime
 
                     // One value may hold several paths joined with ";;". For example
                     // "a.mp4;;b.mp4" yields two inputs. Blank segments are dropped.
-                    var fromPrimary = value.Split(PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    var paths = value.Split(PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                         .Where(path => !string.IsNullOrWhiteSpace(path));
 
-                    list.AddRange(fromPrimary);
+                    list.AddRange(paths);
                 }
             }
 

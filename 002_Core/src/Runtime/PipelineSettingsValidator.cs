@@ -47,10 +47,10 @@ public static class PipelineSettingsValidator
     public static void ValidateConfig(PipelineSettingsDocument document, PipelineSettingsConfigScope scope)
     {
         ValidateKnownKeys(document, scope, "config");
-        // Config files are checked as non-stitch, with the mode falling back to Basic when the
+        // Config files are checked without requiring inputs, with the mode falling back to Basic when the
         // document names none.
-        const bool isStitchMode = false;
-        ValidateConfig(PipelineSettings.BuildOptions(PipelineSettings.ResolveMode(document, ProcessingMode.Basic), document, isStitchMode));
+        const bool requireInputs = false;
+        ValidateConfig(PipelineSettings.BuildOptions(PipelineSettings.ResolveMode(document, ProcessingMode.Basic), document, requireInputs));
     }
 
     /// <summary>

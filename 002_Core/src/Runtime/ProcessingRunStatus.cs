@@ -2,7 +2,7 @@ namespace Core.Runtime;
 
 /// <summary>
 /// Outward status of one StartProcessing / FinishProcessing run. Distinct
-/// enumerators carry distinct calling-code branches (Error Conventions §15).
+/// enumerators carry distinct calling-code branches.
 /// Observer/game-end ordinary early stop is normal Canceled.
 /// </summary>
 public enum ProcessingRunStatus
