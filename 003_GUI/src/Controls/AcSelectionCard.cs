@@ -20,8 +20,8 @@ public class AcSelectionCard : UserControl
 
     public event EventHandler? Clicked;
 
-    /// <param name="isCustomModel">Compact vertical layout, for the five-column sport grid.</param>
-    public AcSelectionCard(Geometry icon, string title, string body, Action? onClick = null, bool isCustomModel = false)
+    /// <param name="compact">Compact vertical layout, for the five-column sport grid.</param>
+    public AcSelectionCard(Geometry icon, string title, string body, Action? onClick = null, bool compact = false)
     {
         _icon = new IconControl(icon, 26, 1.7)
         {
@@ -35,12 +35,12 @@ public class AcSelectionCard : UserControl
             Width = Metrics.IconCell, Height = Metrics.IconCell,
             CornerRadius = Metrics.RadiusRow,
             Background = Palette.SurfaceHighBrush,
-            HorizontalAlignment = isCustomModel ? HorizontalAlignment.Center : HorizontalAlignment.Left,
+            HorizontalAlignment = compact ? HorizontalAlignment.Center : HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
             Transitions = [Anim.Brush(Border.BackgroundProperty, Motion.Micro)],
             Child = _icon,
         };
-        var align = isCustomModel ? TextAlignment.Center : TextAlignment.Left;
+        var align = compact ? TextAlignment.Center : TextAlignment.Left;
         var text = new StackPanel
         {
             Spacing = 4,
@@ -48,11 +48,11 @@ public class AcSelectionCard : UserControl
             Children =
             {
                 new TextBlock { Text = title, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Palette.TextBrush, TextAlignment = align, TextWrapping = TextWrapping.Wrap },
-                new TextBlock { Text = body, FontSize = isCustomModel ? 11.5 : 12, Foreground = Palette.Text3Brush, TextAlignment = align, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = body, FontSize = compact ? 11.5 : 12, Foreground = Palette.Text3Brush, TextAlignment = align, TextWrapping = TextWrapping.Wrap },
             },
         };
 
-        Control layout = isCustomModel
+        Control layout = compact
             ? new StackPanel { Spacing = 12, Children = { _tile, text } }
             : new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 14, Children = { _tile.Col(0), text.Col(1) } };
         _chrome = new Border
@@ -61,7 +61,7 @@ public class AcSelectionCard : UserControl
             BorderBrush = Palette.CarveLineBrush,
             BorderThickness = Metrics.Hairline,
             CornerRadius = Metrics.RadiusCard,
-            Padding = isCustomModel ? new Thickness(12, 18) : new Thickness(18, 16),
+            Padding = compact ? new Thickness(12, 18) : new Thickness(18, 16),
             Cursor = new Cursor(StandardCursorType.Hand),
             Transitions =
             [

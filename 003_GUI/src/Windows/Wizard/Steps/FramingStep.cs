@@ -358,7 +358,7 @@ public sealed class FramingStep : WizardStep
         new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12, Children = { row, chip.Col(1) } };
 
     private static AcSelectionCard Card(Geometry icon, string title, string body, Action onClick) =>
-        new(icon, title, body, onClick, isCustomModel: true);
+        new(icon, title, body, onClick, compact: true);
 
     private static TextBlock Wrapped(string text, TextStyleToken style)
     {

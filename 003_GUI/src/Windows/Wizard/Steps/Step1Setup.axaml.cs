@@ -63,35 +63,35 @@ public sealed class SetupStep : WizardStep
             Strings.SportName(Core.Runtime.Sport.Soccer),
             Strings.SetupSoccerBody,
             () => SelectSport(Core.Runtime.Sport.Soccer),
-            isCustomModel: true
+            compact: true
         );
         _sportCards[Core.Runtime.Sport.Basketball] = new AcSelectionCard(
             Icons.SportBasketball,
             Strings.SportName(Core.Runtime.Sport.Basketball),
             Strings.SetupBasketballBody,
             () => SelectSport(Core.Runtime.Sport.Basketball),
-            isCustomModel: true
+            compact: true
         );
         _sportCards[Core.Runtime.Sport.Handball] = new AcSelectionCard(
             Icons.SportHandball,
             Strings.SportName(Core.Runtime.Sport.Handball),
             Strings.SetupHandballBody,
             () => SelectSport(Core.Runtime.Sport.Handball),
-            isCustomModel: true
+            compact: true
         );
         _sportCards[Core.Runtime.Sport.Futsal] = new AcSelectionCard(
             Icons.SportFutsal,
             Strings.SportName(Core.Runtime.Sport.Futsal),
             Strings.SetupFutsalBody,
             () => SelectSport(Core.Runtime.Sport.Futsal),
-            isCustomModel: true
+            compact: true
         );
         _sportCards[Core.Runtime.Sport.Other] = new AcSelectionCard(
             Icons.SportOther,
             Strings.SportName(Core.Runtime.Sport.Other),
             Strings.SetupOtherBody,
             () => SelectSport(Core.Runtime.Sport.Other),
-            isCustomModel: true
+            compact: true
         );
 
         // Each sport card gets its own star column. The five cards therefore share the available
