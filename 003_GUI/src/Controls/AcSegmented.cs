@@ -169,7 +169,7 @@ public class AcSegmented : UserControl
 
         Content = new Border
         {
-            Height = 44,
+            Height = Metrics.SegmentedHeight,
             BorderBrush = Palette.SurfaceHighBrush,
             BorderThickness = Metrics.Hairline,
             CornerRadius = Metrics.RadiusControl,

@@ -32,7 +32,7 @@ public sealed class AcStyles : Styles
     private static ControlTheme BuildButtonTheme()
     {
         // Button control theme.
-        var buttonTheme = new ControlTheme(typeof(Button))
+        return new ControlTheme(typeof(Button))
         {
             Setters =
             {
@@ -84,8 +84,6 @@ public sealed class AcStyles : Styles
                 })),
             }
         };
-
-        return buttonTheme;
     }
 
     private void AddButtonStyles()
@@ -96,7 +94,7 @@ public sealed class AcStyles : Styles
         {
             Setters =
             {
-                new Setter(Layoutable.HeightProperty, 42.0),
+                new Setter(Layoutable.HeightProperty, Metrics.ButtonHeight),
                 new Setter(TemplatedControl.CornerRadiusProperty, Metrics.RadiusControl),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(20, 0)),
                 new Setter(TemplatedControl.FontSizeProperty, 13.5),
@@ -252,7 +250,7 @@ public sealed class AcStyles : Styles
         {
             Setters =
             {
-                new Setter(Layoutable.HeightProperty, 32.0),
+                new Setter(Layoutable.HeightProperty, Metrics.ButtonHeightSmall),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 0)),
                 new Setter(TemplatedControl.FontSizeProperty, 12.0),
                 new Setter(TemplatedControl.CornerRadiusProperty, Metrics.RadiusSmall),
@@ -264,7 +262,7 @@ public sealed class AcStyles : Styles
         {
             Setters =
             {
-                new Setter(Layoutable.HeightProperty, 48.0),
+                new Setter(Layoutable.HeightProperty, Metrics.ButtonHeightLarge),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(26, 0)),
                 new Setter(TemplatedControl.FontSizeProperty, 14.0),
             }

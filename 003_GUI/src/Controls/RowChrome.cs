@@ -24,7 +24,7 @@ internal static class Carve
 	/// <summary>A configured Border: 48 piece-row height, Content Carve, corner-1, Hairline weight, resting Clear border with the shared crossfade. Callers supply padding and cell layout.</summary>
 	internal static Border CreateRow() => new()
 	{
-		Height = 48,
+		Height = Metrics.InputRowHeight,
 		Background = Palette.CarveBrush,
 		CornerRadius = Metrics.RadiusRow,
 		BorderThickness = Metrics.Hairline,
