@@ -53,7 +53,7 @@ public class DialogService
             return string.Empty;
         }
 
-        FilePickerSaveOptions dialog = new()
+        FilePickerSaveOptions saveOptions = new()
         {
             Title = title,
             FileTypeChoices = patterns.Select(t => new FilePickerFileType(t) { Patterns = new[] { t } }).ToList(),
@@ -64,10 +64,10 @@ public class DialogService
         // A missing or blank start folder leaves the picker's own default location.
         if (!string.IsNullOrWhiteSpace(startFolder) && Directory.Exists(startFolder))
         {
-            dialog.SuggestedStartLocation = await topLevel.StorageProvider.TryGetFolderFromPathAsync(startFolder);
+            saveOptions.SuggestedStartLocation = await topLevel.StorageProvider.TryGetFolderFromPathAsync(startFolder);
         }
 
-        var result = await topLevel.StorageProvider.SaveFilePickerAsync(dialog);
+        var result = await topLevel.StorageProvider.SaveFilePickerAsync(saveOptions);
         if (result == null)
         {
             return string.Empty;
@@ -82,33 +82,33 @@ public class DialogService
         var topLevel = TopLevel.GetTopLevel(ViewHolder);
         if (topLevel != null)
         {
-            var folderDialog = await topLevel.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+            var folders = await topLevel.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
             {
                 Title = title
             });
 
-            if (folderDialog != null && folderDialog.Count > 0)
+            if (folders != null && folders.Count > 0)
             {
                 // Only the first picked folder is used; a null local path becomes an empty string.
-                result = folderDialog[0].TryGetLocalPath();
+                result = folders[0].TryGetLocalPath();
             }
         }
 
         return result ?? string.Empty;
     }
 
-    public static (List<string> mediaFiles, List<string> binaryFiles) SplitByPattern(IReadOnlyList<string> paths, string[] patterns)
+    public static (List<string> accepted, List<string> rejected) SplitByPattern(IReadOnlyList<string> paths, string[] patterns)
     {
         // The leading '*' is stripped so patterns match Path.GetExtension output, e.g. "*.MP4"
         // becomes ".MP4"; matching ignores case.
         HashSet<string> set = patterns.Select(p => p.TrimStart('*')).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        List<string> mediaFiles = new(), binaryFiles = new();
-        // Paths with an unlisted extension or none at all go to binaryFiles; each list keeps input
+        List<string> accepted = new(), rejected = new();
+        // Paths with an unlisted extension or none at all go to rejected; each list keeps input
         // order.
         foreach (string path in paths)
         {
-            (set.Contains(Path.GetExtension(path)) ? mediaFiles : binaryFiles).Add(path);
+            (set.Contains(Path.GetExtension(path)) ? accepted : rejected).Add(path);
         }
-        return (mediaFiles, binaryFiles);
+        return (accepted, rejected);
     }
 }
