@@ -93,9 +93,9 @@ internal class Program
     /// </summary>
     private static void AppMain(Avalonia.Application app, string[] args)
     {
-        AppDomain.CurrentDomain.UnhandledException += (_, a) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
-            if (a.ExceptionObject is Exception ex) ReportUnhandledException(ex, "appdomain", fatal: true);
+            if (e.ExceptionObject is Exception ex) ReportUnhandledException(ex, "appdomain", fatal: true);
         };
         app.Initialize();
         Dispatcher.UIThread.UnhandledException += (_, e) =>

@@ -731,9 +731,9 @@ public sealed class AcFieldCanvas : Control
 
         public void Render(ImmediateDrawingContext context)
         {
-            var lease = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
-            if (lease is null) { return; }
-            using var skiaLease = lease.Lease();
+            var feature = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
+            if (feature is null) { return; }
+            using var skiaLease = feature.Lease();
             _draw(skiaLease.SkCanvas);
         }
 

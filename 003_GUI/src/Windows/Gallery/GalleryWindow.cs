@@ -259,10 +259,10 @@ public class GalleryWindow : Window
     {
         // Step 0 gives a continuous slider; step 1 limits the second slider to whole numbers from
         // 2 to 24.
-        AcSlider discrete = new(0, 100, 65, step: 0) { Width = 320 };
+        AcSlider continuous = new(0, 100, 65, step: 0) { Width = 320 };
         AcSlider stepped = new(2, 24, 12, step: 1) { Width = 320 };
         StackPanel panel = new() { Spacing = 16, HorizontalAlignment = HorizontalAlignment.Left };
-        panel.Children.Add(discrete);
+        panel.Children.Add(continuous);
         // The formatter drops decimals, so a value of 12 is shown as "12 Mbps".
         panel.Children.Add(AcSlider.CreateRow("Bitrate", stepped, value => $"{value:0} Mbps"));
         panel.Children.Add(new AcSlider(0, 100, 30, step: 0) { Width = 320, IsEnabled = false });

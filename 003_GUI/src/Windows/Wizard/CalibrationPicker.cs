@@ -161,10 +161,10 @@ internal static class CalibrationPicker
             // rows line up with the rest.
             star.IsVisible = !model.IsCustom; // custom files can't be starred
             ToolTip.SetTip(star, Strings.CalibFavouriteTip);
-            star.Click += (_, a) =>
+            star.Click += (_, e) =>
             {
                 // Marked handled so the click doesn't also reach the row and pick the model.
-                a.Handled = true;
+                e.Handled = true;
                 // Remove returns false when the id wasn't starred, so one line toggles either way.
                 if (!favourites.Remove(model.Id)) favourites.Add(model.Id);
                 AppState.SaveFavouriteCalibrations(favourites);

@@ -398,8 +398,8 @@ public sealed class OutputStep : WizardStep
             // The row turns amber when the free space left after the projected file drops below 10
             // GiB. There is no warning when the free space cannot be read.
             warn = freeBytes is { } free && free - estimatedBytes < DiskHeadroomBytes;
-            valueText = freeBytes is { } freeBytes1
-                ? Strings.OutputSummarySizeWithFree(ByteSize.Format(estimatedBytes), ByteSize.Format(freeBytes1))
+            valueText = freeBytes is { } available
+                ? Strings.OutputSummarySizeWithFree(ByteSize.Format(estimatedBytes), ByteSize.Format(available))
                 : Strings.OutputSummarySizeValue(ByteSize.Format(estimatedBytes));
         }
         else
@@ -407,8 +407,8 @@ public sealed class OutputStep : WizardStep
             // With no known runtime, the row shows an hourly rate instead. The rate is still valid
             // for Live output, where no total size applies.
             var perHour = ByteSize.Format((long)(OutputBytesPerSecond() * 3600d));
-            valueText = freeBytes is { } freeBytes2
-                ? Strings.OutputSummarySizeRateWithFree(perHour, ByteSize.Format(freeBytes2))
+            valueText = freeBytes is { } available
+                ? Strings.OutputSummarySizeRateWithFree(perHour, ByteSize.Format(available))
                 : Strings.OutputSummarySizeRate(perHour);
         }
 
@@ -451,7 +451,7 @@ public sealed class OutputStep : WizardStep
         // The row turns amber when what is left of total RAM after the estimate drops below 4 GiB
         // (4,294,967,296 bytes). An estimate above the total gives a negative remainder, which
         // also warns.
-        bool warn = totalBytes is { } total2 && total2 - estimatedBytes < RamHeadroomBytes;
+        bool warn = totalBytes is { } physical && physical - estimatedBytes < RamHeadroomBytes;
         return MakeSummaryRow(Strings.OutputSummaryRam, valueText, valueBrush: warn ? Palette.AmberBrush : null);
     }
 
@@ -1127,7 +1127,7 @@ public sealed class OutputStep : WizardStep
         int markedPoints = GlobalVariableHolder.Options.FieldPolygonPoints?.Count ?? 0;
         // Exactly 10 points skips the field gate. Any other count, including 0, asks the user
         // first.
-        if (markedPoints != 10)
+        if (markedPoints != AcFieldCanvas.MaxPoints)
         {
             ConfirmUnmarkedField(markedPoints);
         }

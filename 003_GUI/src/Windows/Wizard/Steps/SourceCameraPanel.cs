@@ -756,10 +756,10 @@ public sealed class SourceCameraPanel : UserControl
                 // The password is registered with the redactor before connecting, so any error
                 // text that includes it is scrubbed in the logs.
                 LogRedactor.Register(pass.Text);
-                string? conn = await TryConnectAsync(entry, user.Text, pass.Text);
-                if (conn is not null)
+                string? connectError = await TryConnectAsync(entry, user.Text, pass.Text);
+                if (connectError is not null)
                 {
-                    error.Text = conn;
+                    error.Text = connectError;
                     error.IsVisible = true;
                     return;
                 }
@@ -915,8 +915,8 @@ public sealed class SourceCameraPanel : UserControl
         search = new AcButton(Strings.CameraSearchVideos, async () =>
         {
             error.IsVisible = false;
-            if (!DateTime.TryParseExact(from.Text.Trim(), DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var a) ||
-                !DateTime.TryParseExact(to.Text.Trim(), DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var b))
+            if (!DateTime.TryParseExact(from.Text.Trim(), DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) ||
+                !DateTime.TryParseExact(to.Text.Trim(), DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var end))
             {
                 error.Text = Strings.CameraEnterTimesAs(DateTimeFormat);
                 error.IsVisible = true;
@@ -925,7 +925,7 @@ public sealed class SourceCameraPanel : UserControl
             search!.IsEnabled = false;
             try
             {
-                var (files, searchError) = await client.SearchAsync(a, b);
+                var (files, searchError) = await client.SearchAsync(start, end);
                 if (!string.IsNullOrEmpty(searchError))
                 {
                     error.Text = searchError;

@@ -986,17 +986,17 @@ public sealed class SourceStep : WizardStep
             // are split into a common whole-second origin plus each side's residual offset.
             // Example: left 12.4 and right 10.7 give origin 10, left offset 2.4 and right offset
             // 0.7.
-            var ns = (from v in new[] { options.LeftInput, options.RightInput }
+            var live = (from v in new[] { options.LeftInput, options.RightInput }
                 from u in v
                 select u).Any(MediaTools.IsLiveStream);
             // Live sides carry no per-side start, so origin stays null. The offsets then come out
             // null through lifted arithmetic.
-            double? origin = !ns && options.LeftVideoStartTime is not null && options.RightVideoStartTime is not null
+            double? origin = !live && options.LeftVideoStartTime is not null && options.RightVideoStartTime is not null
                 ? Math.Floor(Math.Min(options.LeftVideoStartTime.Value, options.RightVideoStartTime.Value))
                 : null;
             start = origin;
-            _offsetLeft = ((double?)(options.LeftVideoStartTime - origin));
-            _offsetRight = ((double?)(options.RightVideoStartTime - origin));
+            _offsetLeft = options.LeftVideoStartTime - origin;
+            _offsetRight = options.RightVideoStartTime - origin;
             // The shared end is recovered from the right side by removing its offset. This mirrors
             // how OnLeavingForwardAsync wrote RightVideoEndTime as offset plus end.
             end = options.RightVideoEndTime - (_offsetRight ?? 0);
@@ -1010,7 +1010,7 @@ public sealed class SourceStep : WizardStep
         // A start of zero or less is shown as an empty field, meaning no trim, rather than
         // 00:00:00.
         var startText = start is > 0 ? FormatTrim(start.Value) : string.Empty;
-        var endText = end is { } v2 ? FormatTrim(v2) : string.Empty;
+        var endText = end is { } endSeconds ? FormatTrim(endSeconds) : string.Empty;
         // stream/camera: no start — the end lands in the duration field
         (_trimStartText, _trimEndText, _durationText) = _kind switch
         {
@@ -1198,8 +1198,7 @@ public sealed class SourceStep : WizardStep
         });
 
         CheckNow(); // the initial value is checked immediately
-        var panel = new StackPanel { Children = { field, chips } };
-        return panel;
+        return new StackPanel { Children = { field, chips } };
     }
 
     private static void SyncStreamChips(WrapPanel chips, FilteredSourceSelectionState state)
@@ -1980,7 +1979,7 @@ public sealed class SourceStep : WizardStep
                 // empty.
                 var error = succeeded
                     ? null
-                    : tracker.ErrorMessage ?? (code == -160 ? lastErr : lastStdErr is { Length: > 0 } sout ? sout : null);
+                    : tracker.ErrorMessage ?? (code == -160 ? lastErr : lastStdErr is { Length: > 0 } stderrLine ? stderrLine : null);
                 Logger.LogToRemote("Autocam.GUI.StitchingPreparation", Logger.Fields(
                     ("status", succeeded ? "ok" : stopped ? "stopped" : "failed"),
                     ("duration", Math.Round(stopwatch.Elapsed.TotalSeconds, 1)),
