@@ -30,11 +30,11 @@ public class ProcessingTests(Headless ui)
     {
         // WorkerRunnerTests puts the app in a release layout whose worker (AutocamCLI beside the app) is its fake;
         // the fake hands jobs with an input to AutocamCLI.real, the CLI the solution built in place
-        // (005_Cli/bin/Debug/<this build's folder name>, as EnvironmentResolver finds it in development).
+        // (Cli/bin/Debug/<this build's folder name>, as EnvironmentResolver finds it in development).
         RuntimeHelpers.RunClassConstructor(typeof(WorkerRunnerTests).TypeHandle);
         var real = EnvironmentResolver.AutocamCliPath + ".real";
         if (!Path.Exists(real))
-            File.CreateSymbolicLink(real, Path.Combine(Headless.Root, "005_Cli", "bin", "Debug",
+            File.CreateSymbolicLink(real, Path.Combine(Headless.Root, "Cli", "bin", "Debug",
                 Path.GetFileName(Path.GetDirectoryName(typeof(ProcessingTests).Assembly.Location))!, "AutocamCLI"));
         Ffmpeg("-f lavfi -i testsrc2=size=320x180:rate=25 -t 4 -pix_fmt yuv420p", "short.mp4");
         Ffmpeg("-f lavfi -i testsrc2=size=320x180:rate=25 -t 30 -pix_fmt yuv420p", "long.mp4");

@@ -322,13 +322,13 @@ public static class EnvironmentResolver
 
             foreach (var configuration in config)
             {
-                var autocamCli = Path.Combine(_rootPath.Value, "005_Cli", "bin", configuration, runtimeIdentifier, autocamCliExecutableName);
+                var autocamCli = Path.Combine(_rootPath.Value, "Cli", "bin", configuration, runtimeIdentifier, autocamCliExecutableName);
                 if (File.Exists(autocamCli))
                     return autocamCli;
             }
 
             // Default to the first configuration if neither exists
-            return Path.Combine(_rootPath.Value, "005_Cli", "bin", config[0], runtimeIdentifier, autocamCliExecutableName);
+            return Path.Combine(_rootPath.Value, "Cli", "bin", config[0], runtimeIdentifier, autocamCliExecutableName);
         }
 
         // In production the CLI ships next to this assembly on every platform, macOS included.
