@@ -824,8 +824,8 @@ public class VideoPlayer
             else
             if (lines.Length == 2)
             {
-                var line0 = lines[0].Replace("&", "&amp;");
-                var line1 = lines[1].Replace("&", "&amp;");
+                var line0 = lines[0];
+                var line1 = lines[1];
 
                 var playlist = $"""
                     <?xml version="1.0" encoding="UTF-8"?>

@@ -192,6 +192,30 @@ public class NativeMediaTests
     }
 
     [Fact]
+    public async Task LinkWithSeparateVideoAndAudioUrlsBecomesPlaylistWithTheUrlsUnchanged()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var link = $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/watch";
+        var server = Task.Run(async () =>
+        {
+            using var connection = await listener.AcceptTcpClientAsync();
+            await connection.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        });
+        string[] urls = [link + "/v.mp4?a=1&b=2", link + "/a.m4a?c=3&d=4"];
+        var ytdlp = Path.Combine(TestMedia.Dir, "yt-dlp");
+        File.WriteAllText(ytdlp, $"#!/bin/sh\necho '{urls[0]}'\necho '{urls[1]}'\n");
+        File.SetUnixFileMode(ytdlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        VideoPlayer.YtdlpOverridePath = ytdlp;
+
+        var (playlist, _) = await VideoPlayer.ResolvePathIfLink(link);
+
+        await server;
+        var ns = System.Xml.Linq.XNamespace.Get("urn:mpeg:dash:schema:mpd:2011");
+        Assert.Equal(urls, System.Xml.Linq.XDocument.Load(playlist).Descendants(ns + "BaseURL").Select(e => e.Value));
+    }
+
+    [Fact]
     public async Task VideoPlayerDeliversBgraFramesOfClipSize()
     {
         var player = new VideoPlayer();
