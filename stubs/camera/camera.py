@@ -78,6 +78,7 @@ class Api(BaseHTTPRequestHandler):
         if (q.get('user'), q.get('password')) != (a.user, a.password): return self.reply(cmd, 1, error=('please login first', -6))
         if cmd == 'GetRecV20': return self.reply(cmd, value={'Rec': rec})
         if cmd == 'SetRecV20':
+            if not 0 <= body[0]['param']['Rec'].get('saveDay', rec['saveDay']) <= 31: return self.reply(cmd, 1, error=('param error', -4))
             rec.update(body[0]['param']['Rec'])
             return self.reply(cmd, value={'rspCode': 200})
         if cmd == 'Snap':

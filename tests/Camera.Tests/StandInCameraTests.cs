@@ -80,6 +80,18 @@ public class StandInCameraTests : IClassFixture<StandInCamera>
     }
 
     [Fact]
+    public async Task RecordingTurnsOffAndBackOn() // the camera refuses a retention outside 0-31 days
+    {
+        var client = new ReolinkClient();
+        Assert.Null(await client.ConnectAsync(StandInCamera.Address, "admin", StandInCamera.Password));
+        foreach (bool enable in new[] { false, true })
+        {
+            Assert.Null(await client.SetRecordingEnabledAsync(enable));
+            Assert.Equal((enable, null), await client.IsRecordingEnabledAsync());
+        }
+    }
+
+    [Fact]
     public async Task WrongPasswordGivesTheAuthenticationError()
     {
         string? error = await new ReolinkClient().ConnectAsync(StandInCamera.Address, "admin", "wrong");

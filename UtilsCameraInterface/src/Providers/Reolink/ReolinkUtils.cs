@@ -185,7 +185,7 @@ namespace Utils.CameraInterface.Providers.Reolink
                 Enable = enable ? 1 : 0,
                 Overwrite = 1,
                 PreRec = 0,
-                SaveDay = 365,
+                SaveDay = 0,
                 Schedule = new ReolinkRecV20ScheduleDto
                 {
                     Channel = 0,
