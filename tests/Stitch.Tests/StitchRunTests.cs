@@ -137,10 +137,12 @@ public class TimestampSyncTests : StitchRun, IClassFixture<Cameras>
         var log = Cli($"--mode stitch --input-left {urls[0]} --input-right {urls[1]} --stitch-maps maps.npz --output live.mp4 " +
                       "--enable-timestamp-sync --end-left 2 --end-right 2 --color-match false --fixed-view 0.5,0.5 --output-resolution 320x180");
         Assert.Contains("[builder] timestamp synchronization enabled", log);
-        var pairs = int.Parse(Regex.Matches(log, @"processed=(\d+)")[^1].Groups[1].Value);
+        var last = Regex.Matches(log, @"processed=(\d+) dropped=(\d+)")[^1];
+        var (pairs, dropped) = (int.Parse(last.Groups[1].Value), int.Parse(last.Groups[2].Value));
         var frames = Probe("live.mp4", "stream=r_frame_rate,nb_read_frames -select_streams v").Split(',', '/').Select(int.Parse).ToArray();
         // One frame per pair; the last left frame may find no right partner before the cutoff.
         Assert.InRange(frames[2], pairs - 1, pairs);
-        Assert.InRange(pairs * frames[1] / (double)frames[0], 1.9, 2.1);
+        // The pairs and the frames that sync dropped (a camera that started streaming earlier) span the cutoff.
+        Assert.InRange((pairs + dropped) * frames[1] / (double)frames[0], 1.9, 2.1);
     }
 }
